@@ -1,0 +1,3 @@
+namespace Lanmedor.Ipc;
+
+public sealed record SubscribedTray(int SessionId, string UserSid);

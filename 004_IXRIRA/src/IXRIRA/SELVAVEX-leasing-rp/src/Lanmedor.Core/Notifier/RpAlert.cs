@@ -1,0 +1,7 @@
+namespace Lanmedor.Core;
+
+/// <summary>One notifier alert: a stable code, the owning company, and the severity tier.</summary>
+/// <param name="Code">The stable alert code (one of the failure-behaviour category documents' codes).</param>
+/// <param name="CompanyId">The leasing company the alert concerns.</param>
+/// <param name="Severity">The alert severity tier.</param>
+public sealed record RpAlert(string Code, string CompanyId, AlertSeverity Severity);

@@ -1,0 +1,3 @@
+using Lanmedor.Core.Domain;
+
+namespace Lanmedor.Core.Routing;

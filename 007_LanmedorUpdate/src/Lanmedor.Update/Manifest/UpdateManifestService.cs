@@ -1,0 +1,10 @@
+namespace Lanmedor.Update.Manifest;
+
+public enum ManifestCheckOutcome
+{
+    Disabled,
+    NotServed,
+    NoRelease,
+    Invalid,
+    Available,
+}

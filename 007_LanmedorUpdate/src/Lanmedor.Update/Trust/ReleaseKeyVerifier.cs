@@ -1,0 +1,15 @@
+namespace Lanmedor.Update.Trust;
+
+public enum ReleaseKeyVerdict
+{
+    Verified,
+    PinInvalid,
+    Malformed,
+    NotDetached,
+    SignerCount,
+    SignerCertificateMissing,
+    PinMismatch,
+    UnsupportedAlgorithm,
+    DigestMismatch,
+    BadSignature,
+}

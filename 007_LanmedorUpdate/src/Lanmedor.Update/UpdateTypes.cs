@@ -1,0 +1,8 @@
+namespace Lanmedor.Update;
+
+public enum UpdateTrustMode
+{
+    None,
+    Authenticode,
+    ReleaseKey,
+}

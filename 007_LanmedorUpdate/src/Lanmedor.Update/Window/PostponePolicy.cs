@@ -1,0 +1,7 @@
+namespace Lanmedor.Update.Window;
+
+public enum PostponeOutcome
+{
+    Postponed,
+    LimitReached,
+}

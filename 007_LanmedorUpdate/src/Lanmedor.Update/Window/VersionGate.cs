@@ -1,0 +1,9 @@
+namespace Lanmedor.Update.Window;
+
+public enum VersionGateOutcome
+{
+    Eligible,
+    Downgrade,
+    Equal,
+    BelowMinSupported,
+}

@@ -1,0 +1,227 @@
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Windows;
+using Lanmedor.Ipc;
+using Lanmedor.Tray.Core;
+using Lanmedor.Tray.Core.Mvvm;
+using Lanmedor.Tray.Core.Personal;
+using Lanmedor.Tray.Core.Presenters;
+using Lanmedor.Tray.Core.Services;
+using Lanmedor.Tray.Core.Shell;
+using Lanmedor.Tray.NotifyArea;
+using Lanmedor.Tray.Views;
+
+namespace Lanmedor.Tray;
+
+/// <summary>
+/// The tray's composition root. It owns the service-state client, the notify icon and the flyout. It creates the main window
+/// lazily, and it shuts everything down only on explicit exit (the icon's `Exit` or a relaunch request). Every failure on a
+/// fire-and-forget path is reported, never swallowed.
+/// </summary>
+internal sealed class TrayShell
+    : IShellHost, IFaultReporter, IAsyncDisposable
+{
+    /// <summary>The service's health snapshot.</summary>
+    private static readonly string HealthPath = Path.Join(
+        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData, Environment.SpecialFolderOption.DoNotVerify),
+        "WELVIVEL", "ResidentAgent", "health.json");
+
+    /// <summary>The relaunch budget marker, in the tray's own per-user store.</summary>
+    private static readonly string RelaunchMarkerPath = Path.Join(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify),
+        "WELVIVEL", "ResidentAgent", "Tray", "relaunch.marker");
+
+    private readonly CancellationTokenSource _lifetime = new();
+    private readonly CultureInfo _culture = UiStrings.UiCulture;
+
+    private readonly ServiceStateSource _state;
+    private readonly ShellViewModel _shell;
+    private readonly NotifyIconHost _notify;
+    private readonly FlyoutToggle _flyoutToggle = new();
+    private readonly TrayRelaunchGate _relaunch;
+
+    private MainWindow? _main;
+    private FlyoutWindow? _flyout;
+    private int _exiting; // exit / relaunch claims exactly once (interlocked 0/1)
+    private int _newerServiceSeen;
+
+    /// <summary>Cancels when the tray exits.</summary>
+    public CancellationToken Lifetime => _lifetime.Token;
+
+    private string AppName => UiStrings.Tray.Get("AppName", _culture);
+
+    /// <summary>Starts the observation and opens Overview.</summary>
+    public async Task StartAsync()
+    {
+        await _shell.Navigator.NavigateAsync(PageId.Overview, _lifetime.Token).ConfigureAwait(true);
+        _state.Start();
+
+        // An explicit show request opens the window; otherwise the tray starts silent.
+        if (TrayLaunch.Parse(Environment.GetCommandLineArgs()[1..]) == TrayLaunchMode.ShowWindow)
+            ShowMainWindow();
+    }
+
+    /// <summary>Opens (or activates) the management window.</summary>
+    public void ShowMainWindow()
+    {
+        ShowMainWindowCore(opensSetup: true);
+    }
+
+    private void ShowMainWindowCore(bool opensSetup)
+    {
+        if (Volatile.Read(ref _exiting) != 0)
+            return;
+        _flyout?.Hide();
+        _main ??= new MainWindow(_shell);
+        var firstShow = !_main.IsVisible;
+        if (firstShow)
+            _main.Show();
+        if (_main.WindowState == WindowState.Minimized)
+            _main.WindowState = WindowState.Normal;
+        _main.Activate();
+        if (firstShow && opensSetup)
+            _shell.MainWindowShown();
+    }
+
+    /// <summary>Explicit exit: closing the window only hides it; this path shuts the tray down.</summary>
+    public void ExitTray()
+    {
+        _ = ExitAsync(0);
+    }
+
+    public void Report(Exception fault)
+    {
+        ArgumentNullException.ThrowIfNull(fault);
+        if (fault is OperationCanceledException && _lifetime.IsCancellationRequested)
+            return; // shutdown's own unwind is not a fault
+        Trace.TraceError("Resident Agent tray: a handler failed with {0}", fault.GetType().Name);
+        _notify.Show(AppName, Pick(TrayFault.Describe(fault)), StatusTone.Critical);
+    }
+
+    /// <summary>Resolves a catalogued line for the active language (SK is first-class; every other language shows the English line).</summary>
+    private string Pick(Lanmedor.Settings.SummaryLine line) =>
+        _culture.TwoLetterISOLanguageName == "sk" ? line.Sk : line.En;
+
+    private void OpenFlyout(System.Drawing.Point click)
+    {
+        if (Volatile.Read(ref _exiting) != 0 || !_flyoutToggle.ShouldOpenOnClick())
+            return; // the same click's deactivation is ignored
+        _flyout ??= new FlyoutWindow(_shell, _flyoutToggle);
+        _flyout.ShowAt(click);
+    }
+
+    private void OnAddCompanyRequested()
+    {
+        _shell.AddCompanyCommand.Execute(null);
+    }
+
+    private void OnOpenWindowRequested(object? sender, EventArgs e)
+    {
+        ShowMainWindowCore(opensSetup: false);
+    }
+
+    private void OnNotification(object? sender, IpcNotification notification)
+    {
+        if (!NotificationPresenter.IsToast(notification))
+            return; // silent notifications are not shown
+        var toast = NotificationPresenter.Localize(notification, _culture);
+        var tone = notification.Severity switch
+        {
+            Lanmedor.Core.AlertSeverity.Attention => StatusTone.Warning,
+            Lanmedor.Core.AlertSeverity.Critical => StatusTone.Critical,
+            _ => StatusTone.Neutral,
+        };
+        _notify.Show(AppName, toast.Text, tone);
+    }
+
+    private void OnStateChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(ServiceStateSource.HealthReasonCode) && _state.HealthReasonCode is { } reasonCode)
+            _notify.Show(AppName, Pick(ReasonText.Resolve(reasonCode)), StatusTone.Warning);
+    }
+
+    private void OnNewerService(object? sender, NewerServiceEvidence evidence)
+    {
+        // Fire-and-forget: every fault of the relaunch is reported.
+        _ = RelaunchForNewerServiceAsync(evidence);
+    }
+
+    private async Task RelaunchForNewerServiceAsync(NewerServiceEvidence evidence)
+    {
+        if (Volatile.Read(ref _exiting) != 0 || Interlocked.Exchange(ref _newerServiceSeen, 1) != 0)
+            return;
+        try
+        {
+            if (await _relaunch.TryClaimAsync(_lifetime.Token).ConfigureAwait(true))
+            {
+                Trace.TraceInformation("Resident Agent tray: the service answers in a newer contract ({0}); relaunching", evidence);
+                await ExitAsync(75).ConfigureAwait(true);
+            }
+            else
+            {
+                Trace.TraceWarning("Resident Agent tray: the service answers in a newer contract ({0}); relaunch refused by the gate", evidence);
+                _notify.Show(AppName, Pick(ReasonText.Resolve("ipc_version_mismatch")), StatusTone.Warning);
+            }
+        }
+        catch (OperationCanceledException) when (_lifetime.IsCancellationRequested)
+        {
+            // Shutdown's own unwind is not a fault.
+        }
+        catch (Exception fault)
+        {
+            Report(fault);
+        }
+    }
+
+    private async Task ExitAsync(int exitCode)
+    {
+        if (Interlocked.Exchange(ref _exiting, 1) != 0)
+            return;
+        try
+        {
+            _flyout?.Close();
+            if (_main is { } window)
+            {
+                window.AllowClose();
+                window.Close();
+            }
+            await DisposeAsync().ConfigureAwait(true);
+        }
+        catch (Exception fault)
+        {
+            Trace.TraceError("Resident Agent tray: exit failed with {0}", fault.GetType().Name);
+        }
+        finally
+        {
+            // The explicit exit code rides the process.
+            System.Windows.Application.Current.Shutdown(exitCode);
+        }
+    }
+
+    /// <inheritdoc />
+    public async ValueTask DisposeAsync()
+    {
+        _notify.Dispose(); // removes the resident icon
+        await _lifetime.CancelAsync().ConfigureAwait(true);
+        await _state.DisposeAsync().ConfigureAwait(true);
+        _lifetime.Dispose();
+    }
+
+    /// <summary>A toast sink whose notify icon is attached later; it shows nothing until a target is set.</summary>
+    private sealed class DeferredToasts : IToastService
+    {
+        public NotifyIconHost? Target { get; set; }
+
+        public void Show(string title, string text, StatusTone tone)
+        {
+            Target?.Show(title, text, tone);
+        }
+
+        public void ShowSetupPrompt(string title, string text)
+        {
+            Target?.ShowSetupPrompt(title, text);
+        }
+    }
+}

@@ -1,0 +1,12 @@
+namespace Lanmedor.FileContract;
+
+public enum AckKind {
+    InboundInvoice,
+    StatusFile,
+}
+
+public enum AckState {
+    Pending,
+    Acknowledged,
+    Missing,
+}

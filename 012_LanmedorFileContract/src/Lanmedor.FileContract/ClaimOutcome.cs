@@ -1,0 +1,7 @@
+namespace Lanmedor.FileContract;
+
+public enum ClaimOutcome {
+    Claimed,
+    NotClaimed,
+    XmlPending,
+}

@@ -1,0 +1,12 @@
+namespace Lanmedor.FileContract;
+
+public enum FileFaultKind {
+    DiskFull,
+    AccessDenied,
+    Locked,
+    PathUnavailable,
+    CrossDevice,
+    Other,
+    ReparsePointRefused,
+    UncConfinementViolation,
+}

@@ -1,0 +1,5 @@
+namespace Lanmedor.FileContract;
+
+public interface IFileChangeSource : IDisposable {
+    event EventHandler Changed;
+}

@@ -1,0 +1,6 @@
+namespace Lanmedor.FileContract;
+
+public enum InboundWriteOutcome {
+    Written,
+    AlreadyPresent,
+}

@@ -1,0 +1,10 @@
+namespace Lanmedor.FileContract;
+
+public enum MasterFolder {
+    Outbound,
+    Sent,
+    Inbound,
+    Status,
+    Ack,
+    Error,
+}

@@ -1,0 +1,5 @@
+using Lanmedor.FileContract.Core;
+
+namespace Lanmedor.FileContract;
+
+public sealed record ClaimRecovery(IReadOnlyList<ClaimedItem> Items, IReadOnlyList<FileDiagnostic> Problems);

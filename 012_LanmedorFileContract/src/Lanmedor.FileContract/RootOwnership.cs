@@ -1,0 +1,8 @@
+namespace Lanmedor.FileContract;
+
+public enum RootOwnership {
+    Unknown,
+    Acquiring,
+    Owned,
+    OwnedElsewhere,
+}

@@ -1,0 +1,22 @@
+namespace Lanmedor.Tray.Core.Presenters;
+
+/// The tray status chip's colour family (BUILD_SPEC_V2 §6.8): green OK, amber warnings,
+/// red errors, grey connecting/not-configured/paused/checks-pending. A platform
+/// seam so the presenter stays host-agnostic (the layering rule) while the app layer
+/// maps it to a Uno brush.
+/// </summary>
+public enum TrayColour
+{
+    Grey,
+    Amber,
+    Red,
+    Green,
+}
+
+/// How a request to open the portal ended: it was opened, or no portal URL was known.
+/// </summary>
+public enum PortalOpenOutcome
+{
+    Opened,
+    NoPortalUrl,
+}

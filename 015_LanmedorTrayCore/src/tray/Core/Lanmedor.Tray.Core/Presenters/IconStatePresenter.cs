@@ -1,0 +1,37 @@
+namespace Lanmedor.Tray.Core.Presenters;
+
+using Lanmedor.Core.Disk;
+using Lanmedor.Contracts;
+using Lanmedor.Ipc;
+
+/// <summary>Reduces one snapshot to an icon level. Pure: the same snapshot always gives the same level.</summary>
+public static class IconStatePresenter
+{
+    public static IconState Compute(GetStateResult state)
+    {
+        ArgumentNullException.ThrowIfNull(state);
+        var level = IconLevel.Ok;
+        if (state.DiskLevel == DiskLevel.Warning)
+        {
+            level = Worse(level, IconLevel.Warning);
+        }
+
+        if (state.DiskLevel == DiskLevel.Critical)
+        {
+            level = Worse(level, IconLevel.Error);
+        }
+
+        foreach (var company in state.Companies)
+        {
+            if (company.OutboundPaused || company.InboundPaused)
+            {
+                level = Worse(level, IconLevel.Paused);
+            }
+        }
+
+        var testMode = state.Companies.Any(static c => c.Mode == CompanyMode.TestMode);
+        return new IconState(level, testMode);
+    }
+
+    private static IconLevel Worse(IconLevel a, IconLevel b) => a <= b ? b : a;
+}
