@@ -1,21 +1,5 @@
 namespace Lanmedor.Contracts;
 
-/// <summary>
-/// Outcome of reading a manifest already on the wire.
-/// </summary>
-public enum ManifestReadOutcome
-{
-    Accepted,
-    Invalid,
-
-    /// <summary>
-    /// The manifest announces a <c>schemaVersion</c> major other than the one
-    /// this build implements. Reported with reason code
-    /// <c>manifest_schema_unsupported</c>.
-    /// </summary>
-    SchemaUnsupported,
-}
-
 /// <summary>Result of <see cref="OutboundManifestReader.Read"/>.</summary>
 /// <param name="FailedKeyword">
 /// Keyword identifying the check that rejected the read (the JSON Schema

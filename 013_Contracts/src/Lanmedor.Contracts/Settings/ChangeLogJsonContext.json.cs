@@ -10,7 +10,7 @@ namespace Lanmedor.Contracts.Settings
         WriteIndented = false,
         AllowDuplicateProperties = false,
         RespectNullableAnnotations = true,
-        Converters = new[] { typeof(global::Lanmedor.Contracts.Settings.UtcTimestampJsonConverter) })]
+        Converters = new[] { typeof(global::Lanmedor.Contracts.UtcTimestampJsonConverter) })]
     [JsonSerializable(typeof(global::Lanmedor.Contracts.Settings.ChangeLogEntryV1))]
     public sealed partial class ChangeLogJsonContext : JsonSerializerContext
     {

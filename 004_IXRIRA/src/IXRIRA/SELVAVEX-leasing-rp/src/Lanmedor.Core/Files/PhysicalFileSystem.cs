@@ -99,6 +99,23 @@ public sealed class PhysicalFileSystem : IRpFileSystem
         File.Move(source, destination, overwrite);
 
     /// <inheritdoc />
+    public void MoveConfined(
+        string source, string destination, bool overwrite, IReadOnlyList<string> allowedRoots)
+    {
+        // The portable form: the destination's full path must lie under one of the roots; the
+        // handle-anchored rename that also defeats a link swapped in mid-move is Windows-only.
+        var full = Path.GetFullPath(destination);
+        if (!allowedRoots.Any(root => full.StartsWith(
+                Path.TrimEndingDirectorySeparator(Path.GetFullPath(root)) + Path.DirectorySeparatorChar,
+                StringComparison.Ordinal)))
+        {
+            throw new PathOutsideRootsRefusedException();
+        }
+
+        File.Move(source, destination, overwrite);
+    }
+
+    /// <inheritdoc />
     public void DeleteFile(string path) => File.Delete(path);
 
     /// <inheritdoc />

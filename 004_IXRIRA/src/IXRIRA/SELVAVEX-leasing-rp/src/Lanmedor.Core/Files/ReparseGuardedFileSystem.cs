@@ -125,6 +125,16 @@ public sealed class ReparseGuardedFileSystem : IRpFileSystem
     }
 
     /// <inheritdoc />
+    public void MoveConfined(
+        string source, string destination, bool overwrite, IReadOnlyList<string> allowedRoots)
+    {
+        Guard(source);
+        Guard(destination);
+        _inner.MoveConfined(source, destination, overwrite, allowedRoots);
+        Guard(destination);
+    }
+
+    /// <inheritdoc />
     public void DeleteFile(string path)
     {
         Guard(path);
