@@ -30,7 +30,7 @@ public sealed partial class OutboundEngine
             }
 
             foreach (OutboundItemRow row in open.Where(r => r.DocumentId is null
-                && r.Status is OutboundItemStatus.Pending or OutboundItemStatus.Submitting or OutboundItemStatus.RetryPending))
+                && r.Status is OutboundItemStatus.Claimed or OutboundItemStatus.Submitting or OutboundItemStatus.RetryPending))
             {
                 await TryItemStepAsync(() => WatchDeadlineAsync(row, cancellationToken)).ConfigureAwait(false);
             }

@@ -62,7 +62,7 @@ public sealed partial class OutboundEngine
                 observation.OccurredAtUtc, next.ConfirmedByRecipient,
                 observation.ReasonCode);
 
-            StatusOutboxDraft draft = Draft(statusEvent, document, StatusEventKind.Axis, observation.Axis, next.State);
+            StatusOutboxDraft draft = Draft(statusEvent, document, StatusEventKind.State, observation.Axis, next.State);
             await StatusOutboxRepository.TryEnqueueAsync(unitOfWork, draft, now, cancellationToken).ConfigureAwait(false);
         }
         else

@@ -136,7 +136,7 @@ public sealed partial class OutboundEngine
                 {
                     if (row.Status == OutboundItemStatus.Archived)
                     {
-                        ended.Add((row, OutboundTrackingEnd.BothTerminal));
+                        ended.Add((row, OutboundTrackingEnd.Terminal));
                     }
 
                     continue;
@@ -281,12 +281,12 @@ public sealed partial class OutboundEngine
     private bool SyncBlocked(string companyId)
     {
         CompanyLaneState state = Lanes.Get(companyId);
-        if (state.Pauses.ContainsKey(PauseReason.ModeMismatch) || state.Pauses.ContainsKey(PauseReason.Breaker))
+        if (state.Pauses.ContainsKey(PauseReason.ModeMismatch) || state.Pauses.ContainsKey(PauseReason.IdentityBreaker))
         {
             return true;
         }
 
-        return state.Pauses.TryGetValue(PauseReason.LaneConfiguration, out LanePause? pause)
+        return state.Pauses.TryGetValue(PauseReason.OutboundConfiguration, out LanePause? pause)
             && pause.Route is null or ChangesLane or "envelope"
             && !ProbeDue(companyId, ChangesLane, "envelope");
     }
@@ -403,7 +403,7 @@ public sealed partial class OutboundEngine
 
                     if (IsTerminal(progress[(current.Id, Axis.Delivery)]?.State, progress[(current.Id, Axis.Tdd)]?.State)
                         && !ended.Contains(current.Id)
-                        && await OutboundItemRepository.EndTrackingAsync(unitOfWork, current.Id, OutboundTrackingEnd.BothTerminal,
+                        && await OutboundItemRepository.EndTrackingAsync(unitOfWork, current.Id, OutboundTrackingEnd.Terminal,
                             Now(), cancellationToken).ConfigureAwait(false))
                     {
                         ended.Add(current.Id);
@@ -452,7 +452,7 @@ public sealed partial class OutboundEngine
 
         foreach (long endedId in ended)
         {
-            LogTrackingEnded(endedId, OutboundTrackingEnd.BothTerminal);
+            LogTrackingEnded(endedId, OutboundTrackingEnd.Terminal);
         }
     }
 

@@ -79,7 +79,7 @@ public sealed partial class OutboundEngine
 
         StatusEventV1? statusEvent = draft.Kind switch
         {
-            StatusEventKind.Axis when draft.Axis is { } axis && draft.State is { } state
+            StatusEventKind.State when draft.Axis is { } axis && draft.State is { } state
                 => StatusEvents.OutboundState(bound, axis, state, draft.Sequence, draft.ObservedAtUtc, draft.OccurredAtUtc,
                     draft.ConfirmedByRecipient, draft.ReasonCode),
             StatusEventKind.Warning when draft.ReasonCode is { } warningCode
@@ -95,7 +95,7 @@ public sealed partial class OutboundEngine
 
         // A rejected submission's status goes to ERROR beside its archived XML;
         // every other status goes to the sent folder.
-        bool rejected = draft.Kind == StatusEventKind.Axis
+        bool rejected = draft.Kind == StatusEventKind.State
             && draft.Axis == Axis.Submit && draft.State == AxisState.Rejected;
         MasterFolder folder = rejected ? MasterFolder.Error : MasterFolder.Sent;
         await _statusWriter.WriteAsync(folder, bound.Branch, Path.GetFileNameWithoutExtension(row!.XmlFileName), statusEvent,

@@ -47,7 +47,7 @@ public sealed partial class OutboundEngine
 
             DateTimeOffset now = Now();
             List<List<OutboundItemRow>> byCompany = open
-                .Where(r => r.Status is OutboundItemStatus.Pending or OutboundItemStatus.Submitting
+                .Where(r => r.Status is OutboundItemStatus.Claimed or OutboundItemStatus.Submitting
                     || (r.Status == OutboundItemStatus.RetryPending && r.NextAttemptAtUtc <= now))
                 .GroupBy(r => r.CompanyId, StringComparer.Ordinal)
                 .Select(g => g.OrderBy(r => r.Id).ToList())
@@ -438,7 +438,7 @@ public sealed partial class OutboundEngine
     private async Task PauseLaneAsync(string companyId, string code, string route, CancellationToken cancellationToken)
     {
         DateTimeOffset now = Now();
-        if (!Lanes.Get(companyId).Pauses.ContainsKey(PauseReason.LaneConfiguration))
+        if (!Lanes.Get(companyId).Pauses.ContainsKey(PauseReason.OutboundConfiguration))
         {
             // A fresh pause starts the probe cadence over.
             _probes.Reset(companyId);

@@ -536,8 +536,8 @@ public sealed partial class InboundEngine : IDisposable
         var now = _time.GetUtcNow();
         var (before, after) = _lanes.Exchange(companyId, s =>
             s.PauseLaneForConfiguration(LaneKind.Inbound, code, route, now));
-        var pausedNow = !before.Pauses.ContainsKey(PauseReason.RefitalRequired) &&
-                        after.Pauses.ContainsKey(PauseReason.RefitalRequired);
+        var pausedNow = !before.Pauses.ContainsKey(PauseReason.InboundConfiguration) &&
+                        after.Pauses.ContainsKey(PauseReason.InboundConfiguration);
 
         if (pausedNow) _probes.Reset(companyId);
         _probes.Failed(companyId, now);
@@ -556,8 +556,8 @@ public sealed partial class InboundEngine : IDisposable
     {
         var (before, after) = _lanes.Exchange(companyId, s => s.OnLaneRouteSucceeded(LaneKind.Inbound, route));
 
-        if (!before.Pauses.ContainsKey(PauseReason.RefitalRequired) ||
-            after.Pauses.ContainsKey(PauseReason.RefitalRequired)) return;
+        if (!before.Pauses.ContainsKey(PauseReason.InboundConfiguration) ||
+            after.Pauses.ContainsKey(PauseReason.InboundConfiguration)) return;
 
         _probes.Reset(companyId);
         LogResumed(_logger, companyId, route);
@@ -1161,7 +1161,7 @@ public sealed partial class InboundEngine : IDisposable
                     new NewInboundItem(company.CompanyId, item.DocumentId, item.TransmissionId,
                         item.SenderParticipantId, item.ReceiverParticipantId, item.ContentSha256,
                         written.Branch.Module, written.Branch.Dic, manifest.IssueDate,
-                        manifest.IssueDate.HasValue ? YearSource.IssueDate : YearSource.ReceivedAt,
+                        manifest.IssueDate.HasValue ? YearSource.IssueDate : YearSource.ReceptionDate,
                         manifest.InvoiceNumber, written.XmlFileName),
                     now, cancellationToken)
                 .ConfigureAwait(false);
@@ -1330,7 +1330,7 @@ public sealed partial class InboundEngine : IDisposable
             CompanyId: company.CompanyId,
             Module: branch.Module,
             Dic: branch.Dic,
-            Kind: StatusEventKind.InboundStored,
+            Kind: StatusEventKind.State,
             Direction: Direction.Inbound,
             Mode: company.Mode,
             ErpDocumentId: null,

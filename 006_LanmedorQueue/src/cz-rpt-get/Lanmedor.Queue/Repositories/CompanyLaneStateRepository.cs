@@ -97,13 +97,13 @@ public static class CompanyLaneStateRepository
 
         return pause.Reason switch
         {
-            PauseReason.ConfigurationInvalid =>
+            PauseReason.Configuration =>
                 state.PauseForConfiguration(pause.Code, pause.SinceUtc),
-            PauseReason.ProcessingBreaker =>
+            PauseReason.IdentityBreaker =>
                 state.TripBreaker(pause.Code, pause.SinceUtc),
             PauseReason.ModeMismatch =>
                 state.PauseForModeMismatch(pause.SinceUtc),
-            PauseReason.OperatorPause or PauseReason.OperatorInspection => state.RestoreLanePause(pause),
+            PauseReason.OutboundConfiguration or PauseReason.InboundConfiguration => state.RestoreLanePause(pause),
             _ => throw new InvalidDataException("A persisted lane pause carries an unknown reason."),
         };
     }
