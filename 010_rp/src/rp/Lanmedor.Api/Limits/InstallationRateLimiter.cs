@@ -1,3 +1,5 @@
+using Lanmedor.Api.Transport;
+
 namespace Lanmedor.Api.Limits;
 
 /// <summary>

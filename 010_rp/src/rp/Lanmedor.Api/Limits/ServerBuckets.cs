@@ -12,7 +12,7 @@ public static class ServerBuckets
     /// <summary>The per-hour ceiling of <paramref name="bucket"/> for the fixed company mode.</summary>
     public static int PerHour(BudgetBucket bucket, CompanyMode mode) => bucket switch
     {
-        BudgetBucket.Submit => mode == CompanyMode.SelfBilling ? 120 : 600,
+        BudgetBucket.Submit => mode == CompanyMode.Sandbox ? 120 : 600,
         BudgetBucket.OutboundRead => 600,
         BudgetBucket.Feed => 120,
         BudgetBucket.Pull => 3600,
