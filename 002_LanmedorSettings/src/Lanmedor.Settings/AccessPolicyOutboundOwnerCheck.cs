@@ -32,7 +32,7 @@ public sealed class AccessPolicyOutboundOwnerCheck : IOutboundOwnerCheck
             await _store.GetAsync(cancellationToken).ConfigureAwait(false),
             companyId,
             paths,
-            _owners.GetOwnerSidOrNull);
+            _owners.ReadOwnerSid);
 
     /// <summary>
     /// Claim-time fail-closed gate: only a policy that is not invalid may claim;
@@ -66,7 +66,7 @@ public sealed class AccessPolicyOutboundOwnerCheck : IOutboundOwnerCheck
         }
         var company = policy.Document?.Companies?.FirstOrDefault(
             c => string.Equals(c.CompanyId, companyId, StringComparison.Ordinal));
-        if (company?.OutboundOwnerCheck is null or OutboundOwnerCheck.Disabled)
+        if (company?.OutboundOwnerCheck is null or OutboundOwnerCheck.Off)
         {
             return OutboundOwnerVerdict.Allowed;
         }
@@ -83,7 +83,7 @@ public sealed class AccessPolicyOutboundOwnerCheck : IOutboundOwnerCheck
         {
             return OutboundOwnerVerdict.Allowed;
         }
-        return company.OutboundOwnerCheck == OutboundOwnerCheck.EnabledEnforced
+        return company.OutboundOwnerCheck == OutboundOwnerCheck.Enforce
             ? OutboundOwnerVerdict.DeniedForeignOwnerSid
             : OutboundOwnerVerdict.AllowedObserveOnlyForeignOwnerSid;
     }

@@ -58,7 +58,7 @@ public sealed class ChangeLog
             var temp = path + ".tmp";
             await _fileSystem.WriteDurableAsync(temp, buffer.ToArray(), cancellationToken)
                 .ConfigureAwait(false);
-            _fileSystem.Move(temp, path, replaceExisting: true);
+            _fileSystem.Move(temp, path, overwrite: true);
         }
         Prune(entries.Max(static e => e.Utc));
     }

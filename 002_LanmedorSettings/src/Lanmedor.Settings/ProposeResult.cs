@@ -22,7 +22,7 @@ namespace Lanmedor.Settings
             => new(Proposal: null, RefusalCode: code, Errors: errors ?? Array.Empty<SettingsError>());
     }
 
-    public sealed record ConfirmResult(long? SettingsVersion, string? RefusalCode)
+    public sealed record ConfirmResult(long? SettingsVersion, string? RefusalCode = null)
     {
         public bool IsApplied => SettingsVersion is not null;
 

@@ -283,10 +283,10 @@ internal static partial class SettingsDiff
 
     private static string WireModule(ModuleId module) => module switch
     {
-        ModuleId.Pu => "PU",
-        ModuleId.Ju => "JU",
-        ModuleId.Skld => "SKLD",
-        ModuleId.Serv => "SERV",
+        ModuleId.PU => "PU",
+        ModuleId.JU => "JU",
+        ModuleId.SKLD => "SKLD",
+        ModuleId.SERV => "SERV",
         _ => throw new ArgumentOutOfRangeException(nameof(module)),
     };
 }

@@ -27,14 +27,14 @@ public static class SettingsText
     }
 
     /// <summary>Both renderings of an action taken, with its arguments already localized.</summary>
-    public static SummaryLine ActionLine(string key, params object[] args) => Line(key, args);
+    public static SummaryLine ActionLine(string key, params object?[] args) => Line(key, args);
 
-    internal static SummaryLine Line(string key, params object[] args) =>
+    internal static SummaryLine Line(string key, params object?[] args) =>
         new(
             Sk: Format(key, Slovak, args),
             En: Format(key, English, args));
 
-    private static string Format(string key, CultureInfo culture, object[] args)
+    private static string Format(string key, CultureInfo culture, object?[] args)
     {
         var template = Resources.GetString(key, culture)
                        ?? throw new InvalidOperationException($"Missing settings resource: {key}");
@@ -64,7 +64,7 @@ public static class SettingsText
         };
     }
 
-    internal sealed record Localized(string Key, params object[] Args);
+    internal sealed record Localized(string Key, params object?[] Args);
 
     internal sealed record Gigabytes(long Bytes)
     {

@@ -18,17 +18,17 @@ public static class SettingsProjection
     {
         ArgumentNullException.ThrowIfNull(settings);
         return settings.Companies
-            .Select(c => new Company(c.CompanyId, c.Mode == Contracts.CompanyMode.Direct ? Domain.CompanyMode.Direct : Domain.CompanyMode.Integrated,
+            .Select(c => new Company(c.CompanyId, c.Mode == Contracts.CompanyMode.Live ? Domain.CompanyMode.Live : Domain.CompanyMode.Sandbox,
                 c.Branches.Select(b => new Branch(Module(b.Module), b.Dic)).ToList()))
             .ToList();
     }
 
     private static Domain.ModuleId Module(Contracts.ModuleId module) => module switch
     {
-        Contracts.ModuleId.BasedKeyOnly => Domain.ModuleId.BasedKeyOnly,
-        Contracts.ModuleId.BasedAcctOrKey => Domain.ModuleId.BasedAcctOrKey,
-        Contracts.ModuleId.BasedIbanOrKey => Domain.ModuleId.BasedIbanOrKey,
-        Contracts.ModuleId.Other => Domain.ModuleId.Other,
+        Contracts.ModuleId.PU => Domain.ModuleId.Pu,
+        Contracts.ModuleId.JU => Domain.ModuleId.Ju,
+        Contracts.ModuleId.SKLD => Domain.ModuleId.Skld,
+        Contracts.ModuleId.SERV => Domain.ModuleId.Serv,
         _ => throw new ArgumentOutOfRangeException(nameof(module)),
     };
 }

@@ -3,7 +3,7 @@ using Lanmedor.Core;
 
 namespace Lanmedor.Settings;
 
-public sealed record KeyChange(string CompanyId, SecretString NewKey);
+public sealed record KeyChange(string CompanyId, SecretString? NewKey);
 
 /// <summary>
 /// An intent to change settings.

@@ -38,10 +38,10 @@ public sealed record RpAccessV1
     /// <c>"1.0"</c>, <b>not</b> the current maximum — read with "any schemaVersion
     /// I know", never string equality against the constant above.
     /// </summary>
-    public required string SchemaVersion { get; init; }
+    public string SchemaVersion { get; init; } = CurrentSchemaVersion;
 
     /// <summary>Forms-admin SID. Not a secret.</summary>
-    public required string AdminGroupSid { get; init; }
+    public string? AdminGroupSid { get; init; }
 
     /// <summary>
     /// The entitlement's self-description (RP-0070 §2.2.2), parsed from the
@@ -59,7 +59,7 @@ public sealed record RpAccessV1
     /// Per-company WebDAV endpoint + per-principal rights (RP-0067 §2.7.1).
     /// Empty — unentitled, however the server signals it — stays an empty list.
     /// </summary>
-    public required IReadOnlyList<CompanyAccessV1> Companies { get; init; }
+    public IReadOnlyList<CompanyAccessV1>? Companies { get; init; }
 
     /// <summary>
     /// The relay admin's contact line (RP-0068/RP-0078 &#167;2.2).

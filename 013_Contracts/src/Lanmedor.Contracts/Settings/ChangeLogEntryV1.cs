@@ -30,10 +30,10 @@ public sealed record ChangeLogEntryV1
     public required string Field { get; init; }
 
     /// <summary>Opaque previous value, invariant-culture stringified.</summary>
-    public required string Old { get; init; }
+    public required string? Old { get; init; }
 
     /// <summary>Opaque new value.</summary>
-    public required string New { get; init; }
+    public required string? New { get; init; }
 
     /// <summary>
     /// Optional additive identity: the user's Windows SID. Omitted when null.

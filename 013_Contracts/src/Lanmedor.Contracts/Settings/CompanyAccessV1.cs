@@ -14,14 +14,14 @@ public sealed record CompanyAccessV1
     /// <c>/api/company/{id}/deck*</c> reads, regardless of deck visibility (deck-level still
     /// applies). Empty array = no per-user grants.
     /// </summary>
-    public IReadOnlyList<string> Viewers { get; init; }
+    public IReadOnlyList<string>? Viewers { get; init; }
 
     /// <summary>
     /// Nightscribe user ids that may mutate this company (rename, set password, delete, archive
     /// deck, restore deck) without needing the company access code. Empty array = no
     /// per-user grants.
     /// </summary>
-    public IReadOnlyList<string> Managers { get; init; }
+    public IReadOnlyList<string>? Managers { get; init; }
 
     /// <summary>Outbound-owner check that gates access via the user's Moxfield / Archidekt link.</summary>
     public OutboundOwnerCheck? OutboundOwnerCheck { get; init; }
@@ -31,5 +31,5 @@ public sealed record CompanyAccessV1
     /// a user is in this list, they can view + manage going forward without re-running the
     /// upstream metadata fetch. Ignored when <see cref="OutboundOwnerCheck"/> is <c>null</c>.
     /// </summary>
-    public IReadOnlyList<string> OutboundOwners { get; init; }
+    public IReadOnlyList<string>? OutboundOwners { get; init; }
 }

@@ -76,7 +76,7 @@ public sealed class AccessChangeService
             Usable: file.Usable,
             Names: names,
             AdminGroup: adminGroup,
-            HasLastGood: await LastGoodAsync(cancellationToken).ConfigureAwait(false) is not null);
+            LastGoodAvailable: await LastGoodAsync(cancellationToken).ConfigureAwait(false) is not null);
     }
 
     /// <summary>
@@ -98,12 +98,12 @@ public sealed class AccessChangeService
                 var rp = members.Select(m => _accounts.ResolveName(m)).OfType<string>()
                     .Order(StringComparer.CurrentCulture).ToList();
                 if (rp.Count > 0)
-                    return new AdminContactsView(rp, Fallback: false, document.AdminContact);
+                    return new AdminContactsView(rp, NamesAreGroup: false, document.AdminContact);
             }
         }
 
         var named = _accounts.ResolveName(groupSid);
-        return new AdminContactsView(named is null ? Array.Empty<S>() : [named], Fallback: true, document?.AdminContact);
+        return new AdminContactsView(named is null ? Array.Empty<S>() : [named], NamesAreGroup: true, document?.AdminContact);
     }
 
     /// <summary>
@@ -161,16 +161,16 @@ public sealed class AccessChangeService
         AccessPlan plan;
         switch (mode)
         {
-            case AdminBootstrapMode.SetUp:
-            case AdminBootstrapMode.Repair:
+            case AdminBootstrapMode.AddSelf:
+            case AdminBootstrapMode.TakeOver:
             {
                 // A first set-up never replaces an existing file it cannot read.
-                if (!file.Usable && file.Exists && mode == AdminBootstrapMode.SetUp)
+                if (!file.Usable && file.Exists && mode == AdminBootstrapMode.AddSelf)
                     return (ProposeResult.Refused("access_policy_invalid"), Array.Empty<S>());
 
                 var current = file.Usable ? file.Snapshot!.Document : null;
                 var managed = _accounts.FindRpManagedGroup(RpManagedGroupPurpose.Administrators);
-                if (mode == AdminBootstrapMode.SetUp && current?.AdminGroupSid is { } recorded
+                if (mode == AdminBootstrapMode.AddSelf && current?.AdminGroupSid is { } recorded
                     && !string.Equals(recorded, managed, StringComparison.Ordinal))
                     return (ProposeResult.Refused("bootstrap_admin_group_foreign"), Array.Empty<S>());
 
@@ -341,7 +341,7 @@ public sealed class AccessChangeService
             return AccessPlan.Refuse("access_change_invalid");
 
         // Under multi-session, writeAccess Specific is refused.
-        if (_multiSession && proposed.WriteAccess is AccessWriteMode.Specific)
+        if (_multiSession && proposed.WriteAccess is AccessWriteMode.Interactive)
             return AccessPlan.Refuse("access_change_invalid");
 
         var known = current is null ? new HashSet<S>(StringComparer.Ordinal) : SidsOf(current).ToHashSet(StringComparer.Ordinal);

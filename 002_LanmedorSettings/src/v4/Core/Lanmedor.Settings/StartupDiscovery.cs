@@ -4,10 +4,10 @@ using System.Text.Json;
 
 namespace Lanmedor.Settings;
 
-public sealed record AccessPolicyView(RpAccessV1 Document, string Fingerprint, bool Exists, bool Usable,
-    IReadOnlyList<AccountName> Names, AccessGroupView AdminGroup, bool LastGoodAvailable);
+public sealed record AccessPolicyView(RpAccessV1? Document, string Fingerprint, bool Exists, bool Usable,
+    IReadOnlyList<AccountName> Names, AccessGroupView? AdminGroup, bool LastGoodAvailable);
 
-public sealed record AdminContactsView(IReadOnlyList<string> AdminNames, bool NamesAreGroup, string Contact);
+public sealed record AdminContactsView(IReadOnlyList<string> AdminNames, bool NamesAreGroup, string? Contact);
 
 /// Shell access-change result: conflict, invalid, unresolvable, last-admin, non-RP group,
 /// local/OS group failure, bootstrap, lease, remote/protected folder, pending root, autostart write, Lease-write failure.

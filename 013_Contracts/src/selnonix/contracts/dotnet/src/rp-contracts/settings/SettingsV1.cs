@@ -18,9 +18,9 @@ public sealed record RpSettingsV1
     public required long SettingsVersion { get; init; }
 
     /// <summary>The single configured root.</summary>
-    public required string Root { get; init; }
+    public required string? Root { get; init; }
 
-    public required string PendingRoot { get; init; }
+    public required string? PendingRoot { get; init; }
 
     public required ServerSettingsV1 Server { get; init; }
 
