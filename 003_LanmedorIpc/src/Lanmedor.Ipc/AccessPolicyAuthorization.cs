@@ -49,22 +49,22 @@ public sealed class AccessPolicyAuthorization : IRpAuthorizationPolicy
         {
             // Invalid resets to Managers-only (it must hold on the multi-session host too, so
             // one worker cannot restore full write availability for another on read-repair).
-            effective = AccessWriteMode.ManagersOnly;
+            effective = AccessWriteMode.Admins;
         }
         else if (multiSession)
         {
-            effective = AccessWriteMode.ManagersOnly;
-            if (doc?.WriteAccess == AccessWriteMode.Everyone)
+            effective = AccessWriteMode.Admins;
+            if (doc?.WriteAccess == AccessWriteMode.Interactive)
                 warning = "access_policy_invalid";
         }
         else
         {
-            effective = doc?.WriteAccess ?? AccessWriteMode.Everyone;
+            effective = doc?.WriteAccess ?? AccessWriteMode.Interactive;
         }
 
         var adminSid = doc?.AdminGroupSid ?? BuiltinAdministratorsSid;
         var isAdmin = caller is not null && caller.HasEnabledGroup(adminSid);
-        var manageInstallation = caller is not null && (isAdmin || effective == AccessWriteMode.Everyone);
+        var manageInstallation = caller is not null && (isAdmin || effective == AccessWriteMode.Interactive);
         var policyUsable = !policy.IsInvalid;
         // An unusable policy, a policy listing companies, or a SID-less caller on the
         // multi-session host yields a per-caller company scope instead of every company.

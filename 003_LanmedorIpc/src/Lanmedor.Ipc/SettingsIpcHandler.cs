@@ -130,7 +130,7 @@ public sealed class SettingsIpcHandler
             _cancelled[request.ChangeId] = _time.GetUtcNow();
         }
 
-        return Task.FromResult(outcome == CancelOutcome.ProposerMismatch
+        return Task.FromResult(outcome == CancelOutcome.NotProposer
             ? new CancelChangeResult(false, "change_proposer_mismatch")
             : new CancelChangeResult(true, null));
     }

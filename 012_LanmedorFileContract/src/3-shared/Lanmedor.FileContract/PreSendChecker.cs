@@ -29,9 +29,9 @@ public sealed class PreSendChecker {
         if (!outcome.Passed || _owners is null || outcome.Company is not { } company) return outcome;
         IReadOnlyList<string> sources = [.. new[] { item.XmlPath, item.ManifestPath }.OfType<string>()];
         return await _owners.CheckAsync(company.CompanyId, sources, cancellationToken).ConfigureAwait(false) switch {
-            OutboundOwnerVerdict.Match => outcome,
-            OutboundOwnerVerdict.Mismatch => outcome with { FailedCheck = null, ReasonCode = "outbound_owner_mismatch", Xml = ReadOnlyMemory<byte>.Empty },
-            OutboundOwnerVerdict.MismatchWarning => outcome with { OwnerMismatchWarning = true },
+            OutboundOwnerVerdict.Allowed => outcome,
+            OutboundOwnerVerdict.DeniedForeignOwnerSid => outcome with { FailedCheck = null, ReasonCode = "outbound_owner_mismatch", Xml = ReadOnlyMemory<byte>.Empty },
+            OutboundOwnerVerdict.AllowedObserveOnlyForeignOwnerSid => outcome with { OwnerMismatchWarning = true },
             _ => outcome with { OwnerCheckHeld = true, Xml = ReadOnlyMemory<byte>.Empty }
         };
     }

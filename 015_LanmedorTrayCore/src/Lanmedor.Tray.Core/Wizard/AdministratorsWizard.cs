@@ -140,7 +140,7 @@ public sealed class AdministratorsWizard(ShellContext context)
             return ProposeDocument(
                 Document with { AdminGroupSid = null },
                 [
-                    new(AccessGroupOpKind.CreateManaged, null, null),
+                    new(AccessGroupOpKind.CreateAdminGroup, null, null),
                     new(AccessGroupOpKind.AddMember, null, sid),
                 ],
                 "W1_Result");

@@ -114,7 +114,7 @@ public sealed class FolderRightsWizard : AccessWizardBase
         {
             ops =
             [
-                new AccessGroupOp(AccessGroupOpKind.CreateGroup),
+                new AccessGroupOp(AccessGroupOpKind.CreateErpUsersGroup),
                 .. (History.LastOrDefault(screen => screen.Id == "people")?.Picker?.Picked ?? [])
                     .Select(p => new AccessGroupOp(AccessGroupOpKind.AddMember, null, p.Sid)),
             ];

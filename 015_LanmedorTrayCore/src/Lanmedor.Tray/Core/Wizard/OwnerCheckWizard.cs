@@ -61,7 +61,7 @@ public sealed class OwnerCheckWizard : AccessWizardBase
                 // Prüfung braucht Menschen: nur Benutzerkonten sind wählbar.
                 eligible: static a => a.Kind == LocalAccountKind.User)),
             "owners" => Propose(company,
-                History.Last(static s => s.Id == "mode").SelectedId == "enforce" ? OutboundOwnerCheck.EnforceOurs : OutboundOwnerCheck.Warn,
+                History.Last(static s => s.Id == "mode").SelectedId == "enforce" ? OutboundOwnerCheck.Enforce : OutboundOwnerCheck.Warn,
                 [.. current.Picker?.Picked.Select(static p => p.Sid) ?? []]),
             _ => new GuidedStep.Finish()
         };
@@ -75,7 +75,7 @@ public sealed class OwnerCheckWizard : AccessWizardBase
             ? T("W3_Mode_Text") + " " + T("W3_ModelBWarning")
             : T("W3_Mode_Text");
         return Choice("mode", "W3_Mode_Title", legacy,
-            current switch { OutboundOwnerCheck.Warn => "warn", OutboundOwnerCheck.EnforceOurs => "enforce", _ => "off" },
+            current switch { OutboundOwnerCheck.Warn => "warn", OutboundOwnerCheck.Enforce => "enforce", _ => "off" },
             Option("off", "W3_Mode_Off"), Option("warn", "W3_Mode_Warn"), Option("enforce", "W3_Mode_Enforce"));
     }
 

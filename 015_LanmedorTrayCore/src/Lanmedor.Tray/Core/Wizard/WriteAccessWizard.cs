@@ -33,7 +33,7 @@ public sealed class WriteAccessWizard : AccessWizardBase
             return UnusableScreen();
         }
         return Choice("mode", "W4_Mode_Title", T("W4_Mode_Text"),
-            Document.WriteAccess is AccessWriteMode.AdminsOnly ? "admins" : "interactive",
+            Document.WriteAccess is AccessWriteMode.Admins ? "admins" : "interactive",
             Option("interactive", "W4_Mode_Everyone"), Option("admins", "W4_Mode_Admins"));
     }
 
@@ -45,7 +45,7 @@ public sealed class WriteAccessWizard : AccessWizardBase
                 new GuidedStep.Show(Closing("needAdmins", "W4_NeedAdmins_Title", T("W4_NeedAdmins_Text"))),
             "mode" => ProposeDocument(Document with
             {
-                WriteAccess = current.SelectedId == "admins" ? AccessWriteMode.AdminsOnly : AccessWriteMode.Interactive
+                WriteAccess = current.SelectedId == "admins" ? AccessWriteMode.Admins : AccessWriteMode.Interactive
             }, null, "W4_Result"),
             _ => new GuidedStep.Finish()
         };
