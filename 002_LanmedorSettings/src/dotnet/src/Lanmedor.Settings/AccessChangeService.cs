@@ -340,7 +340,7 @@ public sealed class AccessChangeService
         if (AccessPolicyStore.Parse(AccessJson.Serialize(proposed)).IsInvalid)
             return AccessPlan.Refuse("access_change_invalid");
 
-        // Under multi-session, writeAccess Specific is refused.
+        // Under multi-session, writeAccess Interactive is refused.
         if (_multiSession && proposed.WriteAccess is AccessWriteMode.Interactive)
             return AccessPlan.Refuse("access_change_invalid");
 
