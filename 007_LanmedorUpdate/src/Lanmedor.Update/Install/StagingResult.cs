@@ -1,15 +1,5 @@
 namespace Lanmedor.Update.Install;
 
-/// <summary>Outcome of staging one advertised package.</summary>
-public enum StagingOutcome
-{
-    /// <summary>Downloaded, hash-verified, identity-checked — staged on disk.</summary>
-    Staged,
-
-    /// <summary>Download/size/hash/identity failed — the staging directory was cleaned.</summary>
-    Failed,
-}
-
 /// <summary>Result of one staging attempt.</summary>
 /// <param name="Outcome">What happened.</param>
 /// <param name="StagedFilePath">The verified staged package, or <c>null</c>.</param>
@@ -24,6 +14,6 @@ public sealed record StagingResult(
     internal static StagingResult Staged(string path, string sha256Hex)
         => new(StagingOutcome.Staged, path, sha256Hex, null);
 
-    internal static StagingResult Failed(StagingOutcome outcome, string reasonCode)
+    internal static StagingResult Failed(StagingOutcome outcome, string? reasonCode)
         => new(outcome, null, null, reasonCode);
 }

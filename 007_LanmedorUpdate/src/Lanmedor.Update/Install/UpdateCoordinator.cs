@@ -108,11 +108,11 @@ public sealed class UpdateCoordinator
         {
             byte[] manifestBytes = Convert.FromBase64String(envelope.Manifest);
             byte[] signatureBytes = Convert.FromBase64String(signature);
-            SignatureVerificationOutcome signatureOutcome = releaseKeys
+            UpdateTrustResult signatureOutcome = releaseKeys
                 ? _verifier.VerifyManifestReleaseKey(
                     manifestBytes, signatureBytes, signatureFormat, _options.ManifestKeyPin!)
                 : _verifier.VerifyManifestSignature(manifestBytes, signatureBytes, signatureFormat);
-            if (signatureOutcome != SignatureVerificationOutcome.Trusted)
+            if (signatureOutcome != UpdateTrustResult.Trusted)
             {
                 return SignatureRefused(state, nowUtc, "update_manifest_signature_invalid");
             }
@@ -135,7 +135,7 @@ public sealed class UpdateCoordinator
             _options.CurrentVersion,
             envelope.Version,
             gateReference);
-        if (gate != VersionGateOutcome.Accepted)
+        if (gate != VersionGateOutcome.Eligible)
         {
             return UpdateCycleResult.Gated(
                 gate,
@@ -235,7 +235,7 @@ public sealed class UpdateCoordinator
             if (_options.TrustMode != UpdateTrustMode.ReleaseKey)
             {
                 if (_verifier.VerifyPackageTrust(state.StagedFilePath, _options.PinnedPublisher)
-                    != SignatureVerificationOutcome.Trusted)
+                    != UpdateTrustResult.Trusted)
                 {
                     return InstallDecision.Untrusted;
                 }
@@ -255,8 +255,8 @@ public sealed class UpdateCoordinator
                 return InstallDecision.Untrusted;
             }
 
-            InstallerLaunchOutcome launch = _launcher.Launch(state.StagedFilePath, stagedVersion);
-            return launch == InstallerLaunchOutcome.Launched
+            InstallerLaunchResult launch = _launcher.Launch(state.StagedFilePath, stagedVersion);
+            return launch == InstallerLaunchResult.Launched
                 ? InstallDecision.Installed
                 : InstallDecision.LaunchFailed;
         }

@@ -9,25 +9,3 @@ public enum StagingOutcome
     HashMismatch,
     DownloadFailed,
 }
-
-public enum InstallDecision
-{
-    NothingStaged,
-    Postponed,
-    OutsideWindow,
-    Untrusted,
-    VersionMismatch,
-    LaunchRefused,
-    Launched,
-}
-
-public enum UpdateCycleOutcome
-{
-    Disabled,
-    NothingAvailable,
-    ManifestInvalid,
-    ManifestSignatureInvalid,
-    VersionGated,
-    StagingFailed,
-    Staged,
-}

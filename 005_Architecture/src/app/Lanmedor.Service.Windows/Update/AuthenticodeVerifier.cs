@@ -38,7 +38,7 @@ public sealed partial class AuthenticodeVerifier : IUpdateSignatureVerifier
         if (string.IsNullOrEmpty(stagedFilePath) || !PublisherPin.TryParse(pinnedPublisher, out PublisherPin? pin) || pin is null)
         {
             LogRefused("update_pin_invalid", 0);
-            return UpdateTrustResult.Refused;
+            return UpdateTrustResult.NotTrusted;
         }
 
         try
@@ -53,13 +53,13 @@ public sealed partial class AuthenticodeVerifier : IUpdateSignatureVerifier
             if (ownedSigner is null)
             {
                 LogRefused("update_authenticode_failed", status);
-                return UpdateTrustResult.Refused;
+                return UpdateTrustResult.NotTrusted;
             }
 
             if (!pin.Matches(ownedSigner, ownedIntermediate, ownedRoot))
             {
                 LogRefused("update_publisher_mismatch", 0);
-                return UpdateTrustResult.Refused;
+                return UpdateTrustResult.NotTrusted;
             }
 
             return UpdateTrustResult.Trusted;
@@ -68,7 +68,7 @@ public sealed partial class AuthenticodeVerifier : IUpdateSignatureVerifier
             or System.Security.Cryptography.CryptographicException or ArgumentException or NotSupportedException)
         {
             LogRefused("update_package_unreadable", exception.HResult);
-            return UpdateTrustResult.Refused;
+            return UpdateTrustResult.NotTrusted;
         }
     }
 
@@ -81,7 +81,7 @@ public sealed partial class AuthenticodeVerifier : IUpdateSignatureVerifier
             || !PublisherPin.TryParse(_manifestPin, out PublisherPin? pin) || pin is null)
         {
             LogRefused("update_manifest_signature_invalid", 0);
-            return UpdateTrustResult.Refused;
+            return UpdateTrustResult.NotTrusted;
         }
 
         X509Certificate2? signer = VerifyCmsDetached(manifestBytes.Span, signatureBytes.Span, out int error);
@@ -89,7 +89,7 @@ public sealed partial class AuthenticodeVerifier : IUpdateSignatureVerifier
         if (owned is null)
         {
             LogRefused("update_manifest_signature_invalid", error);
-            return UpdateTrustResult.Refused;
+            return UpdateTrustResult.NotTrusted;
         }
 
         using X509Chain chain = new();
@@ -102,7 +102,7 @@ public sealed partial class AuthenticodeVerifier : IUpdateSignatureVerifier
             if (!chain.Build(owned) || !MatchesChain(pin, owned, chain))
             {
                 LogRefused("update_manifest_signature_invalid", 0);
-                return UpdateTrustResult.Refused;
+                return UpdateTrustResult.NotTrusted;
             }
         }
         finally
@@ -126,13 +126,13 @@ public sealed partial class AuthenticodeVerifier : IUpdateSignatureVerifier
         Lanmedor.Update.Trust.ReleaseKeyVerdict verdict = Lanmedor.Update.Trust.ReleaseKeyManifestVerifier.Verify(
             manifestBytes, signatureBytes, signatureFormat, manifestKeyPin);
 
-        if (verdict == Lanmedor.Update.Trust.ReleaseKeyVerdict.Signed)
+        if (verdict == Lanmedor.Update.Trust.ReleaseKeyVerdict.Verified)
         {
             return UpdateTrustResult.Trusted;
         }
 
         LogRefused("update_manifest_signature_invalid", (int)verdict);
-        return UpdateTrustResult.Refused;
+        return UpdateTrustResult.NotTrusted;
     }
 
     /// <summary>

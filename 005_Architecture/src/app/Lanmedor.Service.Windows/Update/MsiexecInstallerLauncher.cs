@@ -49,7 +49,7 @@ public sealed partial class MsiexecInstallerLauncher : IInstallerLauncher
             }
 
             LogLaunched(version.Major, version.Minor, version.Build);
-            return InstallerLaunchResult.Started;
+            return InstallerLaunchResult.Launched;
         }
         catch (System.ComponentModel.Win32Exception)
         {

@@ -24,8 +24,8 @@ public sealed record UpdateManifestEnvelopeV1(
     string PackageSha256,
     RpProductVersion MinSupportedVersion,
     string Manifest,
-    string Signature,
-    string SignatureFormat);
+    string? Signature,
+    string? SignatureFormat);
 
 /// <summary>
 /// Either an accepted, bounds-checked schema candidate for the RP-0120 signature
@@ -122,7 +122,7 @@ public static class UpdateManifestValidator
         // Candidate only: these exact bytes still go to the RP-0120 verifier.
         return ManifestValidationResult.Valid(new UpdateManifestEnvelopeV1(
             channel, parsedVersion, parsedPublishedAt, sizeValue, packageSha256, parsedMinimum,
-            manifest, signature, signatureFormat!));
+            manifest, signature, signatureFormat));
     }
 
     /// Canonical lowercase SHA-256 hex.
