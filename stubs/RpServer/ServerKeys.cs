@@ -158,7 +158,15 @@ public sealed class ServerKeys
         if (store.Certificates.Find(X509FindType.FindByThumbprint, certificate.Thumbprint, false).Count == 0)
         {
             using var publicPart = X509CertificateLoader.LoadCertificate(certificate.RawData);
-            store.Add(publicPart);
+            try
+            {
+                store.Add(publicPart);
+            }
+            catch (Exception ex) when (ex is IOException or CryptographicException
+                && store.Certificates.Find(X509FindType.FindByThumbprint, certificate.Thumbprint, false).Count > 0)
+            {
+                // A concurrent start added it first.
+            }
         }
     }
 }
