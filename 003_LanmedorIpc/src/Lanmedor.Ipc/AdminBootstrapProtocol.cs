@@ -109,7 +109,7 @@ public static class AdminBootstrapProtocol
     }
 
     /// <summary>The exit code for a refusal code.</summary>
-    public static int ExitFor(string refusalCode) =>
+    public static int ExitFor(string? refusalCode) =>
         string.Equals(refusalCode, "access_change_conflict", StringComparison.Ordinal) ? ExitConflict
         : string.Equals(refusalCode, "ipc_access_denied", StringComparison.Ordinal) ? ExitNotElevated
         : ExitRefused;

@@ -79,13 +79,6 @@ public interface ICompanyKeyTester
     Task<TestCompanyKeyResult> TestAsync(TestCompanyKeyRequest request, CancellationToken cancellationToken);
 }
 
-/// <summary>Reports whether the host is running multiple sessions.</summary>
-public interface IHostSessionModel
-{
-    /// <summary>True only while the hosted session model currently contains more than one session.</summary>
-    bool IsMultiSession { get; }
-}
-
 /// <summary>Produces a secured named-pipe server stream implementing the shared ACL (ADR-009, FR-018).</summary>
 public interface IPipeSecurityFactory
 {
@@ -114,7 +107,7 @@ public interface IRpAuthorizationPolicy
     /// <summary>Evaluates the capabilities of the principal.</summary>
     /// <param name="caller">The authenticated caller.</param>
     /// <param name="cancellationToken">Abort token.</param>
-    System.Threading.Tasks.ValueTask<CallerCapabilities> EvaluateAsync(CallerPrincipal caller, CancellationToken cancellationToken);
+    System.Threading.Tasks.ValueTask<CallerCapabilities> EvaluateAsync(CallerPrincipal? caller, CancellationToken cancellationToken);
 }
 
 /// <summary>Evaluates Diagnostics preflight checks.</summary>
@@ -146,13 +139,6 @@ public interface IRpStateProvider
 {
     /// <summary>Reads the current state.</summary>
     Task<GetStateResult> GetStateAsync(CancellationToken cancellationToken);
-}
-
-/// <summary>Session lifecycle events.</summary>
-public interface ISessionEvents
-{
-    /// <summary>Raised when a session ends.</summary>
-    event EventHandler<int>? SessionEnded;
 }
 
 /// <summary>Requests a postpone of the update reminder [NFR-065].</summary>

@@ -572,6 +572,14 @@ public sealed class IpcClient : IAsyncDisposable
 
 public sealed class IpcTimeoutException : TimeoutException
 {
+    public IpcTimeoutException(string message, TimeSpan deadline)
+        : base($"{message} got no response within {deadline.TotalSeconds} s.")
+    {
+        Code = IpcErrorCodes.Timeout;
+        RequestMessage = message;
+        Deadline = deadline;
+    }
+
     public string Code { get; }
 
     public string RequestMessage { get; }

@@ -31,16 +31,6 @@ public sealed record GetStateResult(
 /// <summary>Body for <c>log_subscribe</c> — spec 5.133.</summary>
 public sealed record SubscribeResult(bool Subscribed, int ReplayedCount);
 
-/// <summary>Wire shape of a <c>ChangeProposal.KeyChanges</c> entry.</summary>
-public sealed record KeyChangeWire(string CompanyId, string NewKey);
-
-/// <summary>
-/// Params of <c>settings_propose_change</c> — spec 5.142: the proposed full app settings record
-/// plus identity-key rotations. The connector builds the contract proposal from this.
-/// </summary>
-public sealed record ProposeChangeRequest(
-    Lanmedor.Contracts.Settings.RpSettingsV1 Proposed, IReadOnlyList<KeyChangeWire> KeyChanges);
-
 /// <summary>Body for <c>settings_propose_change</c> — spec 5.142.</summary>
 public sealed record ProposeChangeResult(
     ChangeProposal? Proposal,

@@ -11,6 +11,4 @@ public sealed record ConfirmChangeRequest(string ChangeId, string SummaryHash);
 public sealed record ConfirmChangeResult(long? SettingsVersion, string? RefusalCode);
 public sealed record CancelChangeRequest(string ChangeId);
 public sealed record CancelChangeResult(bool Cancelled, string? RefusalCode);
-public sealed record SetCompanyKeyRequest(string CompanyId, string NewKey);
-public sealed record SetCompanyKeyResult(ChangeProposal Proposal, string? RefusalCode);
 public sealed record TestCompanyKeyRequest(string CompanyId, string Key, CompanyMode ExpectedMode);

@@ -8,8 +8,8 @@ namespace Lanmedor.Ipc;
 /// and the optional expiry.
 /// </summary>
 public sealed record KeyIdentityInfo(
-    string TenantName,
-    string Dic,
+    string? TenantName,
+    string? Dic,
     IReadOnlyList<string> ParticipantIds,
     DateTimeOffset? ExpiresAtUtc);
 
@@ -28,22 +28,10 @@ public sealed record TestCompanyKeyResult(
 public sealed record ResetBreakerRequest(string? CompanyId);
 
 /// <summary>Result of a breaker reset: the proposed change and an optional refusal code.</summary>
-public sealed record ResetBreakerResult(ChangeProposal Proposal, string? RefusalCode);
+public sealed record ResetBreakerResult(ChangeProposal? Proposal, string? RefusalCode);
 
 /// <summary>
 /// Postpone result. On success <see cref="PostponedUntilUtc"/> holds the snooze time; on a
 /// refusal <see cref="RefusalCode"/> carries the reason.
 /// </summary>
 public sealed record PostponeUpdateResult(bool Postponed, DateTimeOffset? PostponedUntilUtc, string? RefusalCode);
-
-/// <summary>Request to page the change log.</summary>
-public sealed record GetChangeLogPageRequest(DateTimeOffset? Before, int PageSize);
-
-/// <summary>
-/// One page of the change log. <see cref="NextBefore"/> is the cursor to pass back as
-/// <c>Before</c>.
-/// </summary>
-public sealed record GetChangeLogPageResult(IReadOnlyList<Lanmedor.Contracts.Settings.ChangeLogEntryV1> Entries, DateTimeOffset? NextBefore);
-
-/// <summary>The settings bundle returned by <c>settings.get</c>.</summary>
-public sealed record GetSettingsResult(Lanmedor.Contracts.Settings.RpSettingsV1 Settings);

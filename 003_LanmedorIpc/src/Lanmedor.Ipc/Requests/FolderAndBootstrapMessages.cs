@@ -10,7 +10,7 @@ public sealed record ProposeAccessChangeRequest(
     RpAccessV1 Document,
     string BaseFingerprint,
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    IReadOnlyList<AccessGroupOp> GroupOps = null,
+    IReadOnlyList<AccessGroupOp>? GroupOps = null,
     bool SlovakNames = true);
 
 public sealed record ProposeAdminBootstrapRequest(
@@ -18,13 +18,13 @@ public sealed record ProposeAdminBootstrapRequest(
     bool SlovakNames = true);
 
 public sealed record ProposeAdminBootstrapResult(
-    ChangeProposal Proposal,
-    string RefusalCode,
+    ChangeProposal? Proposal,
+    string? RefusalCode,
     IReadOnlyList<string> LineKinds);
 
 public sealed record CheckFolderRightsRequest(
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    string ErpUsersGroupSid = null);
+    string? ErpUsersGroupSid = null);
 
 public sealed record FolderRightsFolder(
     string Path,
@@ -35,9 +35,9 @@ public sealed record FolderRightsFolder(
 public sealed record CheckFolderRightsResult(
     FolderLocation Location,
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    string Root,
+    string? Root,
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    string ComputerAccount,
+    string? ComputerAccount,
     IReadOnlyList<FolderRightsFolder> Folders,
     IReadOnlyList<string> InstructionLines);
 

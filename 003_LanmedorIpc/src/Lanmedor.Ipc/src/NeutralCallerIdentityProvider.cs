@@ -28,7 +28,7 @@ public sealed class NeutralCallerIdentityProvider : ICallerIdentityProvider
             PseudoSidPrefix + Environment.UserName,
             Environment.UserName,
             [],
-            ElevationLevel: null);
+            sessionId: null);
         return principal;
     }
 }
