@@ -1,6 +1,6 @@
 namespace Lanmedor.Ipc;
 
-public sealed record RunConnectionCheckRequest(string CompanyId);
+public sealed record RunConnectionCheckRequest(string? CompanyId = null);
 
 public sealed record ConnectionCheckItem(string Code, ConnectionCheckStatus Status, string? CompanyId, string? ReasonCode, string? Detail);
 

@@ -38,7 +38,7 @@ public sealed class FolderRightsWizard : AccessWizardBase
                 _check = await Client.CheckFolderRightsAsync(
                     new CheckFolderRightsRequest(), cancellationToken).ConfigureAwait(true);
 
-                if (_check.Location == FolderLocation.Unknown)
+                if (_check.Location == FolderLocation.None)
                 {
                     return new GuidedStep.Stay(new InfoBarItem(StatusTone.Warning, T("W6_NoRoot")));
                 }

@@ -11,6 +11,9 @@ namespace Lanmedor.Ipc;
 /// </summary>
 public sealed partial class IpcConnectionHandler
 {
+    /// <summary>Refusal code of a rate-limited rule whose window is full.</summary>
+    internal const string RateLimitedCode = "rate_limited";
+
     private async Task DispatchAsync(IpcRequestFrame request, CancellationToken cancellationToken)
     {
         if (!IpcAuthorizationRules.Table.TryGetValue(request.Message, out var rule))
@@ -95,14 +98,11 @@ public sealed partial class IpcConnectionHandler
         await ReplyAsync(request.RequestId, result, IpcJsonContext.Default.JsonElement, cancellationToken).ConfigureAwait(false);
     }
 
-    /// <summary>Refusal code of a rate-limited rule whose window is full.</summary>
-    internal const string RateLimitedCode = "rate_limited";
-
     /// <summary>
     /// Whether the caller's capabilities pass <paramref name="rule"/>. <paramref name="kind"/> is the
     /// kind of the open proposal a Proposer/ProposalScope request names (null when none is open).
     /// </summary>
-    internal bool Allows(IpcAccessRule rule, CallerCapabilities capabilities, string? companyId, ProposalKind? kind) => rule switch
+    private bool Allows(IpcAccessRule rule, CallerCapabilities capabilities, string? companyId, ProposalKind? kind) => rule switch
     {
         IpcAccessRule.AnyInteractive or IpcAccessRule.AnyInteractiveRateLimited => true,
         IpcAccessRule.Admin or IpcAccessRule.AdminRateLimited => capabilities.ManageInstallation,

@@ -384,7 +384,7 @@ public sealed class SetupWizardDialogViewModel : DialogViewModel
         return new ConnectionCheckRow(
             ConnectionCheckText.Title(item, _culture, skew),
             SecondLine(item),
-            item.Status == ConnectionCheckStatus.Passed || item.ReasonCode is null
+            item.Status == ConnectionCheckStatus.Ok || item.ReasonCode is null
                 ? null
                 // The reason's own verbatim SK/EN sentence, never
                 // translated here.
@@ -402,7 +402,7 @@ public sealed class SetupWizardDialogViewModel : DialogViewModel
             UiStrings.Setup.Format("Check_Detail_ValidUntil", _culture,
                 until.ToString("d", _culture)),
         "folders_ready" => Settings?.Root,
-        "routing_set" when item.Status == ConnectionCheckStatus.Passed &&
+        "routing_set" when item.Status == ConnectionCheckStatus.Ok &&
             int.TryParse(item.Detail, NumberStyles.None, CultureInfo.InvariantCulture,
                 out var count) => Rules(count),
         _ => null,

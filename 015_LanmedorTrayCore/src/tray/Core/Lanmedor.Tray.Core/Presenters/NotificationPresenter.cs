@@ -25,7 +25,7 @@ public static class NotificationPresenter
     public static bool IsToast(IpcNotification notification)
     {
         ArgumentNullException.ThrowIfNull(notification);
-        return notification.Kind == IpcNotificationKind.Toast;
+        return notification.Kind == IpcNotificationKind.Alert;
     }
 
     /// <summary>Resolves the notification's text in the user's language, with English as the floor.</summary>

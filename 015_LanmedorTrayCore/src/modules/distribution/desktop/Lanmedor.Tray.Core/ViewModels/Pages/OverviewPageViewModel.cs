@@ -247,7 +247,7 @@ public sealed class OverviewPageViewModel : PageViewModel
     {
         var culture = Context.Culture;
         return Context.State.RecentNotifications
-            .Where(n => n.Kind == IpcNotificationKind.Diagnosis && !_dismissed.Contains((n.Code, n.CompanyId, n.AtUtc)))
+            .Where(n => n.Kind == IpcNotificationKind.Alert && !_dismissed.Contains((n.Code, n.CompanyId, n.AtUtc)))
             .Where(n => n.CompanyId is not { } companyId || !string.Equals(n.Code, "key_expiring", StringComparison.Ordinal) || !expiring.Contains(companyId))
             .Where(n => !state.Companies.Any(c => string.Equals(c.CompanyId, n.CompanyId, StringComparison.Ordinal) && string.Equals(c.PauseCode, n.Code, StringComparison.Ordinal)))
             .GroupBy(n => (n.Code, n.CompanyId))

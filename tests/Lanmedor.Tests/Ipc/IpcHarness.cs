@@ -1,0 +1,95 @@
+using System.IO.Pipes;
+using Lanmedor.Core;
+using Lanmedor.Core.Disk;
+using Lanmedor.Ipc;
+using Lanmedor.Settings;
+using Lanmedor.Tests.Settings;
+
+namespace Lanmedor.Tests.Ipc;
+
+/// <summary>
+/// An <see cref="IpcServer"/> on a fresh pipe name over the real settings handler and change service
+/// on a temporary data root, with the neutral pipe security; <see cref="Engine"/> stands where the
+/// engine's own handlers sit.
+/// </summary>
+internal sealed class IpcHarness : IAsyncDisposable
+{
+    public IpcHarness(ICallerIdentityProvider? identity = null, string? accessPolicy = null)
+    {
+        var config = Path.Join(Settings.DataRoot, "config");
+        Policy = new AccessPolicyStore(Settings.Files, config, Settings.Time);
+        if (accessPolicy is not null)
+        {
+            File.WriteAllText(Policy.FilePath, accessPolicy);
+        }
+
+        Audit = new AuthorizationAudit(Settings.Files, PhysicalAppendOnlyFile.Instance, Path.Join(Settings.DataRoot, "audit"), TimeProvider.System);
+        var access = new IpcAccessControl(new AccessPolicyAuthorization(Policy, SingleUserHostSessionModel.Instance), Audit);
+        Handler = new SettingsIpcHandler(Settings.Service, Settings.Log, Settings.Files, Settings.Time);
+        Server = new IpcServer(NeutralPipeSecurityFactory.Instance, identity ?? NeutralCallerIdentityProvider.Instance, Handler,
+            Engine, Engine, Engine, Engine, Engine, Engine, access, PipeName);
+        Server.Start();
+    }
+
+    public string PipeName { get; } = "rp-test-" + Guid.NewGuid().ToString("N")[..12];
+
+    public SettingsFixture Settings { get; } = new();
+
+    public AccessPolicyStore Policy { get; }
+
+    public AuthorizationAudit Audit { get; }
+
+    public SettingsIpcHandler Handler { get; }
+
+    public EngineDouble Engine { get; } = new();
+
+    public IpcServer Server { get; }
+
+    public Task<IpcClient> ConnectAsync() => IpcClient.ConnectAsync(PipeName, TimeSpan.FromSeconds(10), CancellationToken.None);
+
+    public async ValueTask DisposeAsync()
+    {
+        await Server.DisposeAsync();
+        Policy.Dispose();
+        Audit.Dispose();
+        Settings.Dispose();
+    }
+
+    /// <summary>Stands where the engine's state, key test, breaker, update, diagnostics and notifier sit.</summary>
+    internal sealed class EngineDouble : IRpStateProvider, ICompanyKeyTester, ICompanyBreakerControl, IUpdatePostponeControl, IRpDiagnostics, IRpNotificationSource
+    {
+        public event EventHandler<IpcNotification>? NotificationRaised;
+
+        public List<IpcNotification> Replay { get; } = [];
+
+        public void Raise(IpcNotification notification) => NotificationRaised?.Invoke(this, notification);
+
+        public IReadOnlyList<IpcNotification> GetReplaySnapshot() => [.. Replay];
+
+        public Task<GetStateResult> GetStateAsync(CancellationToken cancellationToken)
+            => Task.FromResult(new GetStateResult(DateTimeOffset.UnixEpoch, [], DiskLevel.Warning, UpdatePending: true));
+
+        public Task<RunConnectionCheckResult> RunConnectionCheckAsync(RunConnectionCheckRequest request, CancellationToken cancellationToken)
+            => Task.FromResult(new RunConnectionCheckResult(
+            [
+                new(ConnectionCheckCodes.ServiceRunning, ConnectionCheckStatus.Ok, null, null, null),
+                new(ConnectionCheckCodes.KeyValid, ConnectionCheckStatus.Ok, "C1", null, null),
+                new(ConnectionCheckCodes.KeyValid, ConnectionCheckStatus.Failed, "C2", "key_missing", null),
+            ]));
+
+        public Task<TestCompanyKeyResult> TestAsync(TestCompanyKeyRequest request, CancellationToken cancellationToken) => throw new NotSupportedException();
+
+        public Task<ResetBreakerResult> ResetAsync(string companyId, ChangeActor proposer, CancellationToken cancellationToken) => throw new NotSupportedException();
+
+        public Task<PostponeUpdateResult> PostponeAsync(CancellationToken cancellationToken) => throw new NotSupportedException();
+
+        public Task<DiscoverBranchesResult> DiscoverBranchesAsync(DiscoverBranchesRequest request, CancellationToken cancellationToken) => throw new NotSupportedException();
+    }
+
+    /// <summary>A caller identity fixed by the test; none at all when the principal is null.</summary>
+    internal sealed class FixedIdentity(CallerPrincipal? principal) : ICallerIdentityProvider
+    {
+        public CallerPrincipal GetCallerPrincipal(NamedPipeServerStream connection)
+            => principal ?? throw new IOException("The caller token could not be read.");
+    }
+}
