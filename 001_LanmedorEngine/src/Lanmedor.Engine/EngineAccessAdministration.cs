@@ -210,7 +210,7 @@ internal sealed class EngineAccessAdministration : IAccessAdministration
         if (!request.OtherServerStopped)
             return Task.FromResult(Refused("access_change_invalid"));
         RootOwnerLease? lease = _workers()?.Lease;
-        if (lease is null || lease.State != RootOwnership.Foreign)
+        if (lease is null || lease.State != RootOwnership.OwnedElsewhere)
             return Task.FromResult(Refused("lease_not_foreign"));
         RootOwnerObservation? observation = lease.Observe();
         if (observation is null)

@@ -48,12 +48,12 @@ public sealed partial class OutboundEngine
             foreach (ClaimedItem pending in _xmlPending.Values.ToList())
             {
                 ClaimResult result = await _claims.CompleteAsync(pending, cancellationToken).ConfigureAwait(false);
-                if (result.Outcome == ClaimOutcome.Completed && result.Item is { } promoted)
+                if (result.Outcome == ClaimOutcome.Claimed && result.Item is { } promoted)
                 {
                     _xmlPending.Remove(pending.ClaimId);
                     _unresolved[promoted.ClaimId] = promoted;
                 }
-                else if (result.Fault is FileFaultKind.UncViolation)
+                else if (result.Fault is FileFaultKind.UncConfinementViolation)
                 {
                     await PauseForUncViolationAsync(pending.Branch, cancellationToken).ConfigureAwait(false);
                 }
@@ -286,7 +286,7 @@ public sealed partial class OutboundEngine
         {
             case OutboundItemStatus.Accepted or OutboundItemStatus.Archived:
                 LogDuplicateClaim(existing.Id, "accepted");
-                await ArchiveAsync(item, MasterFolder.Accepted, existing.IdempotencyKey, cancellationToken).ConfigureAwait(false);
+                await ArchiveAsync(item, MasterFolder.Sent, existing.IdempotencyKey, cancellationToken).ConfigureAwait(false);
                 return true;
 
             case OutboundItemStatus.Error:

@@ -97,7 +97,7 @@ public sealed partial class OutboundEngine
         // every other status goes to the sent folder.
         bool rejected = draft.Kind == StatusEventKind.State
             && draft.Axis == Axis.Submit && draft.State == AxisState.Rejected;
-        MasterFolder folder = rejected ? MasterFolder.Error : MasterFolder.Sent;
+        MasterFolder folder = rejected ? MasterFolder.Error : MasterFolder.Status;
         await _statusWriter.WriteAsync(folder, bound.Branch, Path.GetFileNameWithoutExtension(row!.XmlFileName), statusEvent,
             cancellationToken).ConfigureAwait(false);
         // Hard-stop seam (SL-K8): the durable write is down, MarkWrittenAsync not.

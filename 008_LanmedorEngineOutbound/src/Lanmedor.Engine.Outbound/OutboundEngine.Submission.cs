@@ -337,7 +337,7 @@ public sealed partial class OutboundEngine
     /// </summary>
     private async Task FinishAcceptedAsync(OutboundItemRow row, CancellationToken cancellationToken)
     {
-        await FinishMoveAsync(row, MasterFolder.Accepted, cancellationToken).ConfigureAwait(false);
+        await FinishMoveAsync(row, MasterFolder.Sent, cancellationToken).ConfigureAwait(false);
         if (row.Status == OutboundItemStatus.Archived)
         {
             return;

@@ -219,7 +219,7 @@ public sealed class ClaimService
             // An oversized manifest is not this consumer's to judge. Completion falls back to the
             // manifest-named XML so the pair stays recoverable instead of wedging in the claim
             // folder.
-            manifest = new ManifestReadResult(ManifestReadOutcome.Unreadable, null, "maxBytes", null);
+            manifest = new ManifestReadResult(ManifestReadOutcome.Invalid, null, "maxBytes", null);
         }
 
         return PairNaming.ExpectedXmlName(manifestName, manifest);

@@ -7,4 +7,4 @@ namespace Lanmedor.FileContract;
 /// What is observed about the owner of a root marker: its host, whether it is active,
 /// whether a takeover is possible, and its token.
 /// </summary>
-public sealed record RootOwnerObservation(string Host, bool Active, bool TakeoverPossible, string Token);
+public sealed record RootOwnerObservation(string? Host, bool Active, bool TakeoverPossible, string? Token);

@@ -7,7 +7,7 @@ namespace Lanmedor.FileContract;
 /// <remarks>
 /// Diagnostic and fail-closed: the file is reported, not moved.
 /// </remarks>
-public sealed record FileDiagnostic(string Code, ErpBranch Branch, string FileName);
+public sealed record FileDiagnostic(string Code, ErpBranch? Branch, string? FileName = null);
 
 /// <summary>
 /// One outbound scan of the masters folders: every pair found waiting, and the anomalies found along the way.

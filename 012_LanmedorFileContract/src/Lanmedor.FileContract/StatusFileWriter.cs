@@ -42,13 +42,13 @@ public sealed class StatusFileWriter {
         }
 
         EnsureSameBranch(branch, statusEvent);
-        if (statusEvent.State == AxisState.ACKNOWLEDGED_BY_ERP) {
+        if (statusEvent.State == AxisState.AcknowledgedByErp) {
             throw new InvalidOperationException(
                 "ACKNOWLEDGED_BY_ERP is RP-internal; no status file is written for it (contract §9.2).");
         }
 
         var content = ContractJson.Serialize(statusEvent);
-        var report = ContractValidator.Validate(ContractSchema.StatusEvent, content);
+        var report = ContractValidator.Validate(ContractSchema.StatusEventV1, content);
         if (!report.IsValid) {
             throw new InvalidOperationException(
                 "A status event fails rp-status-event.v1 (" + report.FailedKeyword

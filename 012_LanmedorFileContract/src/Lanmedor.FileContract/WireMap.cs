@@ -9,64 +9,64 @@ namespace Lanmedor.FileContract;
 /// <summary>The total, exhaustively-switched mapping between domain values and the wire contract's own enums.</summary>
 internal static class WireMap {
     public static ModuleId Module(DomainModuleId module) => module switch {
-        DomainModuleId.Invoices => ModuleId.Invoices,
-        DomainModuleId.Claims => ModuleId.Claims,
-        DomainModuleId.ClaimsPaymentOrders => ModuleId.ClaimsPaymentOrders,
-        DomainModuleId.Payment => ModuleId.Payment,
+        DomainModuleId.Pu => ModuleId.PU,
+        DomainModuleId.Ju => ModuleId.JU,
+        DomainModuleId.Skld => ModuleId.SKLD,
+        DomainModuleId.Serv => ModuleId.SERV,
         _ => throw new ArgumentOutOfRangeException(nameof(module), module, null),
     };
 
     public static DomainModuleId Module(ModuleId module) => module switch {
-        ModuleId.Invoices => DomainModuleId.Invoices,
-        ModuleId.Claims => DomainModuleId.Claims,
-        ModuleId.ClaimsPaymentOrders => DomainModuleId.ClaimsPaymentOrders,
-        ModuleId.Payment => DomainModuleId.Payment,
+        ModuleId.PU => DomainModuleId.Pu,
+        ModuleId.JU => DomainModuleId.Ju,
+        ModuleId.SKLD => DomainModuleId.Skld,
+        ModuleId.SERV => DomainModuleId.Serv,
         _ => throw new ArgumentOutOfRangeException(nameof(module), module, null),
     };
 
     public static CompanyMode Mode(DomainCompanyMode mode) => mode switch {
-        DomainCompanyMode.Test => CompanyMode.Test,
-        DomainCompanyMode.Prod => CompanyMode.Prod,
+        DomainCompanyMode.Live => CompanyMode.Live,
+        DomainCompanyMode.Sandbox => CompanyMode.Sandbox,
         _ => throw new ArgumentOutOfRangeException(nameof(mode), mode, null),
     };
 
     public static StatusAxis Axis(DomainAxis axis) => axis switch {
-        DomainAxis.ERP => StatusAxis.ERP,
-        DomainAxis.Bitrix => StatusAxis.Bitrix,
-        DomainAxis.Document => StatusAxis.Document,
-        DomainAxis.Email => StatusAxis.Email,
-        DomainAxis.Request => StatusAxis.Request,
+        DomainAxis.Submit => StatusAxis.Transfer,
+        DomainAxis.Validation => StatusAxis.Validation,
+        DomainAxis.Delivery => StatusAxis.Delivery,
+        DomainAxis.Tdd => StatusAxis.Tdd,
+        DomainAxis.InboundReceive => StatusAxis.Inbound,
         _ => throw new ArgumentOutOfRangeException(nameof(axis), axis, null),
     };
 
     public static DomainAxis Axis(StatusAxis axis) => axis switch {
-        StatusAxis.ERP => DomainAxis.ERP,
-        StatusAxis.Bitrix => DomainAxis.Bitrix,
-        StatusAxis.Document => DomainAxis.Document,
-        StatusAxis.Email => DomainAxis.Email,
-        StatusAxis.Request => DomainAxis.Request,
+        StatusAxis.Transfer => DomainAxis.Submit,
+        StatusAxis.Validation => DomainAxis.Validation,
+        StatusAxis.Delivery => DomainAxis.Delivery,
+        StatusAxis.Tdd => DomainAxis.Tdd,
+        StatusAxis.Inbound => DomainAxis.InboundReceive,
         _ => throw new ArgumentOutOfRangeException(nameof(axis), axis, null),
     };
 
     public static AxisState State(DomainAxisState state) => state switch {
-        DomainAxisState.Received => AxisState.RECEIVED,
-        DomainAxisState.Sending => AxisState.SENDING,
-        DomainAxisState.Sent_To_Document_Content => AxisState.SENT_TO_DOCUMENT_CONTENT,
-        DomainAxisState.Sent_Document_Content_Failed => AxisState.SENT_DOCUMENT_CONTENT_FAILED,
-        DomainAxisState.Sent_To_Bitrix24 => AxisState.SENT_TO_BITRIX24,
-        DomainAxisState.Sent_Bitrix24_Failed => AxisState.SENT_BITRIX24_FAILED,
-        DomainAxisState.Delivering => AxisState.DELIVERING,
-        DomainAxisState.Delivered => AxisState.DELIVERED,
-        DomainAxisState.Delivery_Failed => AxisState.DELIVERY_FAILED,
-        DomainAxisState.Delivery_Timeout => AxisState.DELIVERY_TIMEOUT,
-        DomainAxisState.Imported_To_ERP => AxisState.IMPORTED_TO_ERP,
-        DomainAxisState.Saved => AxisState.SAVED,
-        DomainAxisState.Approved => AxisState.APPROVED,
-        DomainAxisState.Partially_Paid => AxisState.PARTIALLY_PAID,
-        DomainAxisState.Paid => AxisState.PAID,
-        DomainAxisState.Rejected => AxisState.REJECTED,
-        DomainAxisState.Cancelled => AxisState.CANCELLED,
-        DomainAxisState.ACKNOWLEDGED_BY_ERP => AxisState.ACKNOWLEDGED_BY_ERP,
+        DomainAxisState.AcceptedByBelberia => AxisState.AcceptedByGordulitch,
+        DomainAxisState.RetryPending => AxisState.RetryPending,
+        DomainAxisState.PermanentError => AxisState.PermanentError,
+        DomainAxisState.Rejected => AxisState.Rejected,
+        DomainAxisState.Unknown => AxisState.Unknown,
+        DomainAxisState.Delivered => AxisState.DeliveredToC3,
+        DomainAxisState.DeliveryError => AxisState.DeliveryError,
+        DomainAxisState.NotRequired => AxisState.NotRequired,
+        DomainAxisState.NotStarted => AxisState.NotStarted,
+        DomainAxisState.Sent => AxisState.Sent,
+        DomainAxisState.Confirmed => AxisState.Confirmed,
+        DomainAxisState.RejectedByFs => AxisState.RejectedByFs,
+        DomainAxisState.NotFiled => AxisState.NotFiled,
+        DomainAxisState.CorrectionRequired => AxisState.CorrectionRequired,
+        DomainAxisState.Withdrawn => AxisState.Withdrawn,
+        DomainAxisState.Superseded => AxisState.Superseded,
+        DomainAxisState.Stored => AxisState.StoredForErp,
+        DomainAxisState.Acknowledged => AxisState.AcknowledgedByErp,
         _ => throw new ArgumentOutOfRangeException(nameof(state), state, null),
     };
 }

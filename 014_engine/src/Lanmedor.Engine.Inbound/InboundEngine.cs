@@ -14,7 +14,7 @@ using Lanmedor.FileContract;
 using Lanmedor.Queue;
 using Lanmedor.Queue.Model;
 using Lanmedor.Queue.Repositories;
-using Lanmedor.Xml;
+using Rp.Xml;
 
 namespace Lanmedor.Engine.Inbound;
 
@@ -1226,7 +1226,7 @@ public sealed partial class InboundEngine : IDisposable
             var stale = new HashSet<string>(StringComparer.Ordinal);
             foreach (var row in stored)
             {
-                if (_ackObserver.Observe(BranchOf(row), row.XmlFileName, AckKind.Inbound) != AckState.Acknowledged)
+                if (_ackObserver.Observe(BranchOf(row), row.XmlFileName, AckKind.InboundInvoice) != AckState.Acknowledged)
                 {
                     if (now - (row.StoredAtUtc ?? row.ReceivedAtUtc) >= NotAcknowledgedAfter)
                         stale.Add(row.CompanyId);
@@ -1302,7 +1302,7 @@ public sealed partial class InboundEngine : IDisposable
 
             try
             {
-                await _statusWriter.WriteAsync(MasterFolder.Inbound, branch,
+                await _statusWriter.WriteAsync(MasterFolder.Status, branch,
                     item.XmlFileName[..^XmlSuffix.Length], statusEvent, cancellationToken).ConfigureAwait(false);
             }
             catch (Exception exception) when (FileFaultClassifier.TryClassify(exception, out var kind))

@@ -119,7 +119,7 @@ internal sealed partial class EngineIpcHandlers : IRpStateProvider, ICompanyKeyT
         // The §8.2 case: live writable_by_other evidence whose owner is active on another host
         // (it would refuse takeover today) — the tray's recoverable-startup text, not "check the
         // path" (it may fix itself once that host shuts down) and not the 72708 install-cred path.
-        RootOwnerObservation? liveRoot = workers?.Lease.State == RootOwnership.WritableByOther ? workers.Lease.Observe() : null;
+        RootOwnerObservation? liveRoot = workers?.Lease.State == RootOwnership.OwnedElsewhere ? workers.Lease.Observe() : null;
         result.RootOwner = liveRoot is null ? null : new RootOwnerInfo(liveRoot.Host, liveRoot.Active, liveRoot.TakeoverPossible);
         return Task.FromResult(result);
     }

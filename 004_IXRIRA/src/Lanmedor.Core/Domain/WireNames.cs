@@ -4,7 +4,7 @@ namespace Lanmedor.Core.Domain;
 /// the same as the JSON names of their Lanmedor.Contracts twins.</summary>
 public static class WireNames
 {
-    public static string ToWire(ModuleId module) => module switch
+    public static string ToWire(this ModuleId module) => module switch
     {
         ModuleId.Pu => "PU",
         ModuleId.Ju => "JU",
@@ -13,14 +13,14 @@ public static class WireNames
         _ => throw new ArgumentOutOfRangeException(nameof(module), module, null),
     };
 
-    public static string ToWire(CompanyMode mode) => mode switch
+    public static string ToWire(this CompanyMode mode) => mode switch
     {
         CompanyMode.Live => "live",
         CompanyMode.Sandbox => "sandbox",
         _ => throw new ArgumentOutOfRangeException(nameof(mode), mode, null),
     };
 
-    public static string ToWire(Axis axis) => axis switch
+    public static string ToWire(this Axis axis) => axis switch
     {
         Axis.Submit => "Transfer",
         Axis.Validation => "Validation",

@@ -100,7 +100,7 @@ namespace Lanmedor.Engine.Monitoring.SelfCheck
 
             // Own-token lease: losing it degrades (§4.6, §5.11); not to own root is §8.2.
             if (tree.Passed && _lease is not null
-                && await _lease.TickAsync(cancellationToken).ConfigureAwait(false) == RootOwnership.NotToOwn)
+                && await _lease.TickAsync(cancellationToken).ConfigureAwait(false) == RootOwnership.OwnedElsewhere)
             {
                 AddOnce(failed, SelfCheckFailure.RootFolderNotOwned);
             }
@@ -210,7 +210,7 @@ namespace Lanmedor.Engine.Monitoring.SelfCheck
             return root.Length >= 2
                 && char.IsAsciiLetter(root[0])
                 && root[1] == ':'
-                && drives.Classify(char.ToUpperInvariant(root[0])) != RootDriveKind.Unknown;
+                && drives.Classify(char.ToUpperInvariant(root[0])) == RootDriveKind.Remote;
         }
 
         private void TryDelete(string path)

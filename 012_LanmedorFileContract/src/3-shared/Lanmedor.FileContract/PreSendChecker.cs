@@ -63,7 +63,7 @@ public sealed class PreSendChecker {
             manifestBytes = await _fs.ReadAllBytesAsync(manifestPath, 64 * 1024, cancellationToken).ConfigureAwait(false);
             read = OutboundManifestReader.Read(manifestBytes);
         } catch (FileTooLargeException) { read = new(ManifestReadOutcome.Invalid, null, "maxBytes", null); }
-        if (read.Outcome is ManifestReadOutcome.Missing) return Refuse(outcome, 2);
+        if (read.Outcome is ManifestReadOutcome.SchemaUnsupported) return Refuse(outcome, 2);
         // Failures while reading the manifest itself are check 1; any other invalid manifest is check 3.
         if (read.Outcome is ManifestReadOutcome.Invalid) return Refuse(outcome, read.FailedKeyword is "maxBytes" or "utf8" or "json" or "type" ? 1 : 3);
         var manifest = read.Manifest ?? throw new InvalidOperationException("An accepted manifest read carries its manifest.");
@@ -113,11 +113,7 @@ public sealed class PreSendChecker {
 
     private static string? Clip(string? value, int max) => string.IsNullOrEmpty(value) ? null : value.Length <= max ? value : value[..(char.IsHighSurrogate(value[max - 1]) ? max - 1 : max)];
 
-    internal static Lanmedor.Core.Domain.ModuleId ToCore(Lanmedor.Contracts.ModuleId module) => module switch {
-        Lanmedor.Contracts.ModuleId.Invoices => Lanmedor.Core.Domain.ModuleId.Invoices, Lanmedor.Contracts.ModuleId.Offers => Lanmedor.Core.Domain.ModuleId.Offers,
-        Lanmedor.Contracts.ModuleId.StockRequisition => Lanmedor.Core.Domain.ModuleId.StockRequisition, Lanmedor.Contracts.ModuleId.DharaVerification => Lanmedor.Core.Domain.ModuleId.DharaVerification,
-        _ => throw new ArgumentOutOfRangeException(nameof(module), module, null)
-    };
+    internal static Lanmedor.Core.Domain.ModuleId ToCore(Lanmedor.Contracts.ModuleId module) => WireMap.Module(module);
     private static PreSendOutcome Refuse(PreSendOutcome outcome, int check)
        => outcome with { FailedCheck = check, ReasonCode = FileContractCodes.PreSendOrder[check - 1], Xml = ReadOnlyMemory<byte>.Empty };
 }

@@ -115,8 +115,8 @@ public sealed class RootOwnerLease : IDisposable
 
         if (_unreadable)
         {
-            return new RootOwnerObservation(null, Alive: false, Stale: !_reparse,
-                StaleToken: null);
+            return new RootOwnerObservation(null, Active: false, TakeoverPossible: !_reparse,
+                Token: null);
         }
 
         (string InstallationId, string Host, long Heartbeat)? foreign = _foreign;
@@ -126,8 +126,8 @@ public sealed class RootOwnerLease : IDisposable
         }
 
         var stale = now - _foreignSinceUtc >= HeartbeatInterval * StaleAfterHeartbeats;
-        return new RootOwnerObservation(host, Alive: !stale, Stale: stale,
-            StaleToken: id + ":" + heartbeat.ToString(CultureInfo.InvariantCulture));
+        return new RootOwnerObservation(host, Active: !stale, TakeoverPossible: stale,
+            Token: id + ":" + heartbeat.ToString(CultureInfo.InvariantCulture));
     }
 
     /// <summary>

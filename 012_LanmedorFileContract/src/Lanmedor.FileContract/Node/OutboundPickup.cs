@@ -1,5 +1,3 @@
-using Lanmedor.Contracts.Errors;
-using Lanmedor.FileContract.Core;
 
 namespace Lanmedor.FileContract;
 

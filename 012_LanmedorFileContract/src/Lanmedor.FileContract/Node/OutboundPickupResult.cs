@@ -1,4 +1,3 @@
-using Lanmedor.FileContract.Core;
 
 namespace Lanmedor.FileContract;
 

@@ -9,7 +9,7 @@ using Lanmedor.Contracts;
 using Lanmedor.Core;
 using Lanmedor.Core.Domain;
 using Lanmedor.Core.Errors;
-using Lanmedor.Xml;
+using Rp.Xml;
 
 namespace Lanmedor.FileContract;
 
@@ -551,7 +551,7 @@ public sealed class OutboundScanner
         }
         catch (FileTooLargeException)
         {
-            return new(ManifestReadOutcome.WellFormedInvalidShape, null, "maxBytes", null);
+            return new(ManifestReadOutcome.Invalid, null, "maxBytes", null);
         }
     }
 

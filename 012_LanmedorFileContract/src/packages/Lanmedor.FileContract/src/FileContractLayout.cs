@@ -86,7 +86,7 @@ public sealed class FileContractLayout
 
     /// <summary>
     /// The split subtree for a branch under a master that is divided per branch:
-    /// <c>MASTER/YYYY/MODULE/DIC</c>, and under ACK <c>ACK/MODULE/DIC</c> with no year (§2).
+    /// <c>MASTER/YYYY/MODULE/DIC</c>, and under ACK and OUTBOUND <c>MASTER/MODULE/DIC</c> with no year (§2).
     /// </summary>
     public string BranchDirectory(MasterFolder folder, ErpBranch branch)
     {
@@ -95,7 +95,8 @@ public sealed class FileContractLayout
             throw new ArgumentException("The branch year or DIČ is not a contract value.", nameof(branch));
         return folder switch
         {
-            MasterFolder.Ack => FileNaming.JoinUnderRoot(Root, FolderName(folder), WireNames.ToWire(branch.Module), branch.Dic),
+            MasterFolder.Ack or MasterFolder.Outbound =>
+                FileNaming.JoinUnderRoot(Root, FolderName(folder), WireNames.ToWire(branch.Module), branch.Dic),
             _ => FileNaming.JoinUnderRoot(Root, FolderName(folder),
                 branch.YearFolder, WireNames.ToWire(branch.Module), branch.Dic),
         };

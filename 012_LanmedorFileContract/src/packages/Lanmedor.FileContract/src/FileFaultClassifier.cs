@@ -58,7 +58,7 @@ public static class FileFaultClassifier
     }
 
     /// <summary>The closed STATUS spelling (§4.3). Unknown values are refused.</summary>
-    public static string Code(FileFaultKind kind) => kind switch
+    public static string Code(this FileFaultKind kind) => kind switch
     {
         FileFaultKind.DiskFull => "disk_full",
         FileFaultKind.AccessDenied => "access_denied",

@@ -24,7 +24,7 @@ public sealed class HealthWriter(FileContractLayout layout, IRpFileSystem fs)
     {
         ArgumentNullException.ThrowIfNull(health);
         var bytes = ContractJson.Serialize(health);
-        var verdict = ContractValidator.Validate(ContractSchema.Health, bytes);
+        var verdict = ContractValidator.Validate(ContractSchema.HealthV1, bytes);
         if (!verdict.IsValid)
             throw new InvalidOperationException(string.Create(CultureInfo.InvariantCulture,
                 $"health.json fails rp-health.v1 ({verdict.FailedKeyword} at '{verdict.FailedLocation}'); nothing was written."));

@@ -1,5 +1,6 @@
 using Lanmedor.Contracts;
 using Lanmedor.Core.Domain;
+using ModuleId = Lanmedor.Core.Domain.ModuleId;
 
 namespace Lanmedor.FileContract;
 
@@ -47,7 +48,7 @@ public sealed record InboundWriteResult(
 /// written: the typed carriage of the reason (§7.3 step 2) rather than a plain
 /// <see cref="InvalidOperationException"/> the inbound daemon's catch-all would have to
 /// string-match to tell a torn envelope from a filing fault. <see cref="Outcome"/> is always
-/// one of the envelope's fail values, never <see cref="Rp.Xml.EnvelopeOutcome.Ok"/>.
+/// one of the envelope's fail values, never <see cref="Rp.Xml.EnvelopeOutcome.Valid"/>.
 /// </summary>
 public sealed class InboundEnvelopeException : InvalidOperationException
 {
@@ -65,7 +66,7 @@ public sealed class InboundEnvelopeException : InvalidOperationException
     public InboundEnvelopeException(string message, Exception innerException)
         : base(message, innerException) => Outcome = Rp.Xml.EnvelopeOutcome.CarrierMalformed;
 
-    /// <summary>The envelope's opaque fail outcome, never <see cref="Rp.Xml.EnvelopeOutcome.Ok"/>.</summary>
+    /// <summary>The envelope's opaque fail outcome, never <see cref="Rp.Xml.EnvelopeOutcome.Valid"/>.</summary>
     public InboundEnvelopeException(Rp.Xml.EnvelopeOutcome outcome)
         : base("The received document cannot be unwrapped to one business document; nothing is written.")
     {

@@ -13,7 +13,7 @@ public sealed record PreSendOutcome
     public required ClaimedItem Item { get; init; }
 
     /// <summary>The gating company.</summary>
-    public required Company Company { get; init; }
+    public required Company? Company { get; init; }
 
     /// <summary>Index of the check that halted the file, or null when no
     /// check halted it.</summary>
