@@ -166,6 +166,20 @@ public sealed class FileContractTests : IDisposable
         Assert.Equal(RootOwnership.OwnedElsewhere, await gone.TickAsync(None));
     }
 
+    [Fact]
+    public async Task A_file_landing_in_outbound_wakes_the_scan_and_rp_work_does_not()
+    {
+        using var source = new FileSystemChangeSource(_f.Layout);
+        var woken = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        source.Changed += (_, _) => woken.TrySetResult();
+
+        await File.WriteAllTextAsync(Path.Join(_f.Layout.WorkDirectory, "claim.xml"), "<a/>");
+        await Task.Delay(300);
+        Assert.False(woken.Task.IsCompleted);
+        _f.Drop("a.xml", "<a/>");
+        await woken.Task.WaitAsync(TimeSpan.FromSeconds(10));
+    }
+
     [Theory]
     [InlineData("manifest", "empty", "xml_empty")]
     [InlineData("manifest", "cp1250", "encoding_not_utf8")]
