@@ -94,7 +94,7 @@ public sealed partial class OutboundEngine
         }
 
         // A rejected submission's status goes to ERROR beside its archived XML;
-        // every other status goes to the sent folder.
+        // every other status goes to STATUS.
         bool rejected = draft.Kind == StatusEventKind.State
             && draft.Axis == Axis.Submit && draft.State == AxisState.Rejected;
         MasterFolder folder = rejected ? MasterFolder.Error : MasterFolder.Status;
