@@ -23,7 +23,7 @@ public sealed class RpServerRoundTripTests
     [Fact]
     public async Task Outbound_submit_is_idempotent_and_its_phases_reach_the_feed_the_stream_and_the_envelope()
     {
-        await using var server = await Server.StartAsync();
+        await using var server = await RpServerHost.StartAsync();
         var caller = server.Caller();
         (await server.Control(caller, HttpMethod.Put, "key", JsonContent.Create(new { mode = "sandbox" }))).EnsureSuccessStatusCode();
         var synced = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -68,7 +68,7 @@ public sealed class RpServerRoundTripTests
     [Fact]
     public async Task Inbound_document_is_leased_downloaded_checked_and_acked_once_and_a_hold_is_released()
     {
-        await using var server = await Server.StartAsync();
+        await using var server = await RpServerHost.StartAsync();
         var caller = server.Caller();
         byte[] xml = "<Invoice>inbound</Invoice>"u8.ToArray();
         (await server.Control(caller, HttpMethod.Post, "inbound?sender=0245:1111&receiver=0245:2222", new ByteArrayContent(xml)))
@@ -109,7 +109,7 @@ public sealed class RpServerRoundTripTests
     [Fact]
     public async Task Update_manifest_passes_the_validator_and_the_package_matches_it()
     {
-        await using var server = await Server.StartAsync();
+        await using var server = await RpServerHost.StartAsync();
         var caller = server.Caller();
         byte[] package = RandomNumberGenerator.GetBytes(4096);
         Directory.CreateDirectory(Path.Combine(server.Updates, "pilot"));
@@ -130,52 +130,5 @@ public sealed class RpServerRoundTripTests
             (signed!.Channel, signed.Version.ToString(), signed.PackageSha256, signed.PackageSize));
         Assert.Equal((answer.PackageSha256, (long)package.Length), (download.Value!.Sha256Hex, download.Value.Bytes));
         Assert.Equal(("no_release", "release_withdrawn"), (none.Error!.Code, withdrawn.Error!.Code));
-    }
-
-    /// <summary>The stand-in on a free loopback port, an API client and a control client for it.</summary>
-    private sealed class Server : IAsyncDisposable
-    {
-        private readonly WebApplication _app;
-        private readonly HttpClient _control;
-
-        private Server(WebApplication app, string updates)
-        {
-            _app = app;
-            Updates = updates;
-            var address = RpServerApp.BaseAddress(app);
-            _control = new HttpClient { BaseAddress = new Uri(address, "control/") };
-            Client = new RpApiClient(new RpApiOptions { BaseUrl = address }, ApiRateState.CreateDefault(TimeProvider.System),
-                TimeProvider.System);
-        }
-
-        public RpApiClient Client { get; }
-
-        public string Updates { get; }
-
-        public static async Task<Server> StartAsync()
-        {
-            string updates = Directory.CreateTempSubdirectory("rp-updates-").FullName;
-            var app = RpServerApp.Build(new RpServerSettings { Port = 0, Updates = updates, PhaseStep = TimeSpan.Zero });
-            await app.StartAsync();
-            return new Server(app, updates);
-        }
-
-        /// <summary>A caller with a key of its own, so each test has its own state on the server.</summary>
-        public ApiCaller Caller() => new("company-1", new SecretString("key-" + Guid.NewGuid().ToString("N")), CompanyMode.Live);
-
-        public Task<HttpResponseMessage> Control(ApiCaller caller, HttpMethod method, string path, HttpContent? content = null)
-        {
-            var request = new HttpRequestMessage(method, path) { Content = content };
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", caller.Key.Reveal());
-            return _control.SendAsync(request);
-        }
-
-        public async ValueTask DisposeAsync()
-        {
-            Client.Dispose();
-            _control.Dispose();
-            await _app.DisposeAsync();
-            Directory.Delete(Updates, recursive: true);
-        }
     }
 }
