@@ -4,6 +4,7 @@ using Microsoft.Extensions.Logging;
 using System.Data.Common;
 using Lanmedor.Api;
 using Lanmedor.Api.Wire;
+using Lanmedor.Api.Limits;
 using Lanmedor.Core;
 using Lanmedor.Core.Domain;
 using Lanmedor.Core.Errors;
@@ -264,7 +265,7 @@ public sealed partial class InboundEngine : IDisposable
         {
             // The download budget is checked before the lease: a lease taken on an empty budget
             // could not be served in this pass.
-            var downloadWait = _api.KeyBudgetWait(caller, Limits.BudgetBucket.InboundDownload);
+            var downloadWait = _api.KeyBudgetWait(caller, BudgetBucket.InboundXml);
             if (downloadWait > TimeSpan.Zero)
             {
                 LogDownloadBudgetSpent(_logger, company.CompanyId, downloadWait);
@@ -350,7 +351,7 @@ public sealed partial class InboundEngine : IDisposable
         // Only the canonical GUID form can name a file.
         if (!Guid.TryParseExact(documentId, "D", out var documentGuid))
         {
-            await AlertAsync("inbound_metadata_incomplete", company.CompanyId, AlertSeverity.Operator,
+            await AlertAsync("inbound_metadata_incomplete", company.CompanyId, AlertSeverity.Error,
                 cancellationToken).ConfigureAwait(false);
             return LeaseOutcome.NotAcked;
         }
@@ -453,11 +454,11 @@ public sealed partial class InboundEngine : IDisposable
     {
         switch (download.Classification.Class)
         {
-            case ErrorClass.Client:
+            case ErrorClass.Permanent:
                 var code = download.Classification.Code == "too_large"
                     ? "xml_too_large"
                     : download.Classification.Code ?? "unexpected_response";
-                await AlertAsync(code, companyId, AlertSeverity.Operator, cancellationToken).ConfigureAwait(false);
+                await AlertAsync(code, companyId, AlertSeverity.Error, cancellationToken).ConfigureAwait(false);
                 return LeaseOutcome.NotAcked;
             case ErrorClass.Configuration:
                 await PauseAsync(companyId, ConfigurationCode(download.Classification, download.HttpStatus),
@@ -480,11 +481,11 @@ public sealed partial class InboundEngine : IDisposable
 
         switch (result.Classification.Class)
         {
-            case ErrorClass.None:
+            case ErrorClass.Accepted:
                 RouteSucceeded(company.CompanyId, "ack");
                 LogAcked(_logger, documentId);
                 return LeaseOutcome.StoredAndAcked;
-            case ErrorClass.Conflict:
+            case ErrorClass.LeaseLost:
                 RouteSucceeded(company.CompanyId, "ack");
                 return LeaseOutcome.LeaseLost;
             case ErrorClass.Configuration:
@@ -509,7 +510,7 @@ public sealed partial class InboundEngine : IDisposable
         if (outcome is not { IsResolved: true, Target: { } target })
             return new RouteDecision(null, outcome.ReasonCode ?? "routing_target_unconfigured", HoldReasonFor(outcome.Outcome));
 
-        if (target.Module is not (ModuleId.Former or ModuleId.Dorrevik) ||
+        if (target.Module is not (ModuleId.Pu or ModuleId.Ju) ||
             !string.Equals(_layout.CompanyFor(target.Module, target.Dic)?.CompanyId, target.CompanyId,
                 StringComparison.Ordinal))
             return new RouteDecision(null, "routing_target_unconfigured", InboundHoldReason.None);
@@ -521,9 +522,10 @@ public sealed partial class InboundEngine : IDisposable
     private static InboundHoldReason HoldReasonFor(RoutingOutcome outcome) =>
         outcome switch
         {
-            RoutingOutcome.MalformedParticipantId => InboundHoldReason.MalformedParticipantId,
-            RoutingOutcome.UnknownReceiver => InboundHoldReason.UnknownReceiver,
-            RoutingOutcome.NoDestination => InboundHoldReason.NoDestination,
+            RoutingOutcome.NullParticipant => InboundHoldReason.MalformedParticipantId,
+            RoutingOutcome.NoTarget => InboundHoldReason.UnknownReceiver,
+            RoutingOutcome.InactiveTarget or RoutingOutcome.MultipleTargets or RoutingOutcome.ForeignCompany =>
+                InboundHoldReason.NoDestination,
             _ => InboundHoldReason.None,
         };
 
@@ -584,7 +586,7 @@ public sealed partial class InboundEngine : IDisposable
         if (_withheld.TryGetValue(companyId, out var noticed) && noticed) return;
 
         _withheld[companyId] = true;
-        await AlertAsync("inbound_withheld", companyId, AlertSeverity.Operator, cancellationToken)
+        await AlertAsync("inbound_withheld", companyId, AlertSeverity.Error, cancellationToken)
             .ConfigureAwait(false);
     }
 
@@ -914,7 +916,7 @@ public sealed partial class InboundEngine : IDisposable
         }
 
         LogQuarantined(_logger, item.DocumentId, reasonCode);
-        await AlertAsync(reasonCode, item.Company.CompanyId, AlertSeverity.Operator, cancellationToken)
+        await AlertAsync(reasonCode, item.Company.CompanyId, AlertSeverity.Error, cancellationToken)
             .ConfigureAwait(false);
     }
 
@@ -946,10 +948,10 @@ public sealed partial class InboundEngine : IDisposable
 
         switch (hold.Classification.Class)
         {
-            case ErrorClass.None:
+            case ErrorClass.Accepted:
                 RouteSucceeded(company.CompanyId, "hold");
                 return LeaseOutcome.Held;
-            case ErrorClass.Conflict:
+            case ErrorClass.LeaseLost:
                 RouteSucceeded(company.CompanyId, "hold");
                 return LeaseOutcome.LeaseLost;
             case ErrorClass.Configuration:
@@ -1009,8 +1011,8 @@ public sealed partial class InboundEngine : IDisposable
                 await PauseAsync(companyId, ConfigurationCode(release.Classification, release.HttpStatus),
                     "release", cancellationToken).ConfigureAwait(false);
                 return false;
-            case ErrorClass.None:
-            case ErrorClass.Client:
+            case ErrorClass.Accepted:
+            case ErrorClass.Permanent:
                 RouteSucceeded(companyId, "release");
                 TryDeleteMarker(companyId, documentId);
                 return true;
@@ -1037,7 +1039,7 @@ public sealed partial class InboundEngine : IDisposable
         }
         catch (Exception exception) when (FileFaultClassifier.TryClassify(exception, out var kind))
         {
-            await AlertAsync(FileFaultClassifier.Code(kind), companyId, AlertSeverity.Operator, cancellationToken)
+            await AlertAsync(FileFaultClassifier.Code(kind), companyId, AlertSeverity.Error, cancellationToken)
                 .ConfigureAwait(false);
             return false;
         }
@@ -1135,7 +1137,7 @@ public sealed partial class InboundEngine : IDisposable
         }
         catch (Exception exception) when (FileFaultClassifier.TryClassify(exception, out var kind))
         {
-            await AlertAsync(FileFaultClassifier.Code(kind), company.CompanyId, AlertSeverity.Operator,
+            await AlertAsync(FileFaultClassifier.Code(kind), company.CompanyId, AlertSeverity.Error,
                 cancellationToken).ConfigureAwait(false);
             return StoreResult.Failed;
         }
@@ -1264,7 +1266,7 @@ public sealed partial class InboundEngine : IDisposable
             if (!stale.Contains(companyId))
                 _notAcknowledgedAlerted.TryRemove(companyId, out _);
             else if (_notAcknowledgedAlerted.TryAdd(companyId, 0))
-                await AlertAsync("inbound_not_acknowledged", companyId, AlertSeverity.Operator, cancellationToken)
+                await AlertAsync("inbound_not_acknowledged", companyId, AlertSeverity.Error, cancellationToken)
                     .ConfigureAwait(false);
         }
     }
@@ -1328,23 +1330,23 @@ public sealed partial class InboundEngine : IDisposable
         new(
             StatusEventId: statusEventId,
             CompanyId: company.CompanyId,
-            Module: branch.Module,
-            Dic: branch.Dic,
+            BranchModule: branch.Module,
+            BranchDic: branch.Dic,
             Kind: StatusEventKind.State,
             Direction: Direction.Inbound,
             Mode: company.Mode,
             ErpDocumentId: null,
             InvoiceNumber: invoiceNumber,
-            TransmissionId: null,
+            IdempotencyKey: null,
             DocumentId: documentId,
-            FullStatus: null,
+            InvoiceUuid: null,
             Axis: Axis.InboundReceive,
-            AxisState: AxisState.Confirmed,
-            LateInformation: false,
-            CorrelationClass: null,
-            BasisKind: null,
-            LinkedTransmissionId: null,
-            FiscalBasisUtc: null,
+            State: AxisState.Stored,
+            ConfirmedByRecipient: false,
+            ReasonCode: null,
+            ReasonLabelSk: null,
+            ReasonLabelEn: null,
+            OccurredAtUtc: null,
             ObservedAtUtc: observedAtUtc,
             Sequence: InboundSequence);
 

@@ -39,6 +39,9 @@ internal sealed class RpServerHost : IAsyncDisposable
     /// <summary>A caller with a key of its own, so each test has its own state on the server.</summary>
     public ApiCaller Caller() => new("company-1", new SecretString("key-" + Guid.NewGuid().ToString("N")), CompanyMode.Live);
 
+    /// <summary>What the stand-in keeps for the caller's key.</summary>
+    public KeyState State(ApiCaller caller) => ((RpState)_app.Services.GetService(typeof(RpState))!).Key(caller.Key.Reveal());
+
     public Task<HttpResponseMessage> Control(ApiCaller caller, HttpMethod method, string path, HttpContent? content = null)
     {
         var request = new HttpRequestMessage(method, path) { Content = content };

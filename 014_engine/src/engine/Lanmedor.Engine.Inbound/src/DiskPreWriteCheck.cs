@@ -64,7 +64,7 @@ namespace Lanmedor.Engine.Inbound
             if (!worsened) return;
             string? code = DiskThresholds.ReasonCode(level);
             if (code is null) return;
-            AlertSeverity severity = level == DiskLevel.Full ? AlertSeverity.Error : AlertSeverity.Warning;
+            AlertSeverity severity = level == DiskLevel.Critical ? AlertSeverity.Error : AlertSeverity.Warning;
             await _notifier.NotifyAsync(new RpAlert(code, CompanyId: null, severity), cancellationToken)
                 .ConfigureAwait(false);
         }

@@ -28,7 +28,7 @@ namespace Lanmedor.Engine.Inbound
         int Held,
         int NotAcked,
         System.TimeSpan NextPollDelay,
-        string Code);
+        string? Code);
 
     /// <summary>One re-evaluation of the quarantine.</summary>
     public sealed record ReevaluationResult(
