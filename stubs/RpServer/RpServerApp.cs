@@ -153,7 +153,7 @@ public static class RpServerApp
             {
                 null => Refuse(404, "not_found"),
                 _ when request?.Reason is not (null or "malformed_participant_id" or "unknown_receiver" or "no_destination") =>
-                    Refuse(400, "invalid_reason"),
+                    Refuse(400, "invalid_hold_reason"),
                 var document when KeyState.HoldsLease(document, request?.AckToken, state.Time.GetUtcNow()) =>
                     Outcome(document, InboundState.Held, request?.Reason, "held"),
                 _ => Refuse(409, "ack_not_matched"),
