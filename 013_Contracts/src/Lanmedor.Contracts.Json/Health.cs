@@ -13,10 +13,10 @@ public sealed record HealthV1
     public required DateTimeOffset? LastSuccessfulTransferAtUtc { get; init; }
     public required long QueueSize { get; init; }
     public required long? OldestItemAgeSeconds { get; init; }
-    public required string LastErrorCode { get; init; }
+    public required string? LastErrorCode { get; init; }
     public required HealthVolumesV1 Volumes { get; init; }
     public required IReadOnlyList<HealthCompanyV1> Companies { get; init; }
-    public required HealthSelfCheckV1 SelfCheck { get; init; }
+    public required HealthSelfCheckV1? SelfCheck { get; init; }
 }
 
 public sealed record HealthVolumesV1
@@ -38,7 +38,7 @@ public sealed record HealthCompanyV1
     public required string CompanyId { get; init; }
     public required DateTimeOffset? KeyExpiresAt { get; init; }
     public required bool LanePaused { get; init; }
-    public required string PauseReason { get; init; }
+    public required string? PauseReason { get; init; }
     public required bool StreamConnected { get; init; }
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public IReadOnlyList<HealthLane>? PausedLanes { get; init; }

@@ -7,3 +7,9 @@ public sealed record FolderAce(string Sid, bool Allow, uint AccessMask, bool App
 /// <summary>The DACL a folder must carry: its entries, and whether inheritance is cut and the
 /// existing entries reset first.</summary>
 public sealed record FolderAclTarget(string Directory, bool ResetAndProtect, IReadOnlyList<FolderAce> Aces);
+
+/// <summary>Reads the DACL of a folder, explicit and inherited entries, or null when it cannot be read.</summary>
+public interface IFolderAclReader
+{
+    IReadOnlyList<FolderAce>? ReadDacl(string directory);
+}

@@ -8,6 +8,8 @@ using Lanmedor.Core.Naming;
 using Lanmedor.Engine.Monitoring.Disk;
 using Lanmedor.FileContract;
 using Lanmedor.Settings;
+using CompanyMode = Lanmedor.Core.Domain.CompanyMode;
+using DiskLevel = Lanmedor.Core.Disk.DiskLevel;
 
 namespace Lanmedor.Engine.Monitoring.SelfCheck
 {
@@ -75,7 +77,7 @@ namespace Lanmedor.Engine.Monitoring.SelfCheck
             // A root on a mapped drive letter fails the check (§11.9).
             if (_rootDrives is not null && IsMappedDriveRoot(_layout.Root, _rootDrives))
             {
-                AddOnce(failed, SelfCheckFailure.MappedDriveIndependentOfDataRoot);
+                AddOnce(failed, SelfCheckFailure.RootMappedDrive);
             }
 
             var tree = _treeGuard.EnsureTree();
@@ -83,10 +85,10 @@ namespace Lanmedor.Engine.Monitoring.SelfCheck
             {
                 var failure = finding.Code switch
                 {
-                    "root_unreachable" => SelfCheckFailure.FileContractRootUnreachable,
-                    "root_not_writable" => SelfCheckFailure.FileContractRootNotWritable,
-                    "reparse_point_refused" => SelfCheckFailure.WrongAclOrMarker,
-                    _ => SelfCheckFailure.FileContractRootNotWritable,
+                    "root_unreachable" => SelfCheckFailure.RootUnreachable,
+                    "root_not_writable" => SelfCheckFailure.RootNotWritable,
+                    "reparse_point_refused" => SelfCheckFailure.ReparsePointRefused,
+                    _ => SelfCheckFailure.RootNotWritable,
                 };
                 AddOnce(failed, failure);
             }
@@ -102,7 +104,7 @@ namespace Lanmedor.Engine.Monitoring.SelfCheck
             if (tree.Passed && _lease is not null
                 && await _lease.TickAsync(cancellationToken).ConfigureAwait(false) == RootOwnership.OwnedElsewhere)
             {
-                AddOnce(failed, SelfCheckFailure.RootFolderNotOwned);
+                AddOnce(failed, SelfCheckFailure.RootOwnedElsewhere);
             }
 
             // Report-only (§11.7): an over-broad outbound folder is a warning, not a failure.
@@ -114,7 +116,7 @@ namespace Lanmedor.Engine.Monitoring.SelfCheck
             // Critically low disk space fails the self-check (§6.8, §11.9).
             if (tree.Passed && _diskMonitor.CheckBoth(_layout.Root, _layout.DataRoot).WorstLevel == DiskLevel.Critical)
             {
-                AddOnce(failed, SelfCheckFailure.DiskCriticallyLow);
+                AddOnce(failed, SelfCheckFailure.FreeSpaceCritical);
             }
 
             var health = await _apiClient.GetHealthAsync(cancellationToken).ConfigureAwait(false);
@@ -135,15 +137,15 @@ namespace Lanmedor.Engine.Monitoring.SelfCheck
                 var caller = new ApiCaller(company.CompanyId, secret, company.Mode);
                 var capabilities = await _apiClient.GetCapabilitiesAsync(caller, cancellationToken).ConfigureAwait(false);
                 serverDate ??= capabilities.ServerDate;
-                if (capabilities.Classification.Class == ErrorClass.UnknownPolicyOutcome)
+                if (capabilities.Classification is { Class: ErrorClass.Permanent, Code: "unexpected_response" })
                 {
-                    AddOnce(failed, SelfCheckFailure.UnknownApiPolicyOutcome);
+                    AddOnce(failed, SelfCheckFailure.ServerUnreachable);
                     continue;
                 }
 
                 if (!capabilities.IsAccepted)
                 {
-                    AddOnce(failed, SelfCheckFailure.ModeMismatch);
+                    AddOnce(failed, SelfCheckFailure.KeyInvalid);
                     continue;
                 }
 
@@ -153,7 +155,7 @@ namespace Lanmedor.Engine.Monitoring.SelfCheck
                 if (serverMode is not null
                     && !string.Equals(serverMode, expected, StringComparison.Ordinal))
                 {
-                    AddOnce(failed, SelfCheckFailure.ModeMismatch);
+                    AddOnce(failed, SelfCheckFailure.KeyInvalid);
                 }
             }
 
@@ -194,8 +196,8 @@ namespace Lanmedor.Engine.Monitoring.SelfCheck
                 TryDelete(probePath);
                 TryDelete(confirmedPath);
                 return kind == FileFaultKind.AccessDenied
-                    ? SelfCheckFailure.WrongAclOrMarker
-                    : SelfCheckFailure.AclRoundTripFailed;
+                    ? SelfCheckFailure.AclInsufficient
+                    : SelfCheckFailure.RootNotWritable;
             }
         }
 

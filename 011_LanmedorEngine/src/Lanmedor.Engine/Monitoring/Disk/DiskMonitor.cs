@@ -1,6 +1,5 @@
 using Lanmedor.Core;
 using Lanmedor.Core.Disk;
-using Lanmedor.Core.Logging;
 
 namespace Lanmedor.Engine.Monitoring.Disk;
 
@@ -74,9 +73,9 @@ public sealed class DiskMonitor
     /// </summary>
     public static Lanmedor.Contracts.DiskLevel ToWire(DiskLevel level) => level switch
     {
-        DiskLevel.Normal => Lanmedor.Contracts.DiskLevel.Normal,
+        DiskLevel.Ok => Lanmedor.Contracts.DiskLevel.Ok,
         DiskLevel.Warning => Lanmedor.Contracts.DiskLevel.Warning,
-        DiskLevel.BlockingCritical => Lanmedor.Contracts.DiskLevel.BlockingCritical,
+        DiskLevel.Critical => Lanmedor.Contracts.DiskLevel.Critical,
         _ => throw new ArgumentOutOfRangeException(nameof(level), level, null),
     };
 

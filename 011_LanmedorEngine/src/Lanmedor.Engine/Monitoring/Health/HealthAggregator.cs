@@ -85,7 +85,7 @@ public sealed class HealthAggregator
                 LanePaused = lane.IsAnyPaused,
                 PauseReason = lane.PauseCode,
                 StreamConnected =
-                    _sse.IsConnected(company.CompanyId, "outbound")
+                    _sse.IsConnected(company.CompanyId, "changes")
                     || _sse.IsConnected(company.CompanyId, "inbound"),
                 PausedLanes = PausedLanesOf(lane),
             });

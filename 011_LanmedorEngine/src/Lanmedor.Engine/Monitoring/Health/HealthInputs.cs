@@ -16,4 +16,4 @@ public sealed record HealthInputs(
     DateTimeOffset? LastSuccessfulConnectionAtUtc,
     DateTimeOffset? LastSuccessfulTransferAtUtc,
     string? LastErrorCode,
-    HealthSelfCheckV1 SelfCheck);
+    HealthSelfCheckV1? SelfCheck);

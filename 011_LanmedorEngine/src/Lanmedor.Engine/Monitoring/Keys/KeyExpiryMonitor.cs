@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Logging;
 using Lanmedor.Core;
 using Lanmedor.Core.Lanes;
-using Lanmedor.Core.Logging;
 using Lanmedor.Engine.Monitoring.Alerts;
 using Lanmedor.Queue;
 using Lanmedor.Queue.Repositories;

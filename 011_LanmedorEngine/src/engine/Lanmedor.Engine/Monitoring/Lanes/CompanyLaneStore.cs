@@ -282,7 +282,7 @@ public sealed partial class CompanyLaneStore : IAsyncDisposable
             return Get(companyId);
         }
 
-        return result.Classification.Class == Lanmedor.Core.Errors.ErrorClass.Auth
+        return result.Classification.Class == Lanmedor.Core.Errors.ErrorClass.Configuration
             ? Update(companyId, s => s.PauseForConfiguration(result.Classification.Code ?? "configuration_error", nowUtc))
             : Update(companyId, s => s.ClearConfigurationPause());
     }
@@ -330,7 +330,7 @@ public sealed partial class CompanyLaneStore : IAsyncDisposable
     {
         ArgumentNullException.ThrowIfNull(result);
 
-        return result is { HttpStatus: 403, Classification.Class: Lanmedor.Core.Errors.ErrorClass.Auth, Classification.Code: InsufficientScopeCode };
+        return result is { HttpStatus: 403, Classification.Class: Lanmedor.Core.Errors.ErrorClass.Configuration, Classification.Code: InsufficientScopeCode };
     }
 
     /// <summary>Awaits every in-flight write-through. Used at engine shutdown and by tests.</summary>
