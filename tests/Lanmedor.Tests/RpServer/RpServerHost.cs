@@ -4,6 +4,7 @@ using Lanmedor.Api.Limits;
 using Lanmedor.Core;
 using Lanmedor.Core.Domain;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
 using RpServer;
 
 namespace Lanmedor.Tests.RpServer;
@@ -19,12 +20,18 @@ internal sealed class RpServerHost : IAsyncDisposable
         _app = app;
         Updates = updates;
         var address = RpServerApp.BaseAddress(app);
+        BaseAddress = address;
         _control = new HttpClient { BaseAddress = new Uri(address, "control/") };
         Client = new RpApiClient(new RpApiOptions { BaseUrl = address }, ApiRateState.CreateDefault(TimeProvider.System),
             TimeProvider.System);
     }
 
     public RpApiClient Client { get; }
+
+    public Uri BaseAddress { get; }
+
+    /// <summary>The pin of the server's release key, as it prints it at start.</summary>
+    public string ReleaseKeyPin => _app.Services.GetRequiredService<ServerKeys>().ReleaseKeyPin;
 
     public string Updates { get; }
 
