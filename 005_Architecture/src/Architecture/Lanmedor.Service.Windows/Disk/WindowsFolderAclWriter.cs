@@ -37,14 +37,14 @@ public sealed class WindowsFolderAclWriter : IFolderAclWriter
         ArgumentNullException.ThrowIfNull(target);
 
         if (!IsLocal(target.Directory))
-            return FolderAclWriteOutcome.RefusedNotALocalDirectory;
+            return FolderAclWriteOutcome.Unsupported;
 
         try
         {
             var info = new DirectoryInfo(target.Directory);
 
             if (!info.Exists || (info.Attributes & FileAttributes.ReparsePoint) != 0)
-                return FolderAclWriteOutcome.RefusedNotALocalDirectory;
+                return FolderAclWriteOutcome.Unsupported;
 
             var full = Path.TrimEndingDirectorySeparator(Path.GetFullPath(target.Directory));
 
@@ -52,7 +52,7 @@ public sealed class WindowsFolderAclWriter : IFolderAclWriter
             // refused, as is a protected system folder.
             if (!string.Equals(ResolvedPath(full), full, StringComparison.OrdinalIgnoreCase)
                 || ErpAclPlan.IsProtectedRoot(full, ProtectedFolders))
-                return FolderAclWriteOutcome.RefusedProtectedRoot;
+                return FolderAclWriteOutcome.CloudControlled;
 
             var security = target.ResetAndProtect ? new DirectorySecurity() : info.GetAccessControl(AccessControlSections.Access);
 
@@ -77,11 +77,11 @@ public sealed class WindowsFolderAclWriter : IFolderAclWriter
 
             info.SetAccessControl(security);
 
-            return FolderAclWriteOutcome.Ok;
+            return FolderAclWriteOutcome.Succeeded;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or InvalidOperationException or NotSupportedException)
         {
-            return FolderAclWriteOutcome.Faulted;
+            return FolderAclWriteOutcome.Failed;
         }
     }
 
