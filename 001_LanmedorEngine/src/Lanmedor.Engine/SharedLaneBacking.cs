@@ -18,7 +18,7 @@ internal sealed class SharedLaneBacking(CompanyLaneStore store) : ILaneStateBack
     public CompanyLaneState Current(string companyId)
         => store.Get(companyId);
 
-    public (CompanyLaneState Committed, CompanyLaneState Value) Exchange(
+    public (CompanyLaneState Before, CompanyLaneState After) Exchange(
         string companyId, Func<CompanyLaneState, CompanyLaneState> transition)
         => store.Exchange(companyId, transition);
 

@@ -9,6 +9,7 @@ using Lanmedor.FileContract;
 using Lanmedor.Queue;
 using Lanmedor.Queue.Model;
 using Lanmedor.Queue.Repositories;
+using AxisState = Lanmedor.Core.Domain.AxisState;
 
 namespace Lanmedor.Engine.Outbound;
 
@@ -111,7 +112,7 @@ public sealed partial class OutboundEngine
             statusEvent.ErpDocumentId,
             statusEvent.InvoiceNumber,
             statusEvent.IdempotencyKey,
-            statusEvent.DocumentId?.ToString("D"),
+            statusEvent.DocumentId,
             statusEvent.InvoiceUuid?.ToString("D"),
             axis,
             state,

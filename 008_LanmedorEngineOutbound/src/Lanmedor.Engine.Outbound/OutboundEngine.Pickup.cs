@@ -310,7 +310,8 @@ public sealed partial class OutboundEngine
         string reasonCode = outcome.ReasonCode ?? throw new InvalidOperationException("A refusal carries its code.");
         ArchivePlan plan = _archiver.Plan(item, MasterFolder.Error, outcome.IdempotencyKey);
 
-        if (StatusEvents.Refusal(outcome, Now()) is { } refusal)
+        var refusal = StatusEvents.Refusal(outcome, Now());
+        if (refusal is not null)
         {
             await _statusWriter.WriteAsync(MasterFolder.Error, item.Branch, plan.StatusBaseName, refusal, cancellationToken)
                 .ConfigureAwait(false);

@@ -27,12 +27,12 @@ public sealed partial class OutboundEngine
 
     private sealed class CoreTerminalSets
     {
-        public HashSet<AxisState> Delivery { get; } = [AxisState.Delivered, AxisState.Failed];
+        public HashSet<AxisState> Delivery { get; } = [AxisState.Delivered, AxisState.DeliveryError];
 
         public HashSet<AxisState> Tdd { get; } =
         [
-            AxisState.Confirmed, AxisState.Skipped, AxisState.NotRequired, AxisState.Unmatched, AxisState.Refused,
-            AxisState.Error,
+            AxisState.Confirmed, AxisState.Withdrawn, AxisState.NotRequired, AxisState.Superseded, AxisState.RejectedByFs,
+            AxisState.NotFiled,
         ];
     }
 
@@ -235,7 +235,7 @@ public sealed partial class OutboundEngine
                         .ConfigureAwait(false);
                     return false;
 
-                case ErrorClass.Redelivery when expiredRetries++ == 0:
+                case ErrorClass.CursorInvalid when expiredRetries++ == 0:
                     // SCHEMA.md §4.8: an expired changes cursor resets to empty
                     // once, and the tracked set is rescanned by the envelope
                     // sweep rather than by paging history.
@@ -356,7 +356,7 @@ public sealed partial class OutboundEngine
         Dictionary<(long, Axis), AxisProgress?> progress = [];
         foreach ((OutboundItemRow row, _, _) in observations)
         {
-            foreach (Axis axis in new[] { Axis.Readiness, Axis.Delivery, Axis.Tdd })
+            foreach (Axis axis in new[] { Axis.Validation, Axis.Delivery, Axis.Tdd })
             {
                 if (!progress.ContainsKey((row.Id, axis)))
                 {
@@ -466,6 +466,6 @@ public sealed partial class OutboundEngine
 
     private static string? BreakerCode(EnvelopeSnapshot snapshot)
         => new[] { snapshot.Validation, snapshot.Identifiers, snapshot.DuplicateCheck, snapshot.PeppolDelivery, snapshot.Mls }
-            .Select(p => p is { Status: PhaseStatus.Rejected, Detail: { } code } && ErrorClassifier.TripsIdentityBreaker(code) ? code : null)
+            .Select(p => p is { Status: PhaseStatus.Failed, Detail: { } code } && ErrorClassifier.TripsIdentityBreaker(code) ? code : null)
             .FirstOrDefault(c => c is not null);
 }

@@ -7,6 +7,7 @@ using Lanmedor.FileContract;
 using Lanmedor.Queue;
 using Lanmedor.Queue.Model;
 using Lanmedor.Queue.Repositories;
+using AxisState = Lanmedor.Core.Domain.AxisState;
 
 namespace Lanmedor.Engine.Outbound;
 

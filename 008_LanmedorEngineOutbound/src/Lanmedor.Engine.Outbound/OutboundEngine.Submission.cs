@@ -234,13 +234,13 @@ public sealed partial class OutboundEngine
 
         switch (_retry.Decide(cls, row.TransientAttempts, result.RetryAfter))
         {
-            case RetryDecision { Action: RetryAction.Retry } retry:
+            case RetryDecision { Action: RetryAction.RetryLater } retry:
                 await RecordTransientAsync(row, retry, classification.Code ?? TransientFallbackCode, cancellationToken)
                     .ConfigureAwait(false);
 
                 break;
 
-            case RetryDecision { Action: RetryAction.Exhaust } exhaust:
+            case RetryDecision { Action: RetryAction.MoveToError } exhaust:
             {
                 string code = exhaust.ReasonCode ?? classification.Code!;
                 await FailAsync(row, code, cancellationToken, exhaust.TransientAttempts).ConfigureAwait(false);
@@ -252,7 +252,7 @@ public sealed partial class OutboundEngine
                 break;
             }
 
-            case RetryDecision { Action: RetryAction.PauseAndReset }:
+            case RetryDecision { Action: RetryAction.PauseCompany }:
             {
                 string pauseCode = ConfigurationCode(result);
                 await PauseLaneAsync(company.CompanyId, pauseCode, "submit", cancellationToken).ConfigureAwait(false);
@@ -281,7 +281,7 @@ public sealed partial class OutboundEngine
         {
             await OutboundItemRepository.RecordRetryPendingAsync(unitOfWork, row.Id, retry.TransientAttempts, now + retry.Delay, code,
                 now, cancellationToken).ConfigureAwait(false);
-            await EmitIfChangedAsync(unitOfWork, row, current, new AxisObservation(Axis.Submit, AxisState.Retrying, code),
+            await EmitIfChangedAsync(unitOfWork, row, current, new AxisObservation(Axis.Submit, AxisState.RetryPending, code),
                 row.DocumentId, cancellationToken).ConfigureAwait(false);
 
             await unitOfWork.CommitAsync(cancellationToken).ConfigureAwait(false);
@@ -348,7 +348,7 @@ public sealed partial class OutboundEngine
         await using (RpQueueUnitOfWork unitOfWork = await _db.BeginAsync(cancellationToken).ConfigureAwait(false))
         {
             await OutboundItemRepository.MarkArchivedAsync(unitOfWork, row.Id, Now(), cancellationToken).ConfigureAwait(false);
-            await EmitIfChangedAsync(unitOfWork, row, current, new AxisObservation(Axis.Submit, AxisState.Accepted),
+            await EmitIfChangedAsync(unitOfWork, row, current, new AxisObservation(Axis.Submit, AxisState.AcceptedByBelberia),
                 row.DocumentId, cancellationToken).ConfigureAwait(false);
 
             await unitOfWork.CommitAsync(cancellationToken).ConfigureAwait(false);
