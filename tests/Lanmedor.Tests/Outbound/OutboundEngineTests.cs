@@ -43,4 +43,23 @@ public sealed class OutboundEngineTests
             "2024/PU/2020123456/INV-1__Tdd__000002.status.json")));
         Assert.Equal(OutboundTrackingEnd.Terminal, (await fx.RowAsync()).TrackingEnd);
     }
+
+    [Fact]
+    public async Task A_document_that_fails_the_checks_ends_in_ERROR_with_its_status_file_and_is_never_sent()
+    {
+        await using var server = await RpServerHost.StartAsync();
+        await using var fx = await OutboundEngineFixture.StartAsync(server);
+        fx.Drop("INV-2.xml", FileContractFixture.Invoice("INV-2"));
+        fx.Drop("INV-2.manifest.json", FileContractFixture.Manifest("INV-2.xml", sha: new string('0', 64)));
+
+        await fx.Engine.StartAsync(None);
+        await fx.SettleAsync();
+
+        Assert.Equal(["2024/PU/2020123456/INV-2.manifest.json", "2024/PU/2020123456/INV-2.xml",
+            "2024/PU/2020123456/INV-2__Transfer__000001.status.json"], fx.Files(MasterFolder.Error));
+        Assert.Contains("\"xml_sha256_mismatch\"", File.ReadAllText(Path.Join(fx.Layout.MasterDirectory(MasterFolder.Error),
+            "2024/PU/2020123456/INV-2__Transfer__000001.status.json")));
+        Assert.Equal([], fx.Files(MasterFolder.Sent));
+        Assert.Empty((await server.Client.GetOutboundChangesAsync(fx.Caller, null, None)).Value!.Items!);
+    }
 }
