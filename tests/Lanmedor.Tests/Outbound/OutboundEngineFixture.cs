@@ -71,6 +71,15 @@ internal sealed class OutboundEngineFixture : IAsyncDisposable
         await Engine.RunRoundAsync(CancellationToken.None);
     }
 
+    /// <summary>Drops INV-1, starts the engine and runs it until the document is sent; returns the server's id.</summary>
+    public async Task<string?> SendAsync()
+    {
+        Drop("INV-1.xml", FileContractFixture.Invoice());
+        await Engine.StartAsync(CancellationToken.None);
+        await SettleAsync();
+        return (await RowAsync()).DocumentId;
+    }
+
     /// <summary>The queue row of the first queued document.</summary>
     public async Task<OutboundItemRow> RowAsync()
     {
