@@ -1,4 +1,3 @@
-using System.Net.Http.Json;
 using Lanmedor.FileContract;
 using Lanmedor.Queue.Model;
 using Lanmedor.Tests.FileContract;
