@@ -97,7 +97,7 @@ internal sealed class TrayShell
         if (fault is OperationCanceledException && _lifetime.IsCancellationRequested)
             return; // shutdown's own unwind is not a fault
         Trace.TraceError("Resident Agent tray: a handler failed with {0}", fault.GetType().Name);
-        _notify.Show(AppName, Pick(TrayFault.Describe(fault)), StatusTone.Critical);
+        _notify.Show(AppName, Pick(TrayFault.Describe(fault)), StatusTone.Error);
     }
 
     /// <summary>Resolves a catalogued line for the active language (SK is first-class; every other language shows the English line).</summary>
@@ -129,8 +129,8 @@ internal sealed class TrayShell
         var toast = NotificationPresenter.Localize(notification, _culture);
         var tone = notification.Severity switch
         {
-            Lanmedor.Core.AlertSeverity.Attention => StatusTone.Warning,
-            Lanmedor.Core.AlertSeverity.Critical => StatusTone.Critical,
+            Lanmedor.Core.AlertSeverity.Warning => StatusTone.Warning,
+            Lanmedor.Core.AlertSeverity.Critical => StatusTone.Error,
             _ => StatusTone.Neutral,
         };
         _notify.Show(AppName, toast.Text, tone);

@@ -12,11 +12,3 @@ public enum TrayColour
     Red,
     Green,
 }
-
-/// How a request to open the portal ended: it was opened, or no portal URL was known.
-/// </summary>
-public enum PortalOpenOutcome
-{
-    Opened,
-    NoPortalUrl,
-}

@@ -25,11 +25,3 @@ public enum StatusTone
     Warning,
     Error,
 }
-
-/// Where the tray's access information came from.
-public enum TrayAccessSource
-{
-    Unknown,
-    LegacyService,
-    Service,
-}

@@ -27,7 +27,7 @@ public abstract class DialogViewModel : ObservableObject
     /// Closes the dialog and completes the awaiter of <see cref="IDialogService.ShowAsync"/>.
     /// </summary>
     /// <param name="result">True/false are the two ways a dialog is answered; null is dismissal.</param>
-    public void Close(bool? result)
+    public void Close(bool? result = null)
     {
         if (_completion?.TrySetResult(result) is true)
         {

@@ -68,7 +68,7 @@ public sealed class AdminBootstrapWizard : GuidedWizard
                     .ConfigureAwait(true);
                 return new GuidedStep.Show(new WizardScreen(
                     "result",
-                    WizardScreenKind.Fallback,
+                    WizardScreenKind.Result,
                     T(exit == 0 ? "Wiz_Result_Title" : "Wiz_Refused_Title"))
                 {
                     Text = ExitText(exit, Culture),

@@ -104,8 +104,8 @@ public sealed class AdministratorsWizard(ShellContext context)
             "W1_Add_Who_Title",
             T(_rpGroup is null ? "W1_Add_Who_TextNewGroup" : "W1_Add_Who_Text"),
             AccountsList,
-            approvalOnly: false,
-            allowNew: false,
+            multiSelect: false,
+            groupsOnly: false,
             null,
             account =>
             {
@@ -119,9 +119,9 @@ public sealed class AdministratorsWizard(ShellContext context)
             "W1_Remove_Who_Title",
             T("W1_Remove_Who_Text"),
             [.. (Policy.AdminGroup?.Members ?? []).Select(m => new LocalAccount(m.Sid, m.Name ?? T("Wiz_UnknownAccount"), null, LocalAccountKind.User))],
-            approvalOnly: false,
-            allowNew: false)),
-        "group" => new GuidedStep.Show(Accounts("group.which", "W1_Group_Which_Title", T("W1_Group_Which_Text"), AccountsList, approvalOnly: false, allowNew: true)),
+            multiSelect: false,
+            groupsOnly: false)),
+        "group" => new GuidedStep.Show(Accounts("group.which", "W1_Group_Which_Title", T("W1_Group_Which_Text"), AccountsList, multiSelect: false, groupsOnly: true)),
         "contact" => new GuidedStep.Show(new WizardScreen("contact", WizardScreenKind.Text, T("W1_Contact_Title"))
         {
             Text = T("W1_Contact_Text"),

@@ -331,8 +331,21 @@ public sealed class CompanyWizard
         }
 
         RefusalCode = _session.RefusalCode;
-        Step = applied ? WizardStep.Added : WizardStep.Refused;
+        Step = applied ? WizardStep.AwaitingConfirmation : WizardStep.Refused;
         return applied;
+    }
+
+    /// <summary>
+    /// Confirms the proposed change under the summary hash it was proposed with.
+    /// </summary>
+    public async Task<bool> ConfirmAsync(CancellationToken cancellationToken)
+    {
+        RequireStep(WizardStep.AwaitingConfirmation);
+
+        var result = await _session.ConfirmAsync(cancellationToken).ConfigureAwait(false);
+        RefusalCode = result.RefusalCode;
+        Step = result.SettingsVersion is not null ? WizardStep.Confirmed : WizardStep.Refused;
+        return Step == WizardStep.Confirmed;
     }
 
     /// <summary>

@@ -61,11 +61,11 @@ public sealed class FolderRightsWizard : AccessWizardBase
                 if (current.SelectedId == "create")
                 {
                     return new GuidedStep.Show(Accounts("people", "W6_People_Title", T("W6_People_Text"), AccountsList,
-                        multi: true, withCreateGroup: false, null, account => account.Kind == LocalAccountKind.User));
+                        multiSelect: true, groupsOnly: false, null, account => account.Kind == LocalAccountKind.User));
                 }
 
                 return new GuidedStep.Show(Accounts("existing", "W6_Existing_Title", T("W6_Existing_Text"), AccountsList,
-                    multi: false, withCreateGroup: true, null, null));
+                    multiSelect: false, groupsOnly: true, null, null));
             }
 
             case "existing":

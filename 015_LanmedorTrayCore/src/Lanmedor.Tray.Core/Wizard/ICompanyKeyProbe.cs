@@ -2,20 +2,6 @@ using Lanmedor.Contracts;
 
 namespace Lanmedor.Tray.Core.Wizard;
 
-// ==========================================================================
-// Probe seam
-// ==========================================================================
-
-/// One tray-side probe against the just-entered key (DECISIONS.md D143 item 2, OQ1): the same preview
-/// verb Add-a-company already uses, asked again for the wizard's own key entry — no second integration
-/// path exists for this either. Kept broad enough (`companyId` + raw key → outcome) that a future probe
-/// of the same shape does not need this interface changed again.
-/// </summary>
-public interface ICompanyKeyProbe
-{
-    Task<KeyTestOutcome> TestAsync(string companyId, string key, CompanyMode expectedMode, CancellationToken cancellationToken);
-}
-
 /// A single screen's kind in a flow (BUILD_SPEC_V2 §14.3, §14.5).
 /// </summary>
 public enum WizardScreenKind

@@ -27,7 +27,7 @@ public sealed class LeaseTakeoverWizard : AccessWizardBase
 
         return Choice("choice", "W7_Choice_Title",
             F("W7_Choice_Text", root, _owner.Host ?? T("Wiz_UnknownServer"), active),
-            recommended: "keep",
+            defaultId: "keep",
             Option("keep", "W7_Keep"),
             Option("takeOver", "W7_TakeOver"));
     }
@@ -44,7 +44,7 @@ public sealed class LeaseTakeoverWizard : AccessWizardBase
                 // Not an "info", but a Warning one: the takeover must wait for the moment the lease is genuinely free.
                 if (_owner is { TakeoverPossible: false })
                 {
-                    step = new GuidedStep.Stay(new InfoBarItem(Services.StatusTone.Warning,
+                    step = new GuidedStep.Stay(new ViewModels.Dialogs.InfoBarItem(Services.StatusTone.Warning,
                         StateFormat.Reason("lease_owner_alive", Culture)));
                     break;
                 }
@@ -95,7 +95,7 @@ public sealed class ApplyPendingRootWizard : AccessWizardBase
 
         return Choice("choice", "W8_Choice_Title",
             F("W8_Choice_Text", settings.Root ?? string.Empty, pending, queueText),
-            recommended: "now",
+            defaultId: "now",
             Option("now", "W8_Now"),
             Option("wait", "W8_Wait"));
     }

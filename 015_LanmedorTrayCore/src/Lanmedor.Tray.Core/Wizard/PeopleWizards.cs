@@ -120,7 +120,7 @@ public sealed class CompanyAccessWizard : AccessWizardBase
         HashSet<string> existing = _working.TryGetValue(companyId, out (HashSet<string> Viewers, HashSet<string> Managers) work)
             ? work.Viewers.Concat(work.Managers).ToHashSet(StringComparer.Ordinal)
             : [];
-        WizardScreen screen = Accounts("assign.people", "W2_People_Title", F("W2_People_Text", companyId), AccountsList, multi: true, viewers: false, chosen: existing);
+        WizardScreen screen = Accounts("assign.people", "W2_People_Title", F("W2_People_Text", companyId), AccountsList, multiSelect: true, groupsOnly: false, preselected: existing);
         _ticked[screen] = existing;
         return screen;
     }

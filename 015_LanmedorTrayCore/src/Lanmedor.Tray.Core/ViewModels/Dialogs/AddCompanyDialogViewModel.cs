@@ -307,7 +307,7 @@ public sealed class AddCompanyDialogViewModel : DialogViewModel
                 // A key the live lane refuses as a mode mismatch may be a sandbox key: probe the
                 // test lane and adopt it — identity, lanes and export path follow the proven mode.
                 wizard = CompanyWizard.ForNewCompany(_session, _session);
-                accepted = await wizard.TestKeyAsync(key, CompanyMode.Test, _context.Faults.Lifetime).ConfigureAwait(true);
+                accepted = await wizard.TestKeyAsync(key, CompanyMode.Sandbox, _context.Faults.Lifetime).ConfigureAwait(true);
             }
 
             if (!accepted)
@@ -376,7 +376,7 @@ public sealed class AddCompanyDialogViewModel : DialogViewModel
         List<string> lines =
         [
             UiStrings.Setup.Format("Add_KeyCompany", _culture, tenantName, wizard.CompanyId),
-            UiStrings.Setup.Get(wizard.SelectedMode == CompanyMode.Test
+            UiStrings.Setup.Get(wizard.SelectedMode == CompanyMode.Sandbox
                 ? "Add_KeySandbox" : "Add_KeyLive", _culture)
                 + " · "
                 + (wizard.PrefilledExpiresAtUtc is { } at
@@ -386,7 +386,7 @@ public sealed class AddCompanyDialogViewModel : DialogViewModel
         ];
         lines.AddRange(wizard.LaneWarnings.Select(LaneWarningText));
         return new InfoBarItem(
-            wizard.LaneWarnings.Count > 0 ? StatusTone.Warning : StatusTone.Success,
+            wizard.LaneWarnings.Count > 0 ? StatusTone.Warning : StatusTone.Ok,
             UiStrings.Setup.Get("Add_KeyValid", _culture),
             string.Join(Environment.NewLine, lines));
     }
@@ -691,7 +691,7 @@ public sealed class AddCompanyDialogViewModel : DialogViewModel
                     _culture, tenantName, CompanyId ?? dash)),
             new ReviewRow(UiStrings.Setup.Get("Review_Mode", _culture),
                 UiStrings.Setup.Get(
-                    KeyMode == CompanyMode.Test ? "Review_ModeSandbox" : "Review_ModeLive",
+                    KeyMode == CompanyMode.Sandbox ? "Review_ModeSandbox" : "Review_ModeLive",
                     _culture)),
             new ReviewRow(UiStrings.Setup.Get("Review_Agendas", _culture),
                 modules.Length == 0 ? dash : modules),

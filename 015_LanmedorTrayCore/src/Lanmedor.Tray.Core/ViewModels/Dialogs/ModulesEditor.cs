@@ -41,7 +41,7 @@ public sealed class ModuleRowViewModel : ObservableObject
     public string DicAccessibleName { get; }
 
     /// <summary>Whether the module receives routed documents, so a routing rule may name it.</summary>
-    public bool IsInbound { get => Module is ModuleId.DaneEwidencja or ModuleId.EwidencjaDefinicja; }
+    public bool IsInbound { get => Module is ModuleId.PU or ModuleId.JU; }
 
     public bool IsSelected
     {

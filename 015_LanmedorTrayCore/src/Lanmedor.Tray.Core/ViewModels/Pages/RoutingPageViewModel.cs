@@ -131,7 +131,7 @@ public sealed class RoutingPageViewModel : ServiceSettingsPageViewModel
         _draftRoot = string.Equals(resolved.Path, basis, StringComparison.Ordinal)
             ? null
             : resolved.Path;
-        RootConversionNote = resolved.MappedDrive is { } drive
+        RootConversionNote = resolved.MappedFrom is { } drive
             ? UiStrings.Setup.Format("Root_MappedConverted_Text", Context.Culture, drive, resolved.Path)
             : null;
 

@@ -370,7 +370,7 @@ public sealed class SettingsPageViewModel : ServiceSettingsPageViewModel
         }
 
         _personalPending = true;
-        SavePersonalCommand.Execute();
+        SavePersonalCommand.Execute(null);
     }
 
     private async Task SavePersonalAsync(CancellationToken cancellationToken)

@@ -54,12 +54,12 @@ public sealed class OwnerCheckWizard : AccessWizardBase
                 Propose(company, OutboundOwnerCheck.Off, null),
             "mode" => new GuidedStep.Show(Accounts("owners", "W3_Owners_Title", T("W3_Owners_Text"),
                 AccountsList,
-                multi: true, manageable: false,
-                preselect: EntryOf(company)?.OutboundOwners is { Count: > 0 } owners
+                multiSelect: true, groupsOnly: false,
+                preselected: EntryOf(company)?.OutboundOwners is { Count: > 0 } owners
                     ? owners
                     : (EntryOf(company)?.Viewers ?? []).Concat(EntryOf(company)?.Managers ?? []),
                 // Prüfung braucht Menschen: nur Benutzerkonten sind wählbar.
-                eligible: static a => a.Kind == LocalAccountKind.User)),
+                include: static a => a.Kind == LocalAccountKind.User)),
             "owners" => Propose(company,
                 History.Last(static s => s.Id == "mode").SelectedId == "enforce" ? OutboundOwnerCheck.Enforce : OutboundOwnerCheck.Warn,
                 [.. current.Picker?.Picked.Select(static p => p.Sid) ?? []]),

@@ -199,8 +199,8 @@ public sealed class CompaniesPageViewModel : PageViewModel
 
     private void OnStateChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName == nameof(ShellState.State)
-            || e.PropertyName == nameof(ShellState.Settings))
+        if (e.PropertyName == nameof(ServiceStateSource.State)
+            || e.PropertyName == nameof(ServiceStateSource.Settings))
         {
             Rebuild();
         }

@@ -32,7 +32,7 @@ public sealed class AgendaRowViewModel : ObservableObject
         Module = module;
         _changed = changed;
         IsFound = found is not null;
-        IsInbound = found?.InboundCapable ?? (module is ModuleId.Ipc or ModuleId.Mail);
+        IsInbound = found?.InboundCapable ?? (module is ModuleId.PU or ModuleId.JU);
         Name = AgendaNames.Name(module, culture);
         Detail = found is null
             ? UiStrings.Setup.Get("Found_NotFound", culture)

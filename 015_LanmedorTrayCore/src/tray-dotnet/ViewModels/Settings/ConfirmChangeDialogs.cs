@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Threading;
 using System.Threading.Tasks;
-using Lanmedor.Contracts.ConfigLib;
 using Lanmedor.Contracts.Settings;
 using Lanmedor.Ipc;
 using Lanmedor.Settings;

@@ -153,7 +153,7 @@ public sealed class SetupWizardDialogViewModel : DialogViewModel
             : pick.Path;
         // Resolution has already happened: the service receives a UNC path,
         // never a letter this session owns.
-        var mapped = pick.MappedDrive;
+        var mapped = pick.MappedFrom;
         Message = mapped is null
             ? null
             : new InfoBarItem(StatusTone.Neutral,
@@ -170,7 +170,7 @@ public sealed class SetupWizardDialogViewModel : DialogViewModel
                 string.Join(", ", c.Branches.Select(b => b.Module).Distinct()
                     .Select(m => AgendaNames.Name(m, _culture))),
                 Overview.StateFormat.Mode(c.Mode, _culture)),
-            c.Mode == Lanmedor.Contracts.CompanyMode.HodTrack)),
+            c.Mode == Lanmedor.Contracts.CompanyMode.Sandbox)),
     ];
 
     public bool HasCompanies => Settings?.Companies is { Count: > 0 };
@@ -430,7 +430,7 @@ public sealed class SetupWizardDialogViewModel : DialogViewModel
 
     private void OnStateChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName != nameof(TrayState.Settings)) return;
+        if (e.PropertyName != nameof(ServiceStateSource.Settings)) return;
         RaiseSettings();
         FollowSettings();
     }

@@ -33,7 +33,7 @@ public sealed class ChangeSession(ISettingsChangeClient client)
 	public bool Adopt(ResetBreakerResult result)
 	{
 		ArgumentNullException.ThrowIfNull(result);
-		if (State != ChangeSessionState.Idle)
+		if (State != ChangeSessionState.NotProposed)
 			throw new InvalidOperationException("Only a session with no proposal yet can adopt one.");
 		var proposal = result.Proposal;
 		if (proposal is null)
@@ -85,7 +85,7 @@ public sealed class ChangeSession(ISettingsChangeClient client)
 		{
 			_proposal = null;
 			RefusalCode = result.RefusalCode;
-			Errors = result.Errors;
+			Errors = result.Errors ?? [];
 			State = ChangeSessionState.Refused;
 			return false;
 		}

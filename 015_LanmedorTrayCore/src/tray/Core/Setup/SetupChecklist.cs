@@ -39,7 +39,7 @@ public static class SetupChecklist
 		// re-evaluation close that hole; forgetting all keys drops both facts at once.
 		var hasPassedConnectionCheck = hasRoot && hasCompanies
 			&& (ConnectionCheckGate.Passed(lastCheck)
-				|| status.Kind is TrayStatusKind.ConnectionCheckRequired or TrayStatusKind.Up);
+				|| status.Kind is TrayStatusKind.SelfCheckPending or TrayStatusKind.Ok);
 
 		// Positive facts only, so the already-ratified recovery branches remain structural
 		// Current items (lexically ordered): no root = Root, no companies = Companies, and

@@ -1,6 +1,5 @@
 using Lanmedor.Contracts.Settings;
 using Lanmedor.Ipc;
-using Lanmedor.Tray.Core.Model;
 using Lanmedor.Tray.Core.Mvvm;
 using Lanmedor.Tray.Core.Presenters;
 using Lanmedor.Tray.Core.Services;
@@ -108,7 +107,7 @@ namespace Lanmedor.Tray.Core.ViewModels.Pages
 
         private void OnStateChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            if (e.PropertyName != nameof(TrayState.Settings))
+            if (e.PropertyName != nameof(ServiceStateSource.Settings))
                 return;
             OnPropertyChanged(nameof(ServerText));
             OnPropertyChanged(nameof(PortalText));
@@ -268,8 +267,8 @@ namespace Lanmedor.Tray.Core.ViewModels.Pages
 
         private void OnStateChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            if (e.PropertyName is nameof(TrayState.Access) or nameof(TrayState.State)
-                or nameof(TrayState.Settings) or nameof(TrayState.Status))
+            if (e.PropertyName is nameof(ServiceStateSource.Access) or nameof(ServiceStateSource.State)
+                or nameof(ServiceStateSource.Settings) or nameof(ServiceStateSource.Status))
             {
                 OnPropertyChanged(nameof(CanManage));
                 OnPropertyChanged(nameof(ShowAskAdmin));

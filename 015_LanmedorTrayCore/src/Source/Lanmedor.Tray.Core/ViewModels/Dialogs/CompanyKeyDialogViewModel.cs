@@ -67,7 +67,7 @@ namespace Lanmedor.Tray.Core.ViewModels.Dialogs
 
             SaveCommand = new AsyncRelayCommand(
                 SaveAsync,
-                onFault: context.Faults,
+                faults: context.Faults,
                 canExecute: () => IsChange && _tested && !IsBusy);
             CloseCommand = new RelayCommand(() => Close(), () => !IsBusy);
         }
@@ -183,7 +183,7 @@ namespace Lanmedor.Tray.Core.ViewModels.Dialogs
                           string.Join(Environment.NewLine,
                               warnings.Select(c => StateFormat.Reason(c, _culture)));
                     Result = new InfoBarItem(
-                        warnings.Count == 0 ? StatusTone.Success : StatusTone.Warning,
+                        warnings.Count == 0 ? StatusTone.Ok : StatusTone.Warning,
                         UiStrings.PagesB.Get("Wizard_KeyValid", _culture), detail);
                 }
                 catch (Exception ex) when (StateFormat.Fault(ex, _culture) is { } reason)

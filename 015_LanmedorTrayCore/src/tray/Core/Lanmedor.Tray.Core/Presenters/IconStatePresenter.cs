@@ -1,6 +1,6 @@
 namespace Lanmedor.Tray.Core.Presenters;
 
-using Lanmedor.Core.Disk;
+using DiskLevel = Lanmedor.Core.Disk.DiskLevel;
 using Lanmedor.Contracts;
 using Lanmedor.Ipc;
 
@@ -29,7 +29,7 @@ public static class IconStatePresenter
             }
         }
 
-        var testMode = state.Companies.Any(static c => c.Mode == CompanyMode.TestMode);
+        var testMode = state.Companies.Any(static c => c.Mode == CompanyMode.Sandbox);
         return new IconState(level, testMode);
     }
 

@@ -45,7 +45,7 @@ public static class PortalLauncher
     {
         ArgumentNullException.ThrowIfNull(settings);
         ArgumentNullException.ThrowIfNull(launcher);
-        SettingsSnapshot snapshot = await settings.GetSettingsAsync(cancellationToken).ConfigureAwait(false);
+        Lanmedor.Ipc.GetSettingsResult snapshot = await settings.GetSettingsAsync(cancellationToken).ConfigureAwait(false);
         Uri? target = PortalLinkBuilder.Build(snapshot.Settings.Server);
         if (target is null)
         {

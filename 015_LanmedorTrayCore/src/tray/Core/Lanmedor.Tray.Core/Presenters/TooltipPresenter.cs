@@ -24,7 +24,7 @@ public static class TooltipPresenter
         ArgumentNullException.ThrowIfNull(state);
         var companies = state.Companies;
         var paused = companies.Count(static c => c.OutboundPaused || c.InboundPaused);
-        var testMode = companies.Count(static c => c.Mode == CompanyMode.TestMode);
+        var testMode = companies.Count(static c => c.Mode == CompanyMode.Sandbox);
         return new TooltipCounts(companies.Count, companies.Count - paused, paused, testMode);
     }
 }

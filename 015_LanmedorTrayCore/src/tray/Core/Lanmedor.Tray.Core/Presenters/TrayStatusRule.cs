@@ -1,6 +1,7 @@
 namespace Lanmedor.Tray.Core.Presenters;
 
 using Lanmedor.Contracts;
+using DiskLevel = Lanmedor.Core.Disk.DiskLevel;
 using Lanmedor.Contracts.Settings;
 using Lanmedor.Core;
 using Lanmedor.Ipc;

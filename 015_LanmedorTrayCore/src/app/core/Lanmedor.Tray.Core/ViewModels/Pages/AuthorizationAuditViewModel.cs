@@ -113,7 +113,7 @@ public sealed class AuthorizationAuditViewModel : DialogViewModel
         catch (Exception exception) when (exception is IOException or TimeoutException or IpcRefusedException)
         {
             Message = new InfoBarItem(
-                StatusTone.Critical,
+                StatusTone.Error,
                 Get("Wiz_Unreachable_Title"),
                 exception is IpcRefusedException refused
                     ? StateFormat.Reason(refused.Error.Code, _culture)
@@ -156,7 +156,7 @@ public sealed class AuthorizationAuditViewModel : DialogViewModel
         var text = UiStrings.Wizards.Format("W9_Line_Invariant", _culture, time, who, action, verdict);
         if (entry.Count > 1) text += " " + UiStrings.Wizards.Format("W9_Times_Invariant", _culture, entry.Count);
 
-        return new AuditLineViewModel(text, allowed ? StatusTone.Ok : StatusTone.Caution);
+        return new AuditLineViewModel(text, allowed ? StatusTone.Ok : StatusTone.Warning);
     }
 
     private string Get(string key) => UiStrings.Wizards.Get(key, _culture);

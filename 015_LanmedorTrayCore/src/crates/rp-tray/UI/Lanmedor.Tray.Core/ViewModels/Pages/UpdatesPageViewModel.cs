@@ -235,7 +235,7 @@ public sealed class UpdatesPageViewModel : ServiceSettingsPageViewModel
 
     private void OnStateChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName == nameof(ShellState.State))
+        if (e.PropertyName == nameof(ServiceStateSource.State))
         {
             OnPropertyChanged(nameof(IsUpdatePending));
             OnPropertyChanged(nameof(HasNoPendingUpdate));

@@ -49,8 +49,6 @@ public sealed class OverviewPageViewModel : PageViewModel
             var chipKey = StatusPresenter.Chip(state.Status).Key;
             switch (state.Status)
             {
-                case ServiceStatusKind.NotInstalled:
-                    return UiStrings.Shell.Get(chipKey, culture);
                 case ServiceStatusKind.Unreachable:
                     return state.HealthReasonCode is null ? UiStrings.Tray.Get("ServiceUnreachable", culture) : UiStrings.Shell.Get(chipKey, culture) + " · " + StateFormat.Reason(state.HealthReasonCode, culture);
             }
@@ -204,7 +202,7 @@ public sealed class OverviewPageViewModel : PageViewModel
                 var coverage = settings is null || settings.Branches.Count == 0
                     ? StateFormat.Dash(culture)
                     : UiStrings.PagesB.Format("Overview_CompanyDetail", culture, string.Join(", ", settings.Branches.Select(b => b.Dic).Distinct(StringComparer.Ordinal)), string.Join(", ", settings.Branches.Select(b => b.Module).Distinct().Select(m => Lanmedor.Tray.Core.ViewModels.Dialogs.AgendaNames.Name(m, culture))));
-                return new OverviewCompanyRow(lane.CompanyId, StateFormat.Mode(lane.Mode, culture), lane.Mode == CompanyMode.Test, coverage, new(UiStrings.PagesB.Get(lane.OutboundPaused ? "Overview_OutboundPaused" : "Overview_OutboundRunning", culture), lane.OutboundPaused ? StatusTone.Error : StatusTone.Ok), new(UiStrings.PagesB.Get(lane.InboundPaused ? "Overview_InboundPaused" : "Overview_InboundRunning", culture), lane.InboundPaused ? StatusTone.Error : StatusTone.Ok));
+                return new OverviewCompanyRow(lane.CompanyId, StateFormat.Mode(lane.Mode, culture), lane.Mode == CompanyMode.Sandbox, coverage, new(UiStrings.PagesB.Get(lane.OutboundPaused ? "Overview_OutboundPaused" : "Overview_OutboundRunning", culture), lane.OutboundPaused ? StatusTone.Error : StatusTone.Ok), new(UiStrings.PagesB.Get(lane.InboundPaused ? "Overview_InboundPaused" : "Overview_InboundRunning", culture), lane.InboundPaused ? StatusTone.Error : StatusTone.Ok));
             }));
             return rows;
         }
@@ -222,7 +220,7 @@ public sealed class OverviewPageViewModel : PageViewModel
     public async Task ResumeAsync(string companyId, CancellationToken cancellationToken)
     {
         await using var session = Context.Sessions.Open();
-        var result = await session.ResetBreakerAsync(companyId, cancellationToken).ConfigureAwait(true);
+        var result = await ChangeConfirmation.ResetBreakerAsync(Context, session, companyId, cancellationToken).ConfigureAwait(true);
         if (result.Outcome == ResetBreakerOutcome.Reset)
         {
             Message = new(StatusTone.Ok, UiStrings.PagesB.Get("Overview_Resumed", Context.Culture), null, UiText.RefreshNowKey, cancellationToken => Context.State.RefreshAsync(cancellationToken));
@@ -235,7 +233,7 @@ public sealed class OverviewPageViewModel : PageViewModel
     private OverviewNotice PauseNotice(CompanyLaneSnapshot lane)
     {
         var culture = Context.Culture;
-        var scope = lane.OutboundPaused, other = lane.InboundPaused;
+        bool scope = lane.OutboundPaused, other = lane.InboundPaused;
         var message = UiStrings.PagesB.Format(scope && other ? "Overview_PausedBoth" : scope ? "Overview_PausedOutbound" : "Overview_PausedInbound", culture, lane.CompanyId);
         var detail = UiStrings.PagesB.Format(lane.BreakerTripped == false ? "Overview_PausedKeyHint" : "Overview_PausedResumeHint", culture, StateFormat.Reason(lane.PauseCode, culture));
         return lane.BreakerTripped == false
@@ -256,7 +254,7 @@ public sealed class OverviewPageViewModel : PageViewModel
             {
                 var reason = StateFormat.Reason(n.Code, culture);
                 var message = n.CompanyId is { } companyId ? UiStrings.PagesB.Format("Overview_CompanyNotice", culture, companyId, reason) : reason;
-                var tone = n.Severity switch { AlertSeverity.Action => StatusTone.Error, AlertSeverity.Warning => StatusTone.Warning, _ => StatusTone.Neutral };
+                var tone = n.Severity switch { AlertSeverity.Error => StatusTone.Error, AlertSeverity.Warning => StatusTone.Warning, _ => StatusTone.Neutral };
                 return new OverviewNotice(tone, message, null, null, null, new RelayCommand(() => DismissNotice(n))) { CompanyId = n.CompanyId, Code = n.Code };
             });
     }
