@@ -14,8 +14,10 @@ namespace Lanmedor.Tests.Ipc;
 /// </summary>
 internal sealed class IpcHarness : IAsyncDisposable
 {
-    public IpcHarness(ICallerIdentityProvider? identity = null, string? accessPolicy = null)
+    public IpcHarness(ICallerIdentityProvider? identity = null, string? accessPolicy = null, Func<IpcHarness, IAccessAdministration>? administration = null)
     {
+        Settings = new SettingsFixture(Engine.ClearBreakerAsync);
+        Engine.Service = Settings.Service;
         var config = Path.Join(Settings.DataRoot, "config");
         Policy = new AccessPolicyStore(Settings.Files, config, Settings.Time);
         if (accessPolicy is not null)
@@ -27,13 +29,13 @@ internal sealed class IpcHarness : IAsyncDisposable
         var access = new IpcAccessControl(new AccessPolicyAuthorization(Policy, SingleUserHostSessionModel.Instance), Audit);
         Handler = new SettingsIpcHandler(Settings.Service, Settings.Log, Settings.Files, Settings.Time);
         Server = new IpcServer(NeutralPipeSecurityFactory.Instance, identity ?? NeutralCallerIdentityProvider.Instance, Handler,
-            Engine, Engine, Engine, Engine, Engine, Engine, access, PipeName);
+            Engine, Engine, Engine, Engine, Engine, Engine, access, PipeName, administration: administration?.Invoke(this));
         Server.Start();
     }
 
     public string PipeName { get; } = "rp-test-" + Guid.NewGuid().ToString("N")[..12];
 
-    public SettingsFixture Settings { get; } = new();
+    public SettingsFixture Settings { get; }
 
     public AccessPolicyStore Policy { get; }
 
@@ -58,7 +60,22 @@ internal sealed class IpcHarness : IAsyncDisposable
     /// <summary>Stands where the engine's state, key test, breaker, update, diagnostics and notifier sit.</summary>
     internal sealed class EngineDouble : IRpStateProvider, ICompanyKeyTester, ICompanyBreakerControl, IUpdatePostponeControl, IRpDiagnostics, IRpNotificationSource
     {
+        /// <summary>The DIČ every tested key belongs to.</summary>
+        public const string KeyDic = "2020123456";
+
         public event EventHandler<IpcNotification>? NotificationRaised;
+
+        public SettingsChangeService? Service { get; set; }
+
+        public GetStateResult State { get; set; } = new(DateTimeOffset.UnixEpoch, [], DiskLevel.Warning, UpdatePending: true);
+
+        public List<string> BreakersReset { get; } = [];
+
+        public Task<string?> ClearBreakerAsync(string companyId, CancellationToken cancellationToken)
+        {
+            BreakersReset.Add(companyId);
+            return Task.FromResult<string?>(null);
+        }
 
         public List<IpcNotification> Replay { get; } = [];
 
@@ -66,8 +83,7 @@ internal sealed class IpcHarness : IAsyncDisposable
 
         public IReadOnlyList<IpcNotification> GetReplaySnapshot() => [.. Replay];
 
-        public Task<GetStateResult> GetStateAsync(CancellationToken cancellationToken)
-            => Task.FromResult(new GetStateResult(DateTimeOffset.UnixEpoch, [], DiskLevel.Warning, UpdatePending: true));
+        public Task<GetStateResult> GetStateAsync(CancellationToken cancellationToken) => Task.FromResult(State);
 
         public Task<RunConnectionCheckResult> RunConnectionCheckAsync(RunConnectionCheckRequest request, CancellationToken cancellationToken)
             => Task.FromResult(new RunConnectionCheckResult(
@@ -77,13 +93,20 @@ internal sealed class IpcHarness : IAsyncDisposable
                 new(ConnectionCheckCodes.KeyValid, ConnectionCheckStatus.Failed, "C2", "key_missing", null),
             ]));
 
-        public Task<TestCompanyKeyResult> TestAsync(TestCompanyKeyRequest request, CancellationToken cancellationToken) => throw new NotSupportedException();
+        public Task<TestCompanyKeyResult> TestAsync(TestCompanyKeyRequest request, CancellationToken cancellationToken)
+            => Task.FromResult(new TestCompanyKeyResult(true, null, request.ExpectedMode,
+                new KeyIdentityInfo("Firma s.r.o.", KeyDic, ["0245:" + KeyDic], null), []));
 
-        public Task<ResetBreakerResult> ResetAsync(string companyId, ChangeActor proposer, CancellationToken cancellationToken) => throw new NotSupportedException();
+        public Task<ResetBreakerResult> ResetAsync(string companyId, ChangeActor proposer, CancellationToken cancellationToken)
+        {
+            var proposed = Service!.ProposeBreakerReset(companyId, proposer);
+            return Task.FromResult(new ResetBreakerResult(proposed.Proposal, proposed.RefusalCode));
+        }
 
         public Task<PostponeUpdateResult> PostponeAsync(CancellationToken cancellationToken) => throw new NotSupportedException();
 
-        public Task<DiscoverBranchesResult> DiscoverBranchesAsync(DiscoverBranchesRequest request, CancellationToken cancellationToken) => throw new NotSupportedException();
+        public Task<DiscoverBranchesResult> DiscoverBranchesAsync(DiscoverBranchesRequest request, CancellationToken cancellationToken)
+            => Task.FromResult(new DiscoverBranchesResult(true, true, [new DiscoveredBranch(Lanmedor.Contracts.ModuleId.PU, 2, true)]));
     }
 
     /// <summary>A caller identity fixed by the test; none at all when the principal is null.</summary>

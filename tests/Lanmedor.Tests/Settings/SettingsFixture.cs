@@ -13,14 +13,14 @@ internal sealed class SettingsFixture : IDisposable
 
     public static readonly ChangeActor Anna = new(@"PC\anna", "PC", "S-1-5-21-1-2-3-1001") { ManagesInstallation = true };
 
-    public SettingsFixture()
+    public SettingsFixture(Func<string, CancellationToken, Task<string?>>? breakerReset = null)
     {
         DataRoot = Directory.CreateTempSubdirectory("rp-settings-").FullName;
         // The engine creates its directories at start.
         Directory.CreateDirectory(Path.Join(DataRoot, "config"));
         Store = new SettingsStore(Files, Path.Join(DataRoot, "config"), SettingsValidationOptions.Production);
         Log = new ChangeLog(Files, Path.Join(DataRoot, "changelog"));
-        Service = new SettingsChangeService(Valid(), Store, Log, Secrets, Time);
+        Service = new SettingsChangeService(Valid(), Store, Log, Secrets, Time, breakerReset: breakerReset);
     }
 
     public string DataRoot { get; }

@@ -222,7 +222,7 @@ public abstract class GuidedWizard : DialogViewModel
         var result = await propose.Call(Client, cancellationToken).ConfigureAwait(true);
         if (result.Proposal is not { } proposal)
         {
-            var code = result.RefusalCode ?? (result.Errors.Count > 0 ? result.Errors[0].Code : "ipc_internal_error");
+            var code = result.RefusalCode ?? (result.Errors is { Count: > 0 } ? result.Errors[0].Code : "ipc_internal_error");
             // Someone else's change came first, so the proposal these answers were about no longer fits:
             // start over against what the service says now.
             if (code == "access_change_conflict")
