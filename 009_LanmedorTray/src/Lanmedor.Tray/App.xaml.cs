@@ -41,11 +41,11 @@ namespace Lanmedor.Tray
                 ApplyCulture(culture);
 
                 TrayLaunchMode launch = TrayLaunch.Parse(System.Environment.GetCommandLineArgs()[1..]);
-                if (launch == TrayLaunchMode.Login)
+                if (launch == TrayLaunchMode.Autostart)
                 {
                     // Connect only on the login path: the helper decides whether a login launch continues.
                     (bool? helperAutostart, int? loginTimeoutSeconds) = await AutostartAccess.QueryAsync(AskCapabilitiesAsync, TimeProvider.System, CancellationToken.None).ConfigureAwait(true);
-                    if (AutostartGate.Decide(launch, false, helperAutostart, loginTimeoutSeconds) == AutostartDecision.Quit)
+                    if (AutostartGate.Decide(launch, false, helperAutostart, loginTimeoutSeconds) == AutostartDecision.ExitSilently)
                     {
                         Shutdown();
                         return;

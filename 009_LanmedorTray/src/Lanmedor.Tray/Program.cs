@@ -23,12 +23,12 @@ static partial class Program
 
         // A login launch of a user who opted out of autostart ends here, before any window exists.
         TrayLaunchMode launch = TrayLaunch.Parse(args);
-        if (launch == TrayLaunchMode.Login && AutostartGate.Decide(launch, RegistryPersonalSettingsStore.IsOptedOut(), null, null) == AutostartDecision.Quit)
+        if (launch == TrayLaunchMode.Autostart && AutostartGate.Decide(launch, RegistryPersonalSettingsStore.IsOptedOut(), null, null) == AutostartDecision.ExitSilently)
             return 0;
 
         // Two same-user launches race here; the per-user kernel objects elect exactly one of them
         // primary and hand every other launch back to the tray that runs.
-        if (!SingleInstanceGuard.TryBecomePrimary(activateRunning: launch == TrayLaunchMode.Normal, out SingleInstanceGuard? guard))
+        if (!SingleInstanceGuard.TryBecomePrimary(activateRunning: launch == TrayLaunchMode.Interactive, out SingleInstanceGuard? guard))
             return 0;
 
         RegistryPersonalSettingsStore.MigrateRunValue();

@@ -41,6 +41,18 @@ public sealed class TrayJobTests
     }
 
     [Fact]
+    public async Task Setup_left_unfinished_is_prompted_for_once()
+    {
+        await using var tray = new TrayHarness();
+
+        await tray.State.RefreshAsync(Ct);
+        await tray.State.RefreshAsync(Ct);
+
+        Assert.Equal((TrayStatusKind.NotConfigured, true), (tray.State.Overall.Kind, (await tray.Context.FirstRun.LoadAsync(Ct)).SetupPromptShown));
+        Assert.Equal(["Setup is not finished"], tray.Toasts);
+    }
+
+    [Fact]
     public async Task The_overview_shows_a_paused_company_and_resumes_it_through_a_confirmed_reset()
     {
         await using var tray = new TrayHarness();

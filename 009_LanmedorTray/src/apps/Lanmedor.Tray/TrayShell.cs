@@ -39,7 +39,7 @@ internal sealed class TrayShell
     private readonly ServiceStateSource _state;
     private readonly ShellViewModel _shell;
     private readonly NotifyIconHost _notify;
-    private readonly FlyoutToggle _flyoutToggle = new();
+    private readonly FlyoutToggle _flyoutToggle = new(TimeProvider.System);
     private readonly TrayRelaunchGate _relaunch;
 
     private MainWindow? _main;
@@ -59,7 +59,7 @@ internal sealed class TrayShell
         _state.Start();
 
         // An explicit show request opens the window; otherwise the tray starts silent.
-        if (TrayLaunch.Parse(Environment.GetCommandLineArgs()[1..]) == TrayLaunchMode.ShowWindow)
+        if (TrayLaunch.Parse(Environment.GetCommandLineArgs()[1..]) == TrayLaunchMode.Interactive)
             ShowMainWindow();
     }
 
