@@ -118,7 +118,7 @@ internal sealed class TrayHarness : IFaultReporter, IShellHost, IToastService, I
 
         public async Task<ProposeChangeResult> ProposeAccessChangeAsync(ProposeAccessChangeRequest request, ChangeActor proposer, CancellationToken cancellationToken)
         {
-            var result = await access.ProposeAsync(request.Document, request.BaseFingerprint, request.GroupOps, request.SlovakNames, proposer, cancellationToken);
+            var result = await access.ProposeAsync(request.Document, request.BaseFingerprint, request.GroupOps ?? [], request.SlovakNames, proposer, cancellationToken);
             return new(result.Proposal, result.RefusalCode, result.Errors);
         }
 
