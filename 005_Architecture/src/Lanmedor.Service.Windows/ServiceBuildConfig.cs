@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using Lanmedor.Contracts.Frame;
 using Lanmedor.Engine;
 using Lanmedor.Service.Windows.Update;
 using Lanmedor.Update.Trust;
@@ -147,8 +148,8 @@ public sealed record ServiceBuildConfig
     {
         DataRoot = dataRoot,
         ProductVersion = ProductVersion,
-        DefaultServerUrl = DefaultServerUrl,
-        DefaultPortalUrl = DefaultPortalUrl,
+        DefaultServerUrl = DefaultServerUrl ?? HttpChannelContract.DefaultServerUrl,
+        DefaultPortalUrl = DefaultPortalUrl ?? HttpChannelContract.DefaultPortalUrl,
         AllowDevHostHttp = false,
         UpdateChannel = UpdateChannel,
         PinnedPublisher = PinnedPublisher,

@@ -158,7 +158,7 @@ public static partial class StartRefusal
             // Validated for the same reason the engine's own document is: an
             // invalid document could otherwise stop a reader from seeing a
             // refusal at all.
-            if (!ContractValidator.Validate(ContractSchema.Health, bytes).IsValid)
+            if (!ContractValidator.Validate(ContractSchema.HealthV1, bytes).IsValid)
             {
                 return;
             }

@@ -51,9 +51,9 @@ public sealed record PurgeResult(
 {
     /// <summary>Whether this is a structured refusal rather than a purge.</summary>
     public bool IsRefusal => Verdict is
-        PurgeVerdict.Busy
-        or PurgeVerdict.ServiceStopped
-        or PurgeVerdict.NoStore
-        or PurgeVerdict.CustodyPresent
-        or PurgeVerdict.AcceptancePresent;
+        PurgeVerdict.RefusedCustody
+        or PurgeVerdict.RefusedInboundUnacknowledged
+        or PurgeVerdict.RefusedStatusUnwritten
+        or PurgeVerdict.RefusedUnreadable
+        or PurgeVerdict.RefusedReparsePoint;
 }

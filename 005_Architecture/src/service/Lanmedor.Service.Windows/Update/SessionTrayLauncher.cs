@@ -68,18 +68,18 @@ public sealed partial class SessionTrayLauncher : ISessionTrayLauncher
         ArgumentException.ThrowIfNullOrWhiteSpace(expectedUserSid);
         if (sessionId < 1)
         {
-            return TrayRelaunchOutcome.Skipped;
+            return TrayRelaunchOutcome.SessionGone;
         }
         if (!File.Exists(_trayPath))
         {
-            return TrayRelaunchOutcome.SkippedTrayMissing;
+            return TrayRelaunchOutcome.TrayMissing;
         }
 
         // Only a logged-on session gets a tray.
         if (!TryReadConnectState((uint)sessionId, out var connectState) ||
             !TrayRelaunchDecision.IsLoggedOn(connectState))
         {
-            return TrayRelaunchOutcome.Skipped;
+            return TrayRelaunchOutcome.SessionGone;
         }
 
         if (!TrayLaunchNative.WTSQueryUserToken((uint)sessionId, out var userTokenHandle))
@@ -89,10 +89,10 @@ public sealed partial class SessionTrayLauncher : ISessionTrayLauncher
                 error == ErrorNoToken) // no token for one reason or another
             {
                 // Nobody is logged on at this session: never an error to page on.
-                return TrayRelaunchOutcome.Skipped;
+                return TrayRelaunchOutcome.SessionGone;
             }
             LogWin32Failure(nameof(TrayLaunchNative.WTSQueryUserToken), error);
-            return TrayRelaunchOutcome.LaunchFailed;
+            return TrayRelaunchOutcome.Failed;
         }
 
         using var userToken = new SafeAccessTokenHandle(userTokenHandle);
@@ -111,7 +111,7 @@ public sealed partial class SessionTrayLauncher : ISessionTrayLauncher
         if (!TrayLaunchNative.CreateEnvironmentBlock(out var environment, token, inherit: false))
         {
             LogWin32Failure(nameof(TrayLaunchNative.CreateEnvironmentBlock), Marshal.GetLastPInvokeError());
-            return TrayRelaunchOutcome.LaunchFailed;
+            return TrayRelaunchOutcome.Failed;
         }
 
         var commandLine = Marshal.StringToHGlobalUni(CommandLine(_trayPath));
@@ -137,7 +137,7 @@ public sealed partial class SessionTrayLauncher : ISessionTrayLauncher
                     out var process))
             {
                 LogWin32Failure(nameof(TrayLaunchNative.CreateProcessAsUser), Marshal.GetLastPInvokeError());
-                return TrayRelaunchOutcome.LaunchFailed;
+                return TrayRelaunchOutcome.Failed;
             }
 
             // The tray is deliberately left running; only its handles are closed here.

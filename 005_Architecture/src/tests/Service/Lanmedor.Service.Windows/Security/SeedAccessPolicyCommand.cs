@@ -157,7 +157,7 @@ public static partial class SeedAccessPolicyCommand
 
             var tempPath = path + ".tmp";
             await fileSystem.WriteDurableAsync(tempPath, document, cancellationToken).ConfigureAwait(false);
-            fileSystem.Move(tempPath, path, failIfExists: false);
+            fileSystem.Move(tempPath, path, overwrite: false);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
