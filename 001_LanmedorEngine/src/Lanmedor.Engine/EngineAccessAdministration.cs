@@ -76,7 +76,7 @@ internal sealed class EngineAccessAdministration : IAccessAdministration
 
     public async Task<GetAccessPolicyResult> GetAccessPolicyAsync(CancellationToken cancellationToken)
     {
-        AccessPolicySnapshot snapshot = await _access.GetPolicyAsync(cancellationToken).ConfigureAwait(false);
+        AccessPolicyView snapshot = await _access.GetPolicyAsync(cancellationToken).ConfigureAwait(false);
         return new GetAccessPolicyResult(snapshot, _autostart.IsEnabled, _multiSession);
     }
 
@@ -115,7 +115,7 @@ internal sealed class EngineAccessAdministration : IAccessAdministration
         {
             // No root yet — there is nothing to check.
             return Task.FromResult(new CheckFolderRightsResult(
-                FolderLocation.Unknown, null, null, [], []));
+                FolderLocation.None, null, null, [], []));
         }
 
         FolderLocation location = LocationOf(root);
@@ -125,7 +125,7 @@ internal sealed class EngineAccessAdministration : IAccessAdministration
             ? _access.Accounts.ResolveName(request.ErpUsersGroupSid) ?? "*" + request.ErpUsersGroupSid
             : ErpUsersPlaceholder;
         IReadOnlyList<ErpAclStep> plan = ErpAclPlan.Create(root, erpName,
-            location != FolderLocation.LocalFixed && domain is not null ? [domain!] : [],
+            location != FolderLocation.Local && domain is not null ? [domain!] : [],
             "BUILTIN\\Administrators",
             ShareOf(root) ?? string.Empty);
         return Task.FromResult(new CheckFolderRightsResult(
@@ -145,7 +145,7 @@ internal sealed class EngineAccessAdministration : IAccessAdministration
         string? root = settings.Root;
         if (root is null)
             return Refused("root_not_configured");
-        if (LocationOf(root) != FolderLocation.LocalFixed)
+        if (LocationOf(root) != FolderLocation.Local)
             return Refused("folder_fix_remote");
         if (IsProtected(root))
             return Refused("folder_fix_protected");
@@ -257,17 +257,17 @@ internal sealed class EngineAccessAdministration : IAccessAdministration
     internal FolderLocation LocationOf(string root)
     {
         if (root.StartsWith(@"\\", StringComparison.Ordinal) || root.StartsWith("//", StringComparison.Ordinal))
-            return FolderLocation.RemoteShare;
+            return FolderLocation.Remote;
         if (root.Length >= 2 && char.IsAsciiLetter(root[0]) && root[1] == ':')
         {
             if (_drives is not null)
             {
                 return _drives.Classify(char.ToUpperInvariant(root[0])) != RootDriveKind.Local
-                    ? FolderLocation.CanIssue   // removable / network mapping
-                    : FolderLocation.LocalFixed;
+                    ? FolderLocation.Mapped   // removable / network mapping
+                    : FolderLocation.Local;
             }
         }
-        return FolderLocation.LocalFixed;
+        return FolderLocation.Local;
     }
 
     /// <summary>The SMB share name a UNC root names (<c>\\HOST\SHARE\...</c>), or null for a local root.</summary>
@@ -360,7 +360,7 @@ internal sealed class EngineAccessAdministration : IAccessAdministration
             RpSettingsV1 settings = _owner._settings.Current;
             if (!string.Equals(settings.Root, _root, StringComparison.Ordinal))
                 return Task.FromResult<string?>("access_change_conflict");
-            if (_owner.LocationOf(_root) != FolderLocation.LocalFixed)
+            if (_owner.LocationOf(_root) != FolderLocation.Local)
                 return Task.FromResult<string?>("folder_fix_remote");
             if (_owner.IsProtected(_root))
                 return Task.FromResult<string?>("folder_fix_protected");

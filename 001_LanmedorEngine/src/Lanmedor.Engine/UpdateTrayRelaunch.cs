@@ -114,7 +114,7 @@ internal sealed partial class UpdateTrayRelaunch
     }
 
     var trays = TraySessionsRecord.Select(payload, _time.GetUtcNow(), out var verdict);
-    if (verdict != TrayRecordVerdict.Usable)
+    if (verdict != TrayRecordVerdict.Selected)
     {
       LogRecordIgnored(verdict);
       return 0;

@@ -54,7 +54,7 @@ internal sealed class ConnectionCheck
         List<ConnectionCheckItem> items =
         [
             _runtime.DegradedReasonCode is { } degraded
-                ? Row("service_running", ConnectionCheckStatus.Blocked, reasonCode: degraded)
+                ? Row("service_running", ConnectionCheckStatus.Failed, reasonCode: degraded)
                 : Row("service_running", ConnectionCheckStatus.Ok),
         ];
 
@@ -66,14 +66,14 @@ internal sealed class ConnectionCheck
                 : host is null ? "server_url_invalid"
                 : "service_not_ready";
             items.Add(host is null
-                ? Row("server_reachable", ConnectionCheckStatus.Blocked, reasonCode: "server_url_invalid")
-                : Row("server_reachable", ConnectionCheckStatus.Unknown, reasonCode: why, detail: host));
+                ? Row("server_reachable", ConnectionCheckStatus.Failed, reasonCode: "server_url_invalid")
+                : Row("server_reachable", ConnectionCheckStatus.Skipped, reasonCode: why, detail: host));
             items.AddRange(PerCompany(companies, "key_valid",
-                c => Row("key_valid", ConnectionCheckStatus.Unknown, reasonCode: why, companyId: c.CompanyId)));
+                c => Row("key_valid", ConnectionCheckStatus.Skipped, reasonCode: why, companyId: c.CompanyId)));
             items.Add(settings.Root is null
-                ? Row("folders_ready", ConnectionCheckStatus.Blocked, reasonCode: "root_not_configured")
-                : Row("folders_ready", ConnectionCheckStatus.Unknown, reasonCode: why));
-            items.Add(Row("clock_skew", ConnectionCheckStatus.Unknown, reasonCode: why));
+                ? Row("folders_ready", ConnectionCheckStatus.Failed, reasonCode: "root_not_configured")
+                : Row("folders_ready", ConnectionCheckStatus.Skipped, reasonCode: why));
+            items.Add(Row("clock_skew", ConnectionCheckStatus.Skipped, reasonCode: why));
             items.AddRange(PerCompany(companies, "routing_set", c => Routing(settings, c, null)));
             return new RunConnectionCheckResult(items);
         }
@@ -81,7 +81,7 @@ internal sealed class ConnectionCheck
         HashSet<SelfCheckFailure> failed = [.. selfCheck.FailedChecks];
 
         items.Add(failed.Contains(SelfCheckFailure.ServerUnreachable)
-            ? Row("server_reachable", ConnectionCheckStatus.Blocked,
+            ? Row("server_reachable", ConnectionCheckStatus.Failed,
                 reasonCode: WireName(SelfCheckFailure.ServerUnreachable), detail: host)
             : Row("server_reachable", ConnectionCheckStatus.Ok, detail: host));
 
@@ -96,10 +96,10 @@ internal sealed class ConnectionCheck
             ? ((long)Math.Round(measured.TotalSeconds, MidpointRounding.AwayFromZero))
                 .ToString(CultureInfo.InvariantCulture)
             : null;
-        items.Add(failed.Contains(SelfCheckFailure.ClockSkewed)
-            ? Row("clock_skew", ConnectionCheckStatus.Warning, reasonCode: WireName(SelfCheckFailure.ClockSkewed), detail: detail)
+        items.Add(failed.Contains(SelfCheckFailure.ClockSkew)
+            ? Row("clock_skew", ConnectionCheckStatus.Warning, reasonCode: WireName(SelfCheckFailure.ClockSkew), detail: detail)
             : skew is null
-                ? Row("clock_skew", ConnectionCheckStatus.Unknown, reasonCode: "clock_unmeasured")
+                ? Row("clock_skew", ConnectionCheckStatus.Skipped, reasonCode: "clock_unmeasured")
                 : Row("clock_skew", ConnectionCheckStatus.Ok, detail: detail));
 
         Dictionary<string, KeyIdentityInfo?> identities = keys
@@ -115,20 +115,18 @@ internal sealed class ConnectionCheck
     {
         foreach (SelfCheckFailure failure in new[]
         {
-            SelfCheckFailure.FolderUnwritable, SelfCheckFailure.RootMissing,
-            SelfCheckFailure.RootOnNetwork, SelfCheckFailure.RootOnRemovable,
-            SelfCheckFailure.RootUnreadable, SelfCheckFailure.RootInDesktopFolder,
+            SelfCheckFailure.RootNotWritable, SelfCheckFailure.RootUnreachable,
+            SelfCheckFailure.RootMappedDrive, SelfCheckFailure.ReparsePointRefused,
+            SelfCheckFailure.AclInsufficient, SelfCheckFailure.RootOwnedElsewhere,
         })
         {
             if (failed.Contains(failure))
             {
-                return Row("folders_ready", ConnectionCheckStatus.Blocked, reasonCode: WireName(failure));
+                return Row("folders_ready", ConnectionCheckStatus.Failed, reasonCode: WireName(failure));
             }
         }
 
-        return failed.Contains(SelfCheckFailure.RootCloudSynced)
-            ? Row("folders_ready", ConnectionCheckStatus.Warning, reasonCode: WireName(SelfCheckFailure.RootCloudSynced))
-            : Row("folders_ready", ConnectionCheckStatus.Ok);
+        return Row("folders_ready", ConnectionCheckStatus.Ok);
     }
 
     private async Task<(ConnectionCheckItem Row, KeyIdentityInfo? Identity)> KeyRowAsync(
@@ -138,14 +136,14 @@ internal sealed class ConnectionCheck
             .ConfigureAwait(false);
         if (binding.IsSuspended)
         {
-            return (Row("key_valid", ConnectionCheckStatus.Blocked,
+            return (Row("key_valid", ConnectionCheckStatus.Failed,
                 reasonCode: "key_origin_mismatch", companyId: company.CompanyId), null);
         }
 
         SecretString? key = binding.Key;
         if (key is null)
         {
-            return (Row("key_valid", ConnectionCheckStatus.Blocked,
+            return (Row("key_valid", ConnectionCheckStatus.Failed,
                 reasonCode: "key_missing", companyId: company.CompanyId), null);
         }
 
@@ -153,7 +151,7 @@ internal sealed class ConnectionCheck
             .ProbeKeyAsync(company.CompanyId, key, company.Mode, cancellationToken).ConfigureAwait(false);
         if (!result.Ok)
         {
-            return (Row("key_valid", ConnectionCheckStatus.Blocked,
+            return (Row("key_valid", ConnectionCheckStatus.Failed,
                 reasonCode: result.RefusalCode, companyId: company.CompanyId), null);
         }
 
@@ -171,9 +169,9 @@ internal sealed class ConnectionCheck
     private static ConnectionCheckItem Routing(
         RpSettingsV1 settings, CompanySettingsV1 company, KeyIdentityInfo? identity)
     {
-        if (!company.Branches.Any(b => b.Module is ModuleId.BlightCtrl or ModuleId.ElementCtrl))
+        if (!company.Branches.Any(b => b.Module is ModuleId.PU or ModuleId.JU))
         {
-            return Row("routing_set", ConnectionCheckStatus.Unknown,
+            return Row("routing_set", ConnectionCheckStatus.Skipped,
                 reasonCode: "routing_not_applicable", companyId: company.CompanyId);
         }
 
@@ -186,7 +184,7 @@ internal sealed class ConnectionCheck
         }
 
         return identity is null || ParticipantDefault.Choose(identity.ParticipantIds, identity.Dic ?? company.CompanyId) is not null
-            ? Row("routing_set", ConnectionCheckStatus.Blocked, reasonCode: "routing_not_set",
+            ? Row("routing_set", ConnectionCheckStatus.Failed, reasonCode: "routing_not_set",
                 companyId: company.CompanyId, detail: "0")
             : Row("routing_set", ConnectionCheckStatus.Warning, reasonCode: "participant_none",
                 companyId: company.CompanyId, detail: "0");
@@ -197,7 +195,7 @@ internal sealed class ConnectionCheck
         => companies.Count == 0 ? [NoCompany(code)] : companies.Select(row);
 
     private static ConnectionCheckItem NoCompany(string code)
-        => Row(code, ConnectionCheckStatus.Unknown, reasonCode: "company_none");
+        => Row(code, ConnectionCheckStatus.Skipped, reasonCode: "company_none");
 
     private static ConnectionCheckItem Row(
         string code,

@@ -11,6 +11,7 @@ using Lanmedor.FileContract;
 using Lanmedor.Ipc;
 using Lanmedor.Settings;
 using ApiWire = Lanmedor.Api.Wire;
+using DiskLevel = Lanmedor.Core.Disk.DiskLevel;
 using DomainMode = Lanmedor.Core.Domain.CompanyMode;
 
 namespace Lanmedor.Engine;
@@ -93,34 +94,34 @@ internal sealed partial class EngineIpcHandlers : IRpStateProvider, ICompanyKeyT
             : [.. selfCheck.FailedChecks.Select(ConnectionCheck.WireName)];
 
         GetStateResult result = new(
-            at: readAt,
-            companies: lanes,
-            diskLevel: workers?.LastDiskLevel ?? DiskLevel.Comfortable,
-            paused: updatePending,
+            GeneratedAtUtc: readAt,
+            Companies: lanes,
+            DiskLevel: workers?.LastDiskLevel ?? DiskLevel.Ok,
+            UpdatePending: updatePending,
             // Reason code from the runtime (the §12.9 schema code or the §14.3/
             // §14.3.1 lock/lease code) plus, for the two settings codes, the
             // captured errors for a plain-language message (concept.md §9.13
             // "settings.banner" key). Null reasons carry null errors.
-            degradedReason: _runtime.DegradedReasonCode,
-            degradedErrors: _runtime.DegradedReasonCode is null ? null : _runtime.DegradedSettingsErrors,
-            queueSize: health?.QueueSize,
-            oldestItemAgeSeconds: health?.OldestItemAgeSeconds,
+            DegradedReasonCode: _runtime.DegradedReasonCode,
+            DegradedDetails: _runtime.DegradedReasonCode is null ? null : _runtime.DegradedSettingsErrors,
+            QueueSize: health?.QueueSize,
+            OldestItemAgeSeconds: health?.OldestItemAgeSeconds,
             // The §4.10 snapshot has no wire path into the tray's health-card
             // inputs; free space (§12.8) is the shipped proxy signal — the
             // tighter of the two volumes. Null before the first snapshot.
-            diskFreeGib: health is null
+            DiskFreePercent: health is null
                 ? null
                 : Math.Min(health.Volumes.Root.FreePercent, health.Volumes.RpData.FreePercent),
-            lastSuccessfulConnection: health?.LastSuccessfulConnectionAtUtc,
-            lastSuccessfulTransfer: health?.LastSuccessfulTransferAtUtc,
+            LastSuccessfulConnectionAtUtc: health?.LastSuccessfulConnectionAtUtc,
+            LastSuccessfulTransferAtUtc: health?.LastSuccessfulTransferAtUtc,
             // The §8.2 stranded case (§14.3).
-            updatePublisherMissing: workers?.Update.PublisherMissing,
-            failedChecks: failedChecks);
+            UpdateTrustMissing: workers?.Update.PublisherMissing,
+            FailedSelfChecks: failedChecks);
         // The §8.2 case: live writable_by_other evidence whose owner is active on another host
         // (it would refuse takeover today) — the tray's recoverable-startup text, not "check the
         // path" (it may fix itself once that host shuts down) and not the 72708 install-cred path.
         RootOwnerObservation? liveRoot = workers?.Lease.State == RootOwnership.OwnedElsewhere ? workers.Lease.Observe() : null;
-        result.RootOwner = liveRoot is null ? null : new RootOwnerInfo(liveRoot.Host, liveRoot.Active, liveRoot.TakeoverPossible);
+        result = result with { RootOwner = liveRoot is null ? null : new RootOwnerInfo(liveRoot.Host, liveRoot.Active, liveRoot.TakeoverPossible) };
         return Task.FromResult(result);
     }
 
@@ -136,11 +137,11 @@ internal sealed partial class EngineIpcHandlers : IRpStateProvider, ICompanyKeyT
         if (string.IsNullOrWhiteSpace(request.Key))
         {
             return new TestCompanyKeyResult(
-                Accepted: false,
+                Ok: false,
                 RefusalCode: "key_empty",
-                ModeConfigured: null,
-                KeyIdentity: null,
-                Warnings: null);
+                Mode: null,
+                Identity: null,
+                LaneWarnings: null);
         }
 
         return await ProbeKeyAsync(
@@ -163,7 +164,7 @@ internal sealed partial class EngineIpcHandlers : IRpStateProvider, ICompanyKeyT
         string companyId, SecretString key, CompanyMode expectedMode, CancellationToken cancellationToken)
     {
         // The expected mode rides the caller (concept.md §14.3.3).
-        DomainMode expected = expectedMode == CompanyMode.sandbox ? DomainMode.Sandbox : DomainMode.Live;
+        DomainMode expected = expectedMode == CompanyMode.Sandbox ? DomainMode.Sandbox : DomainMode.Live;
         ApiCaller caller = new(companyId, key, expected);
         TestCompanyKeyResult? result = await _runtime.WithApiAsync(
             async api =>
@@ -186,7 +187,7 @@ internal sealed partial class EngineIpcHandlers : IRpStateProvider, ICompanyKeyT
                     return new TestCompanyKeyResult(false, KeyModeUnknownCode, null, null, null);
                 }
 
-                CompanyMode wireMode = configured == DomainMode.Sandbox ? CompanyMode.sandbox : CompanyMode.live;
+                CompanyMode wireMode = configured == DomainMode.Sandbox ? CompanyMode.Sandbox : CompanyMode.Live;
                 // The §4.8 proposal refusal rule, the server's HTTP 422 twin.
                 if (LaneModeRule.RefuseKey(expected, configured) is { } refusal)
                 {
@@ -259,6 +260,8 @@ internal sealed partial class EngineIpcHandlers : IRpStateProvider, ICompanyKeyT
         await lanes
             .UpdateAsync(companyId, state => state.ResetBreaker(), cancellationToken)
             .ConfigureAwait(false);
+        // The inbound cycle waits on a paused lane until it is resumed.
+        _runtime.Workers?.Inbound.ResumeCompany(companyId);
         LogBreakerReset(companyId);
         return null;
     }
@@ -295,7 +298,7 @@ internal sealed partial class EngineIpcHandlers : IRpStateProvider, ICompanyKeyT
     /// §2.6.8.6): the tray's key-test message maps these codes.
     /// </summary>
     private static string RefusalOf(Classification classification) => classification.Code
-        ?? (classification.Class == ErrorClass.Auth
+        ?? (classification.Class == ErrorClass.Configuration
             ? "invalid_integration_credential"
             : "server_unreachable");
 
@@ -313,10 +316,10 @@ internal sealed partial class EngineIpcHandlers : IRpStateProvider, ICompanyKeyT
     /// (§03): real identity is never substituted.
     /// </summary>
     private static KeyIdentityInfo Map(ApiWire.AccountIdentity identity) => new(
-        Tenant: identity.Tenant?.Name,
+        TenantName: identity.Tenant?.Name,
         Dic: identity.Tenant?.Dic,
-        ParticipantIdentifiers: [.. identity.ParticipantIdentifiers ?? []],
-        KeyExpiresAt: identity.Credential?.ExpiresAt);
+        ParticipantIds: [.. identity.ParticipantIdentifiers ?? []],
+        ExpiresAtUtc: identity.Credential?.ExpiresAt);
 
     [LoggerMessage(
         EventId = 13501,

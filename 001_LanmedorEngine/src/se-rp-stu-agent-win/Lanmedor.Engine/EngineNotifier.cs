@@ -116,7 +116,7 @@ public sealed partial class EngineNotifier : INotifier, IRpNotificationSource
     public void RaiseHealthChanged() => NotificationRaised?.Invoke(
         this,
         new IpcNotification(
-            IpcNotificationKind.HealthChanged,
+            IpcNotificationKind.Health,
             "health_changed",
             CompanyId: null,
             AlertSeverity.Info,
