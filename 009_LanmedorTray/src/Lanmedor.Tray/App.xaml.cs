@@ -14,12 +14,12 @@ namespace Lanmedor.Tray
     /// <summary>Interaction logic for App.xaml</summary>
     internal partial class App : Application
     {
-        readonly SingleInstanceGuard _guard;
+        readonly SingleInstanceGuard? _guard;
         IFaultReporter? _faults;
 
         System.Action? _showMainWindow;
 
-        public App(SingleInstanceGuard guard)
+        public App(SingleInstanceGuard? guard)
         {
             _guard = guard;
             DispatcherUnhandledException += OnDispatcherUnhandledException;
@@ -69,10 +69,18 @@ namespace Lanmedor.Tray
         /// <summary>Asks the helper for this caller's capabilities over a short-lived control session.</summary>
         static async Task<GetCallerCapabilitiesResult?> AskCapabilitiesAsync(CancellationToken cancellationToken)
         {
-            await using IpcClient client = await Program.ConnectAsync(cancellationToken).ConfigureAwait(true);
-            return client.VerifyServer(WindowsPipeServerVerifier.ForInstalledTray()).Trusted
-                ? await client.GetCallerCapabilitiesAsync(cancellationToken).ConfigureAwait(true)
-                : null;
+            try
+            {
+                await using IpcClient client = await Program.ConnectAsync(cancellationToken).ConfigureAwait(true);
+                return client.VerifyServer(WindowsPipeServerVerifier.ForInstalledTray()).Trusted
+                    ? await client.GetCallerCapabilitiesAsync(cancellationToken).ConfigureAwait(true)
+                    : null;
+            }
+            catch (Exception exception) when (exception is TimeoutException or System.IO.IOException or UnauthorizedAccessException)
+            {
+                // No service pipe at logon: no facts, and the icon shows.
+                return null;
+            }
         }
 
         static void ApplyCulture(CultureInfo culture)

@@ -24,6 +24,9 @@ public sealed class UiStrings
 
     public static UiStrings Wizards { get; } = new("Wizards");
 
+    /// <summary>The language the tray's windows show: the one the start applied, else the thread's.</summary>
+    public static CultureInfo UiCulture => CultureInfo.DefaultThreadCurrentUICulture ?? CultureInfo.CurrentUICulture;
+
     /// <summary>Every shipped resource set.</summary>
     public static IReadOnlyList<UiStrings> All { get; } = new[]
     {

@@ -3,13 +3,16 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Windows;
+using Lanmedor.Core;
 using Lanmedor.Ipc;
 using Lanmedor.Tray.Core;
+using Lanmedor.Tray.Core.Access;
 using Lanmedor.Tray.Core.Mvvm;
 using Lanmedor.Tray.Core.Personal;
 using Lanmedor.Tray.Core.Presenters;
 using Lanmedor.Tray.Core.Services;
 using Lanmedor.Tray.Core.Shell;
+using Lanmedor.Tray.Ipc;
 using Lanmedor.Tray.NotifyArea;
 using Lanmedor.Tray.Views;
 
@@ -46,6 +49,60 @@ internal sealed class TrayShell
     private FlyoutWindow? _flyout;
     private int _exiting; // exit / relaunch claims exactly once (interlocked 0/1)
     private int _newerServiceSeen;
+
+    /// <summary>
+    /// Builds the tray: the state source over the service pipe (with the health file when the pipe is
+    /// absent), the shell with its pages, dialogs and the Windows adapters, the notify icon and the
+    /// relaunch gate, and joins their events.
+    /// </summary>
+    public TrayShell(IPersonalSettingsStore personal, CultureInfo culture)
+    {
+        ArgumentNullException.ThrowIfNull(personal);
+        ArgumentNullException.ThrowIfNull(culture);
+        var files = new PhysicalFileSystem();
+        var installation = WindowsPipeServerVerifier.ForInstalledTray();
+        _state = new ServiceStateSource(new IpcServiceStateChannel(Program.ConnectAsync, files, HealthPath), this, TimeProvider.System);
+
+        var toasts = new DeferredToasts();
+        var navigator = new ShellNavigator(culture, this);
+        var dialogs = new DialogService();
+        var context = new ShellContext(
+            _state,
+            new IpcServiceSessionFactory(Program.ConnectAsync, installation),
+            dialogs,
+            navigator,
+            toasts,
+            this,
+            personal,
+            ShellUrlLauncher.Instance,
+            BuildInfo.From(typeof(TrayShell).Assembly),
+            culture,
+            TimeProvider.System)
+        {
+            FirstRun = new RegistryFirstRunStore(),
+            Drives = WindowsUniversalNameResolver.Instance,
+            AccessUi = new AccessUi
+            {
+                Clients = new IpcAccessClientFactory(Program.ConnectAsync),
+                DomainPicker = new WindowsDomainAccountPicker(),
+                Clipboard = new TimedClipboard(),
+                Helper = new ElevatedHelperLauncher(installation),
+            },
+        };
+        _shell = new ShellViewModel(context, navigator, dialogs, this);
+        _notify = new NotifyIconHost(_state, culture);
+        toasts.Target = _notify;
+        _relaunch = new TrayRelaunchGate(files, RelaunchMarkerPath, TimeProvider.System);
+
+        _notify.Clicked += OpenFlyout;
+        _notify.OpenRequested += OnOpenWindowRequested;
+        _notify.AddCompanyRequested += OnAddCompanyRequested;
+        _notify.ExitRequested += ExitTray;
+        _notify.SetupPromptClicked += ShowMainWindow;
+        _state.NotificationReceived += OnNotification;
+        _state.PropertyChanged += OnStateChanged;
+        _state.NewerService += OnNewerService;
+    }
 
     /// <summary>Cancels when the tray exits.</summary>
     public CancellationToken Lifetime => _lifetime.Token;
@@ -108,7 +165,12 @@ internal sealed class TrayShell
     {
         if (Volatile.Read(ref _exiting) != 0 || !_flyoutToggle.ShouldOpenOnClick())
             return; // the same click's deactivation is ignored
-        _flyout ??= new FlyoutWindow(_shell, _flyoutToggle);
+        if (_flyout is null)
+        {
+            _flyout = new FlyoutWindow(_shell, _flyoutToggle);
+            _flyout.OpenWindowRequested += OnOpenWindowRequested;
+        }
+
         _flyout.ShowAt(click);
     }
 

@@ -1,6 +1,7 @@
 using System.Buffers;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
+using System.Windows;
 using System.Windows.Input;
 using Microsoft.Win32;
 using Lanmedor.Tray.Core.Mvvm;
@@ -129,6 +130,33 @@ internal sealed partial class MainWindow : Window
         DialogHost.Content = view;
         DialogLayer.Visibility = Visibility.Visible;
         _ = Dispatcher.BeginInvoke(() => view.MoveFocus(new TraversalRequest(FocusNavigationDirection.First)));
+    }
+
+    /// <summary>The save strip's Save: the page proposes its draft.</summary>
+    private void OnSave(object sender, RoutedEventArgs e) => _ = RunOnPageAsync(static (page, ct) => page.SaveAsync(ct));
+
+    /// <summary>The save strip's Discard: the page reloads what the service holds.</summary>
+    private void OnDiscard(object sender, RoutedEventArgs e) => _ = RunOnPageAsync(static (page, ct) => page.DiscardAsync(ct));
+
+    private async Task RunOnPageAsync(Func<PageViewModel, CancellationToken, Task> action)
+    {
+        if (_shell.Navigator.Current is not { } page)
+        {
+            return;
+        }
+
+        var faults = _shell.Context.Faults;
+        try
+        {
+            await action(page, faults.Lifetime).ConfigureAwait(true);
+        }
+        catch (OperationCanceledException) when (faults.Lifetime.IsCancellationRequested)
+        {
+        }
+        catch (Exception fault)
+        {
+            faults.Report(fault);
+        }
     }
 
     private void OnPreviewKeyDown(object sender, KeyEventArgs e)

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Reflection;
 using System.Windows;
 using Lanmedor.Tray.Core.Shell;
-using Lanmedor.Tray.Core.UiStrings;
+using static Lanmedor.Tray.Core.UiStrings;
 using Lanmedor.Tray.Core.ViewModels.Dialogs;
 using Lanmedor.Tray.Core.ViewModels.Pages;
 using Lanmedor.Tray.Core.ViewModels.Routing;

@@ -3,7 +3,7 @@ namespace Lanmedor.Tray.Views.Pages;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
-using Lanmedor.Tray.Core.UiStrings;
+using static Lanmedor.Tray.Core.UiStrings;
 using Lanmedor.Tray.Core.ViewModels.Pages;
 
 /// <summary>

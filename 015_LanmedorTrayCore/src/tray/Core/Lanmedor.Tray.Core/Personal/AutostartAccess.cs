@@ -25,7 +25,7 @@ public static class AutostartAccess
     /// </summary>
     [SuppressMessage("Reliability", "RP0059:Silent catch", Justification = "A timed-out answer is read as no facts.")]
     public static async Task<(bool? IsAdmin, int? VisibleCompanies)> QueryAsync(
-        Func<CancellationToken, Task<GetCallerCapabilitiesResult>> ask,
+        Func<CancellationToken, Task<GetCallerCapabilitiesResult?>> ask,
         TimeProvider time,
         CancellationToken cancellationToken)
     {
