@@ -6,7 +6,7 @@ using System.Threading.Channels;
 
 namespace Lanmedor.Ipc;
 
-public sealed class IpcClient : IAsyncDisposable
+public sealed class IpcClient : IAsyncDisposable, IAdminBootstrapClient
 {
     public const TokenImpersonationLevel ClientImpersonationLevel = TokenImpersonationLevel.Identification;
     private readonly NamedPipeClientStream _pipe;
@@ -228,6 +228,15 @@ public sealed class IpcClient : IAsyncDisposable
             IpcJsonContext.Default.ProposeAdminBootstrapRequest,
             IpcJsonContext.Default.ProposeAdminBootstrapResult,
             cancellationToken).ConfigureAwait(false);
+
+    Task<ProposeAdminBootstrapResult> IAdminBootstrapClient.ProposeAsync(ProposeAdminBootstrapRequest request, CancellationToken cancellationToken)
+        => ProposeAdminBootstrapAsync(request, cancellationToken);
+
+    Task<ConfirmChangeResult> IAdminBootstrapClient.ConfirmAsync(ConfirmChangeRequest request, CancellationToken cancellationToken)
+        => ConfirmChangeAsync(request, cancellationToken);
+
+    Task<CancelChangeResult> IAdminBootstrapClient.CancelAsync(CancelChangeRequest request, CancellationToken cancellationToken)
+        => CancelChangeAsync(request, cancellationToken);
 
     public async Task<CheckFolderRightsResult> CheckFolderRightsAsync(CheckFolderRightsRequest request, CancellationToken cancellationToken)
         => await SendTypedAsync(

@@ -143,7 +143,7 @@ public static partial class StartRefusal
             DateTimeOffset nowUtc = TimeProvider.System.GetUtcNow();
 
             DiskMonitor monitor = new(
-                new WindowsVolumeInfo(),
+                OperatingSystem.IsWindows() ? new WindowsVolumeInfo() : new DriveInfoVolumeInfo(),
                 DiskThresholds.Default,
                 TimeProvider.System);
 

@@ -4,7 +4,9 @@ using Microsoft.Extensions.Hosting.WindowsServices;
 using Microsoft.Extensions.Logging;
 using Lanmedor.Engine;
 using Lanmedor.Service.Windows.Ipc;
+using Lanmedor.Service.Windows.Update;
 using Serilog.Events;
+using WindowsFacilities;
 
 namespace Lanmedor.Service.Windows;
 
@@ -43,7 +45,18 @@ public static class WindowsServiceHost
         builder.Logging.ClearProviders();
         RpLogging.AddResidentAgentFileLog(builder.Logging, layout.LogsDirectory, LogEventLevel.Information);
 
-        builder.Services.AddResidentAgentWindowsAdapters(layout, config);
+        // Elsewhere the engine runs as a console process over the stand-ins of the Windows facilities.
+        if (OperatingSystem.IsWindows())
+        {
+            builder.Services.AddResidentAgentWindowsAdapters(layout, config);
+        }
+        else
+        {
+            builder.Logging.AddConsole();
+            builder.Services.AddWindowsFacilityStandIns(
+                layout, SessionTrayLauncher.InstalledTrayPath(AppContext.BaseDirectory), config.ManifestKeyPin);
+        }
+
         builder.Services.AddResidentAgent(config.ToOptions(layout.Root));
 
         return builder.Build();
