@@ -23,19 +23,19 @@ public sealed class JsonValidator
         _schema = JsonSchema.FromText(jsonSchema, new BuildOptions { SchemaRegistry = new SchemaRegistry() });
     }
 
-    /// <summary>Validates <paramref name="jsonInstance"/>; the errors are listed leaf first.</summary>
+    /// <summary>Validates <paramref name="jsonInstance"/>; the errors are listed in evaluation order, root first.</summary>
     public ValidationResult Validate(string jsonInstance)
     {
         using var document = JsonDocument.Parse(jsonInstance);
         var results = _schema.Evaluate(
-            document.RootElement, new EvaluationOptions { OutputFormat = OutputFormat.List });
+            document.RootElement, new EvaluationOptions { OutputFormat = OutputFormat.List, RequireFormatValidation = true });
         if (results.IsValid)
         {
             return new ValidationResult(true, []);
         }
 
         var errors = new List<ValidationError>();
-        foreach (var node in results.Details.Prepend(results))
+        foreach (var node in (results.Details ?? []).Prepend(results))
         {
             if (node.Errors is null)
             {
@@ -44,7 +44,11 @@ public sealed class JsonValidator
 
             foreach (var keyword in node.Errors.Keys)
             {
-                errors.Add(new ValidationError(keyword, node.InstanceLocation.ToString()));
+                // A false schema (additionalProperties: false) files its error under no keyword.
+                var name = keyword.Length > 0 || node.EvaluationPath.SegmentCount == 0
+                    ? keyword
+                    : node.EvaluationPath[node.EvaluationPath.SegmentCount - 1].ToString();
+                errors.Add(new ValidationError(name, node.InstanceLocation.ToString()));
             }
         }
 

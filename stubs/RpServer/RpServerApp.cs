@@ -263,7 +263,7 @@ public static class RpServerApp
                     return Refuse(400, "invalid_notice");
                 }
 
-                key.AddNotice(notice);
+                key.Notices.Add(notice);
                 return Results.NoContent();
             });
         });

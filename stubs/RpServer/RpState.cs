@@ -47,14 +47,13 @@ public sealed class KeyState(DateTimeOffset firstSeen)
 
     public List<InboundDocument> Inbound { get; } = [];
 
-    /// <summary>Completes when the changes feed or the notices grow.</summary>
+    /// <summary>Completes when the changes feed grows.</summary>
     public Task Grew => _grew.Task;
 
     /// <summary>How many entries the lane's feed holds, or null for a lane the stand-in has no feed for.</summary>
     public int? FeedLength(string lane) => lane switch
     {
         "changes" => Changes.Count,
-        "notices" => Notices.Count,
         _ => null,
     };
 
@@ -127,12 +126,6 @@ public sealed class KeyState(DateTimeOffset firstSeen)
         }
 
         Changed(document);
-    }
-
-    public void AddNotice(NoticeItem notice)
-    {
-        Notices.Add(notice);
-        Signal();
     }
 
     /// <summary>The document's envelope as <c>outbound/documents/{id}</c> answers it.</summary>

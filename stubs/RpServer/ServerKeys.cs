@@ -9,6 +9,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using Lanmedor.Api.Wire;
 using Lanmedor.Contracts.Update;
+using Lanmedor.Update.Trust;
 
 namespace RpServer;
 
@@ -38,7 +39,7 @@ public sealed class ServerKeys
     public X509Certificate2 ReleaseKey { get; }
 
     /// <summary>The release key's pin: lowercase hex SHA-256 of its DER SubjectPublicKeyInfo.</summary>
-    public string ReleaseKeyPin => Convert.ToHexStringLower(SHA256.HashData(ReleaseKey.PublicKey.ExportSubjectPublicKeyInfo()));
+    public string ReleaseKeyPin => ReleaseKeyManifestVerifier.PinOf(ReleaseKey);
 
     /// <summary>The newest package of <paramref name="channel"/>, or null when the channel has none.</summary>
     public (RpProductVersion Version, string Path)? Release(string channel)

@@ -1,9 +1,10 @@
 // Stand-in for the DPAPI secret store (Lanmedor.Service.Windows DpapiSecretStore) on a machine
 // without DPAPI: each company's key is a plain file in the data root's secrets folder, named as
 // the Windows store names it, readable and writable by the owning account only.
+using System.Runtime.Versioning;
 using System.Text;
 using Lanmedor.Core;
-using Lanmedor.FileContract;
+using Lanmedor.Engine;
 
 namespace WindowsFacilities;
 
@@ -11,10 +12,9 @@ namespace WindowsFacilities;
 /// Company keys in <c>&lt;secrets&gt;/&lt;folder key&gt;.key</c>: the folder is created with mode 0700
 /// and each file with 0600, replaced whole through a temporary file.
 /// </summary>
+[UnsupportedOSPlatform("windows")]
 public sealed class FileSecretStore : ISecretStore
 {
-    private const string Extension = ".key";
-    private const long MaxFileBytes = 64 * 1024;
     private const UnixFileMode OwnerOnlyFile = UnixFileMode.UserRead | UnixFileMode.UserWrite;
     private const UnixFileMode OwnerOnlyFolder = OwnerOnlyFile | UnixFileMode.UserExecute;
 
@@ -27,12 +27,12 @@ public sealed class FileSecretStore : ISecretStore
     }
 
     /// <summary>The file that holds a company's key.</summary>
-    public string PathOf(string companyId) => Path.Join(_directory, QuarantineStore.FolderKey(companyId) + Extension);
+    private string PathOf(string companyId) => Path.Join(_directory, SecretFileNames.For(companyId));
 
     public async Task<SecretString?> GetAsync(string companyId, CancellationToken cancellationToken)
     {
         var path = PathOf(companyId);
-        if (!File.Exists(path) || new FileInfo(path).Length > MaxFileBytes)
+        if (!File.Exists(path))
         {
             return null;
         }
@@ -45,22 +45,11 @@ public sealed class FileSecretStore : ISecretStore
     {
         ArgumentNullException.ThrowIfNull(secret);
         var path = PathOf(companyId);
-        if (OperatingSystem.IsWindows())
-        {
-            Directory.CreateDirectory(_directory);
-        }
-        else
-        {
-            Directory.CreateDirectory(_directory, OwnerOnlyFolder);
-        }
+        Directory.CreateDirectory(_directory, OwnerOnlyFolder);
 
         var temporary = path + ".tmp";
         File.Delete(temporary);
-        var options = new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write, Share = FileShare.None };
-        if (!OperatingSystem.IsWindows())
-        {
-            options.UnixCreateMode = OwnerOnlyFile;
-        }
+        var options = new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write, Share = FileShare.None, UnixCreateMode = OwnerOnlyFile };
 
         await using (var stream = new FileStream(temporary, options))
         {

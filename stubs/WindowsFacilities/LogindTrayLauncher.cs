@@ -49,11 +49,6 @@ public sealed class LogindTrayLauncher : ISessionTrayLauncher
             return TrayRelaunchOutcome.SessionGone;
         }
 
-        if (!File.Exists(_trayPath))
-        {
-            return TrayRelaunchOutcome.TrayMissing;
-        }
-
         try
         {
             var fields = File.ReadLines(session).Select(l => l.Split('=', 2)).Where(p => p.Length == 2)

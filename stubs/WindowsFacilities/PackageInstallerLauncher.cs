@@ -1,8 +1,7 @@
 // Stand-in for the installer launch (Lanmedor.Service.Windows MsiexecInstallerLauncher, which runs
 // msiexec /i on the staged .msi) on a machine without Windows Installer: the same refusals, and
 // the install itself is recorded as a JSON record in the file the run names, with the package's
-// version, channel and SHA-256.
-using System.Security.Cryptography;
+// version and path.
 using System.Text.Json;
 using Lanmedor.Contracts.Update;
 using Lanmedor.Update.Abstractions;
@@ -30,7 +29,7 @@ public sealed class PackageInstallerLauncher : IInstallerLauncher
     }
 
     /// <remarks>Refused, as msiexec's launch is, for anything but an existing .msi directly in the
-    /// staging folder, and for a package whose own version is not the one asked for.</remarks>
+    /// staging folder.</remarks>
     public InstallerLaunchResult Launch(string stagedFilePath, RpProductVersion version)
     {
         if (string.IsNullOrEmpty(stagedFilePath) || !Path.IsPathFullyQualified(stagedFilePath))
@@ -39,23 +38,16 @@ public sealed class PackageInstallerLauncher : IInstallerLauncher
         }
 
         var full = Path.GetFullPath(stagedFilePath);
-        var reader = new PackageVersionReader();
         if (!string.Equals(Path.GetDirectoryName(full), _stagingDirectory, StringComparison.Ordinal)
             || !string.Equals(Path.GetExtension(full), ".msi", StringComparison.OrdinalIgnoreCase)
-            || !File.Exists(full)
-            || reader.ReadProductVersion(full) != version)
+            || !File.Exists(full))
         {
             return InstallerLaunchResult.Refused;
         }
 
         try
         {
-            var record = new InstallRecord(
-                version.ToString(),
-                reader.ReadUpdateChannel(full),
-                full,
-                Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(full))),
-                _time.GetUtcNow());
+            var record = new InstallRecord(version.ToString(), full, _time.GetUtcNow());
             Directory.CreateDirectory(Path.GetDirectoryName(_recordPath)!);
             var temporary = _recordPath + ".tmp";
             File.WriteAllBytes(temporary, JsonSerializer.SerializeToUtf8Bytes(record, Json));
@@ -68,6 +60,6 @@ public sealed class PackageInstallerLauncher : IInstallerLauncher
         }
     }
 
-    /// <summary>One install: the package's version and channel, its path and hash, and when.</summary>
-    public sealed record InstallRecord(string Version, string? Channel, string Package, string Sha256, DateTimeOffset InstalledAtUtc);
+    /// <summary>One install: the package's version, its path, and when.</summary>
+    public sealed record InstallRecord(string Version, string Package, DateTimeOffset InstalledAtUtc);
 }

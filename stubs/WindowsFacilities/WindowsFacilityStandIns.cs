@@ -1,6 +1,7 @@
 // Registers the stand-ins of this folder for a start on a machine that is not Windows, in place of
 // the Windows adapters (Lanmedor.Service.Windows WindowsServiceRegistration
 // .AddResidentAgentWindowsAdapters). What has no stand-in here keeps the engine's neutral default.
+using System.Runtime.Versioning;
 using Lanmedor.Core;
 using Lanmedor.Engine;
 using Lanmedor.Ipc;
@@ -18,10 +19,11 @@ public static class WindowsFacilityStandIns
     /// <summary>
     /// Binds the stand-ins behind the ports the Windows adapters fill: key custody, local accounts,
     /// file owners, folder DACLs, machine autostart, the pipe's access and its caller's identity, the tray relaunch and
-    /// the installer. With a manifest key pin, updates are verified by the release key.
+    /// the installer. Updates are verified by the release key.
     /// </summary>
+    [UnsupportedOSPlatform("windows")]
     public static IServiceCollection AddWindowsFacilityStandIns(
-        this IServiceCollection services, DataRootLayout layout, string trayPath, string manifestKeyPin)
+        this IServiceCollection services, DataRootLayout layout, string trayPath)
     {
         ArgumentNullException.ThrowIfNull(services);
         ArgumentNullException.ThrowIfNull(layout);
@@ -43,10 +45,7 @@ public static class WindowsFacilityStandIns
         services.AddSingleton<IInstallerVersionReader>(new PackageVersionReader());
         services.AddSingleton<IInstallerLauncher>(sp => new PackageInstallerLauncher(
             layout.UpdateStagingDirectory, Path.Join(updates, "installed.json"), sp.GetService<TimeProvider>()));
-        if (!string.IsNullOrEmpty(manifestKeyPin))
-        {
-            services.AddSingleton<IUpdateSignatureVerifier>(ReleaseKeySignatureVerifier.Instance);
-        }
+        services.AddSingleton<IUpdateSignatureVerifier>(ReleaseKeySignatureVerifier.Instance);
 
         return services;
     }

@@ -1,6 +1,9 @@
 using Lanmedor.Contracts;
 using Lanmedor.Core;
+using Lanmedor.Core.Naming;
+using Lanmedor.FileContract;
 using Lanmedor.Ipc;
+using WireNames = Lanmedor.Core.Domain.WireNames;
 
 namespace Lanmedor.Engine;
 
@@ -14,23 +17,24 @@ internal static class BranchDiscovery
     public static DiscoverBranchesResult Discover(IRpFileSystem fileSystem, string? root, string dic)
     {
         ArgumentNullException.ThrowIfNull(fileSystem);
-        ArgumentException.ThrowIfNullOrWhiteSpace(dic);
         if (root is null)
             return new DiscoverBranchesResult(RootConfigured: false, RootAccessible: false, []);
 
         try
         {
-            if (!fileSystem.DirectoryExists(root))
+            // The DIČ comes from the pipe: anything but ten digits could name a folder outside the tree.
+            if (!FileContractOptions.IsDic(dic) || !fileSystem.DirectoryExists(root))
                 return new DiscoverBranchesResult(RootConfigured: true, RootAccessible: false, []);
 
             var found = new List<DiscoveredBranch>();
             foreach (ModuleId module in Enum.GetValues<ModuleId>())
             {
-                string folder = Path.Join(root, "OUTBOUND", module.ToString(), dic);
+                string folder = FileNaming.JoinUnderRoot(root, FileContractLayout.FolderName(MasterFolder.Outbound),
+                    WireNames.ToWire(WireMap.Module(module)), dic);
                 if (fileSystem.DirectoryExists(folder))
                 {
                     int pending = fileSystem.ListFiles(folder)
-                        .Count(f => f.EndsWith(".xml", StringComparison.OrdinalIgnoreCase));
+                        .Count(f => f.EndsWith(PairNaming.XmlExtension, StringComparison.OrdinalIgnoreCase));
                     found.Add(new DiscoveredBranch(module, pending, module is ModuleId.PU or ModuleId.JU));
                 }
             }

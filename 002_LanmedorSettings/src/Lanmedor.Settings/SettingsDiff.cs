@@ -30,12 +30,12 @@ internal static partial class SettingsDiff
     /// <summary>A breaker-reset change, which is never inferred by diff (breaker state is runtime state, not a column, so two snapshots
     /// cannot reveal a reset happened).</summary>
     public static SettingChange BreakerReset(string companyId) => new(
-        category: "breaker",
-        field: $"companies[{companyId}].identityBreaker",
-        old: null,
-        @new: BreakerResetValue,
-        summary: SettingsText.Line("Line_BreakerReset", companyId),
-        company: companyId);
+        Category: "breaker",
+        Field: $"companies[{companyId}].identityBreaker",
+        Old: null,
+        New: BreakerResetValue,
+        Line: SettingsText.Line("Line_BreakerReset", companyId),
+        CompanyId: companyId);
 
     /// <summary>Every snapshot difference, in a stable order for the audit detail.</summary>
     public static List<SettingChange> Compute(RpSettingsV1 current, RpSettingsV1 proposed, IReadOnlyList<KeyChange> keys)
@@ -66,10 +66,10 @@ internal static partial class SettingsDiff
             changes.Add(new SettingChange(
                 "key",
                 $"companies[{key.CompanyId}].key",
-                old: null,
-                @new: replaced ? KeyReplaced : KeyRemoved,
-                summary: SettingsText.Line(replaced ? "Line_KeyReplaced" : "Line_KeyRemoved", key.CompanyId),
-                company: key.CompanyId));
+                Old: null,
+                New: replaced ? KeyReplaced : KeyRemoved,
+                Line: SettingsText.Line(replaced ? "Line_KeyReplaced" : "Line_KeyRemoved", key.CompanyId),
+                CompanyId: key.CompanyId));
         }
 
         Routing(changes, current.Routing, proposed.Routing);
@@ -124,9 +124,9 @@ internal static partial class SettingsDiff
 
         foreach (var id in surviving.Where(id => !keys.Any(k => string.Equals(k.CompanyId, id, StringComparison.Ordinal))).Order(StringComparer.Ordinal))
             changes.Add(new SettingChange(
-                "key", $"companies[{id}].key", old: null, @new: KeySuspended,
-                summary: SettingsText.Line("Line_KeySuspended", id, new_ ?? string.Empty),
-                company: id));
+                "key", $"companies[{id}].key", Old: null, New: KeySuspended,
+                Line: SettingsText.Line("Line_KeySuspended", id, new_ ?? string.Empty),
+                CompanyId: id));
     }
 
     private static void Scalar<T>(
@@ -141,8 +141,8 @@ internal static partial class SettingsDiff
             return;
 
         changes.Add(new SettingChange(
-            category, field, old: Invariant(old), @new: Invariant(@new),
-            summary: SettingsText.Line(
+            category, field, Old: Invariant(old), New: Invariant(@new),
+            Line: SettingsText.Line(
                 "Line_ValueChanged",
                 new SettingsText.Localized("Field_" + field.Replace('.', '_')),
                 shown is null ? old : shown(old),
@@ -211,10 +211,10 @@ internal static partial class SettingsDiff
         changes.Add(new SettingChange(
             "company",
             $"companies[{companyId}].keyExpiresAt",
-            old: UtcText(old),
-            @new: UtcText(new_),
-            summary: SettingsText.Line("Line_KeyExpiryChanged", companyId, DateText(old), DateText(new_)),
-            company: companyId));
+            Old: UtcText(old),
+            New: UtcText(new_),
+            Line: SettingsText.Line("Line_KeyExpiryChanged", companyId, DateText(old), DateText(new_)),
+            CompanyId: companyId));
     }
 
     private static string? UtcText(DateTimeOffset? value) => value is null ? null : RpTime.FormatUtc(value.Value);

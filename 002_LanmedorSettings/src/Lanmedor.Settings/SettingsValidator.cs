@@ -15,15 +15,15 @@ namespace Lanmedor.Settings;
 /// </summary>
 public static partial class SettingsValidator
 {
-    public const int MinScanIntervalSeconds = 5;
-    public const int MaxScanIntervalSeconds = 30;
-    public const int MinRetryCap = 10;
-    public const int MaxRetryCap = 2000;
-    public const int MinSseMaxCompanies = 0;
-    public const int MaxSseMaxCompanies = 50;
+    private const int MinScanIntervalSeconds = 5;
+    private const int MaxScanIntervalSeconds = 30;
+    private const int MinRetryCap = 10;
+    private const int MaxRetryCap = 2000;
+    private const int MinSseMaxCompanies = 0;
+    private const int MaxSseMaxCompanies = 50;
 
     /// <summary>The time format of the update window's ends (local time, 24 h).</summary>
-    public const string WindowTimeFormat = "HH:mm";
+    private const string WindowTimeFormat = "HH:mm";
 
     /// <summary>Every rule violation of <paramref name="settings"/>; empty when it is valid.</summary>
     public static IReadOnlyList<SettingsError> Validate(RpSettingsV1 settings, SettingsValidationOptions options)
@@ -69,7 +69,7 @@ public static partial class SettingsValidator
                 var branch = company.Branches[j];
                 var branchPath = path + "." + Indexed("branches", j);
                 // A module's DIC names one OUTBOUND folder, so it belongs to one company only.
-                if (!IsDic(branch.Dic))
+                if (!Lanmedor.FileContract.FileContractOptions.IsDic(branch.Dic))
                     Add(BranchDicInvalid, branchPath + ".dic");
                 else if (!branches.Add((branch.Module, branch.Dic)))
                     Add(BranchDuplicate, branchPath);
@@ -180,9 +180,6 @@ public static partial class SettingsValidator
             return ServerUrlInvalid;
         return uri.Scheme == Uri.UriSchemeHttp && !options.AllowDevHostHttp ? ServerUrlNotHttps : null;
     }
-
-    /// <summary>A DIC is ten ASCII digits.</summary>
-    private static bool IsDic(string? dic) => dic is { Length: 10 } && dic.All(char.IsAsciiDigit);
 
     private static bool IsParticipantId(string? id)
         => !string.IsNullOrWhiteSpace(id) && id.Length <= 200

@@ -54,7 +54,7 @@ public static class WindowsServiceHost
         {
             builder.Logging.AddConsole();
             builder.Services.AddWindowsFacilityStandIns(
-                layout, SessionTrayLauncher.InstalledTrayPath(AppContext.BaseDirectory), config.ManifestKeyPin);
+                layout, SessionTrayLauncher.InstalledTrayPath(AppContext.BaseDirectory));
         }
 
         builder.Services.AddResidentAgent(config.ToOptions(layout.Root));

@@ -13,15 +13,11 @@ public sealed class RpQueueDatabase
     private readonly string _connectionString;
     private readonly SemaphoreSlim _writer = new(1, 1);
 
-    private RpQueueDatabase(string databasePath, string connectionString, QueueOpenOutcome outcome)
+    private RpQueueDatabase(string connectionString, QueueOpenOutcome outcome)
     {
-        DatabasePath = databasePath;
         _connectionString = connectionString;
         Outcome = outcome;
     }
-
-    /// <summary>The full path of <c>queue.db</c>.</summary>
-    public string DatabasePath { get; }
 
     /// <summary>How the file was found at open: ready, or restored from its pre-migration backup.</summary>
     public QueueOpenOutcome Outcome { get; }
@@ -44,7 +40,7 @@ public sealed class RpQueueDatabase
 
         var outcome = await QueueMigrator.OpenAndMigrateAsync(databasePath, connectionString, cancellationToken)
             .ConfigureAwait(false);
-        return new RpQueueDatabase(databasePath, connectionString, outcome);
+        return new RpQueueDatabase(connectionString, outcome);
     }
 
     /// <summary>An open connection for reads, with no transaction; the caller disposes it.</summary>

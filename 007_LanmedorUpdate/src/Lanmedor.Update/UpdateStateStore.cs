@@ -59,10 +59,9 @@ public sealed class UpdateStateStore
     {
         ArgumentNullException.ThrowIfNull(state);
         _fileSystem.CreateDirectory(Path.GetDirectoryName(FilePath)!);
-        string temporary = FilePath + ".tmp";
         byte[] bytes = JsonSerializer.SerializeToUtf8Bytes(state, UpdateStateJsonContext.Default.UpdateState);
-        await _fileSystem.WriteDurableAsync(temporary, bytes, cancellationToken).ConfigureAwait(false);
-        _fileSystem.Move(temporary, FilePath, overwrite: true);
+        await Lanmedor.FileContract.AtomicFile.WriteAsync(_fileSystem, FilePath, bytes, overwrite: true, cancellationToken)
+            .ConfigureAwait(false);
     }
 }
 

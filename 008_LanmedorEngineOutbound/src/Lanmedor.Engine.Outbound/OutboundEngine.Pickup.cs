@@ -85,10 +85,10 @@ public sealed partial class OutboundEngine
                 }
             }
 
-            HashSet<(string, string, string)> faults = round.Faults
+            HashSet<(string?, string?, string)> faults = round.Faults
                 .Select(f => (f.Branch?.ToString(), f.FileName, f.Code))
                 .ToHashSet();
-            foreach ((string Branch, string? FileName, string Code)
+            foreach ((string? Branch, string? FileName, string Code)
                 fault in faults.Where(f => !_reportedFaults.Contains(f)))
             {
                 LogFileDiagnostic(fault.Code);

@@ -68,7 +68,7 @@ public sealed partial class OutboundEngine : IDisposable
 
     // The faults of the last round that carried any, compared by two rounds'
     // sets (issue 201).
-    private readonly HashSet<(string, string, string)> _reportedFaults = [];
+    private readonly HashSet<(string?, string?, string)> _reportedFaults = [];
 
     // Issue 440: claims whose archive plan was refused, kept in memory for the
     // run so the alert is raised once, not once per round.

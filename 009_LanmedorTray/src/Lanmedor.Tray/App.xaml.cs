@@ -52,7 +52,7 @@ namespace Lanmedor.Tray
                     }
                 }
 
-                var shell = new TrayShell(personalStore, culture);
+                var shell = new TrayShell(personalStore);
                 _showMainWindow = shell.ShowMainWindow;
                 _faults = shell;
                 _guard?.Listen(() => Dispatcher.BeginInvoke(() => _showMainWindow?.Invoke()));

@@ -65,8 +65,8 @@ public static class ArchivePlanFile
     /// </summary>
     /// <param name="xmlFileName">The XML name the caller knows the claim by, if any.</param>
     /// <param name="folder">The folder the caller is archiving into, if it has decided one.</param>
-    /// <exception cref="ArchivePlanRefusedException">The plan cannot be read, aims at another folder
-    /// or XML than the caller's, or fails <see cref="OutboundArchiver.Validate"/>.</exception>
+    /// <exception cref="ArchivePlanRefusedException">The plan cannot be read, or aims at another folder
+    /// or XML than the caller's.</exception>
     public static async Task<(ClaimedItem, ArchivePlan)?> ReadAsync(
         IRpFileSystem fs, FileContractLayout layout, string claimId, ErpBranch branch, string claimDirectory,
         string? xmlFileName, MasterFolder? folder, CancellationToken cancellationToken)
@@ -107,7 +107,6 @@ public static class ArchivePlanFile
                 && !string.Equals(xmlFileName, item.XmlFileName, StringComparison.Ordinal)))
             throw new ArchivePlanRefusedException("The archive plan belongs to another move.");
 
-        new OutboundArchiver(layout, fs, NoCrashPoints.Instance).Validate(item, plan);
         return (item, plan);
     }
 

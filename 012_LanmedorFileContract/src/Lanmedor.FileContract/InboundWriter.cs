@@ -5,7 +5,6 @@ using Lanmedor.Core;
 using Lanmedor.Core.Domain;
 using Lanmedor.Core.Naming;
 using Rp.Xml;
-using ModuleId = Lanmedor.Core.Domain.ModuleId;
 
 namespace Lanmedor.FileContract;
 
@@ -28,9 +27,7 @@ public sealed class InboundWriter
     public const string CrashAfterXmlWritten = "inbound.after-xml";
 
     /// <summary>The data-root folder of the intents.</summary>
-    public const string IntentFolderName = "inbound-intent";
-
-    private const int MaxXmlBytes = 20 * 1024 * 1024;
+    private const string IntentFolderName = "inbound-intent";
 
     private readonly FileContractLayout _layout;
     private readonly IRpFileSystem _fs;
@@ -55,8 +52,7 @@ public sealed class InboundWriter
     /// <param name="cancellationToken">Cancels the write.</param>
     /// <exception cref="InboundEnvelopeException">The delivery carries no business document and its
     /// envelope does not give one.</exception>
-    /// <exception cref="InvalidOperationException">The branch is not the company's, has no INBOUND, or
-    /// the manifest fails its schema.</exception>
+    /// <exception cref="InvalidOperationException">The manifest fails its schema.</exception>
     public async Task<InboundWriteResult> WriteAsync(
         InboundDelivery delivery, Func<string, CancellationToken, Task<bool>> xmlNameInUse,
         CancellationToken cancellationToken)
@@ -65,10 +61,6 @@ public sealed class InboundWriter
         ArgumentNullException.ThrowIfNull(xmlNameInUse);
 
         var document = delivery.Document ?? Unwrap(delivery.Xml);
-        if (_layout.CompanyFor(delivery.Module, delivery.Dic)?.CompanyId != delivery.Company.CompanyId)
-            throw new InvalidOperationException("An inbound document goes only into its company's own branch.");
-        if (delivery.Module is not (ModuleId.Pu or ModuleId.Ju))
-            throw new InvalidOperationException("Only the PU and JU branches have an INBOUND folder.");
 
         var issueDate = InvoiceFields.ReadIssueDate(document);
         var branch = new ErpBranch(issueDate?.Year ?? _layout.YearOf(delivery.ReceivedAtUtc), delivery.Module, delivery.Dic);
@@ -170,7 +162,7 @@ public sealed class InboundWriter
         if (!_fs.FileExists(path))
             return null;
         var name = Encoding.UTF8.GetString(await _fs.ReadAllBytesAsync(path, 1024, cancellationToken).ConfigureAwait(false));
-        return PairNaming.IsXml(name) && Path.GetFileName(name) == name && !name.Any(char.IsControl) ? name : null;
+        return PairNaming.IsBareXmlName(name) ? name : null;
     }
 
     /// <summary>The path holding <paramref name="name"/> in the branch folder or in ACK, if any.</summary>
@@ -191,7 +183,7 @@ public sealed class InboundWriter
     {
         try
         {
-            var existing = await _fs.ReadAllBytesAsync(path, MaxXmlBytes, cancellationToken).ConfigureAwait(false);
+            var existing = await _fs.ReadAllBytesAsync(path, SafeXml.MaxBytes, cancellationToken).ConfigureAwait(false);
             return existing.AsSpan().SequenceEqual(document.Span);
         }
         catch (FileTooLargeException)

@@ -60,7 +60,7 @@ public static class PairNaming
         return named is not null && IsBareXmlName(named) ? named : ManifestBase(manifestName) + XmlExtension;
     }
 
-    private static bool IsBareXmlName(string name) =>
+    internal static bool IsBareXmlName(string name) =>
         IsXml(name) && Path.GetFileName(name) == name && name.IndexOfAny(['/', '\\', ':']) < 0
         && !name.Any(char.IsControl) && !FileNaming.IsReservedDeviceName(name);
 }

@@ -23,8 +23,6 @@ public sealed class CoreRulesTests
 
         Assert.Equal(expected, result.Class);
         Assert.Equal(known, result.IsKnownCode);
-        Assert.True(ErrorClassifier.TripsIdentityBreaker("sender_unverified"));
-        Assert.False(ErrorClassifier.TripsIdentityBreaker("forbidden"));
     }
 
     [Fact]
@@ -62,6 +60,8 @@ public sealed class CoreRulesTests
             [(Axis.Validation, AxisState.Rejected, "seller_identity_mismatch"), (Axis.Delivery, AxisState.DeliveryError, "mls_timeout"), (Axis.Tdd, AxisState.NotStarted, null)],
             observations.Select(o => (o.Axis, o.State, o.ReasonCode)));
         Assert.True(StateMapper.TripsIdentityBreaker(envelope));
+        Assert.True(ErrorClassifier.TripsIdentityBreaker("sender_unverified"));
+        Assert.False(ErrorClassifier.TripsIdentityBreaker("forbidden"));
         Assert.Null(StateMapper.ClosedCode("Not A Code"));
         Assert.Null(StateMapper.ParsePhaseStatus("done"));
     }

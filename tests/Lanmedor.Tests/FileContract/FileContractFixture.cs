@@ -53,8 +53,8 @@ public sealed class FileContractFixture : IDisposable
     }
 
     /// <summary>Scans and claims what OUTBOUND holds, as the outbound round does.</summary>
-    public async Task<OutboundPickupResult> PickUpAsync(ICrashPoints? crash = null) =>
-        await new OutboundPickup(new OutboundScanner(Layout, Fs, Time), new ClaimService(Layout, Fs, crash ?? NoCrashPoints.Instance))
+    public async Task<OutboundPickupResult> PickUpAsync() =>
+        await new OutboundPickup(new OutboundScanner(Layout, Fs, Time), new ClaimService(Layout, Fs, NoCrashPoints.Instance))
             .PickUpAsync(CancellationToken.None);
 
     /// <summary>Plans, records and executes an archive move, then removes its plan, as the outbound round does.</summary>

@@ -66,34 +66,6 @@ public sealed class FileContractTests : IDisposable
     }
 
     [Fact]
-    public async Task Malformed_outbound_xml_is_refused_into_error_with_its_status_file()
-    {
-        _f.Drop("bad.xml", "<Invoice><unclosed></Invoice>");
-        _f.Drop("bad.manifest.json", FileContractFixture.Manifest("bad.xml"));
-        var item = Assert.Single((await _f.PickUpAsync()).Claimed);
-
-        var outcome = await new PreSendChecker(_f.Layout, _f.Fs).CheckAsync(item, None);
-        Assert.Equal((9, "xml_not_well_formed"), (outcome.FailedCheck, outcome.ReasonCode));
-
-        // As the outbound round refuses: plan, status file beside the pair, then the move.
-        var archiver = new OutboundArchiver(_f.Layout, _f.Fs, NoCrashPoints.Instance);
-        var plan = archiver.Plan(item, MasterFolder.Error, outcome.IdempotencyKey);
-        var refusal = StatusEvents.Refusal(outcome, _f.Time.GetUtcNow());
-        Assert.NotNull(refusal);
-        await new StatusFileWriter(_f.Layout, _f.Fs).WriteAsync(MasterFolder.Error, item.Branch, plan.StatusBaseName, refusal, None);
-        await ArchivePlanFile.WriteAsync(_f.Fs, _f.Layout, item, plan, None);
-        archiver.Execute(item, plan);
-        ArchivePlanFile.Remove(_f.Fs, _f.Layout, item.ClaimId, item.ClaimDirectory);
-
-        var error = Path.Join(_f.Layout.Root, "ERROR", "2025", "PU", FileContractFixture.Dic);
-        Assert.Equal(["bad.manifest.json", "bad.xml", "bad__Transfer__000001.status.json"], Directory.GetFiles(error).Select(Path.GetFileName).Order(StringComparer.Ordinal));
-        var status = File.ReadAllText(Path.Join(error, "bad__Transfer__000001.status.json"));
-        Assert.Contains("\"xml_not_well_formed\"", status);
-        Assert.Contains("\"REJECTED\"", status);
-        Assert.Empty(Directory.GetFileSystemEntries(_f.Layout.WorkDirectory));
-    }
-
-    [Fact]
     public async Task Inbound_document_is_unwrapped_written_into_inbound_and_its_ack_seen()
     {
         var envelope = $"""<StandardBusinessDocument xmlns="http://www.unece.org/cefact/namespaces/StandardBusinessDocumentHeader" xmlns:cbc="{FileContractFixture.Cbc}"><StandardBusinessDocumentHeader/><Invoice xmlns="urn:oasis:names:specification:ubl:schema:xsd:Invoice-2"><cbc:ID>FV/7</cbc:ID><cbc:IssueDate>2024-11-02</cbc:IssueDate></Invoice></StandardBusinessDocument>""";

@@ -9,7 +9,9 @@ using Lanmedor.FileContract;
 using Lanmedor.Queue;
 using Lanmedor.Queue.Repositories;
 using Lanmedor.Tests.FileContract;
+using Lanmedor.Tests.Monitoring;
 using Lanmedor.Tests.RpServer;
+using Lanmedor.Tests.Settings;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging.Abstractions;
 using RpServer;
@@ -24,7 +26,7 @@ public sealed class InboundEngineTests : IDisposable
     private static readonly CancellationToken None = CancellationToken.None;
 
     private readonly FileContractFixture _files = new();
-    private readonly Alerts _alerts = new();
+    private readonly RecordingNotifier _alerts = new();
 
     public void Dispose()
     {
@@ -57,22 +59,6 @@ public sealed class InboundEngineTests : IDisposable
     }
 
     [Fact]
-    public async Task A_document_for_an_unknown_receiver_is_quarantined_and_held_on_the_server()
-    {
-        await using var server = await RpServerHost.StartAsync();
-        var (engine, caller, queue) = await StartAsync(server, [Target()], hold: true);
-        await QueueAsync(server, caller, "0245:9999999999");
-
-        var pass = await engine.DrainOnceAsync(_files.Company, None);
-
-        var held = Assert.Single(server.State(caller).Inbound);
-        Assert.Equal((1, 1, 0), (pass.Quarantined, pass.Held, pass.Stored));
-        Assert.Equal((InboundState.Held, "unknown_receiver"), (held.State, held.HoldReason));
-        Assert.Equal("routing_no_target", Assert.Single(await UnresolvedAsync(queue)).ReasonCode);
-        Assert.Contains(_alerts.Raised, a => a.Code == "routing_no_target");
-    }
-
-    [Fact]
     public async Task A_routing_change_releases_the_held_document_and_the_next_pass_stores_it_and_resolves_its_quarantine()
     {
         await using var server = await RpServerHost.StartAsync();
@@ -91,6 +77,7 @@ public sealed class InboundEngineTests : IDisposable
     }
 
     [Theory]
+    [InlineData("none", true, "routing_no_target", "unknown_receiver")]
     [InlineData("inactive", true, "routing_inactive_target", "no_destination")]
     [InlineData("foreign", true, "routing_foreign_company", "no_destination")]
     [InlineData("twice", true, "routing_multiple_targets", "no_destination")]
@@ -101,6 +88,7 @@ public sealed class InboundEngineTests : IDisposable
     {
         RoutingTarget[] table = row switch
         {
+            "none" => [],
             "inactive" => [Target() with { Active = false }],
             "foreign" => [Target() with { CompanyId = "other" }],
             "twice" => [Target(), Target()],
@@ -116,6 +104,7 @@ public sealed class InboundEngineTests : IDisposable
         Assert.Equal((1, hold ? 1 : 0, 0), (pass.Quarantined, pass.Held, pass.Stored));
         Assert.Equal((hold ? InboundState.Held : InboundState.Leased, reason), (document.State, document.HoldReason));
         Assert.Equal(code, Assert.Single(await UnresolvedAsync(queue)).ReasonCode);
+        Assert.Contains(_alerts.Raised, a => a.Code == code);
     }
 
     [Theory]
@@ -123,8 +112,8 @@ public sealed class InboundEngineTests : IDisposable
     [InlineData(512L, "disk_space_critical", AlertSeverity.Error)]
     public async Task The_pre_write_check_alerts_once_when_the_disk_level_worsens(long freeMiB, string code, AlertSeverity severity)
     {
-        var check = new DiskPreWriteCheck(new Volume(freeMiB << 20), _files.Layout.Root, DiskThresholds.Default, _alerts,
-            NullLogger<DiskPreWriteCheck>.Instance);
+        var check = new DiskPreWriteCheck(new Volumes { Space = new(freeMiB << 20, freeMiB << 21) }, _files.Layout.Root,
+            DiskThresholds.Default, _alerts, NullLogger<DiskPreWriteCheck>.Instance);
 
         await check.BeforeWriteAsync("acme", None);
         await check.BeforeWriteAsync("acme", None);
@@ -140,10 +129,11 @@ public sealed class InboundEngineTests : IDisposable
     {
         var caller = server.Caller();
         var queue = await RpQueueDatabase.OpenAsync(Path.Join(_files.Layout.DataRoot, "queue", "queue.db"), None);
-        var preWrite = new DiskPreWriteCheck(new Volume(100L << 30), _files.Layout.Root, DiskThresholds.Default, _alerts,
+        var preWrite = new DiskPreWriteCheck(new Volumes(), _files.Layout.Root, DiskThresholds.Default, _alerts,
             NullLogger<DiskPreWriteCheck>.Instance);
+        var secrets = new SettingsFixture.MemorySecrets { Keys = { [_files.Company.CompanyId] = caller.Key } };
         var engine = new InboundEngine(new InboundEngineOptions { HoldEnabled = hold }, server.Client, queue, _files.Layout,
-            _files.Fs, new Secrets(caller.Key), _alerts, preWrite, _files.Time, NoCrashPoints.Instance,
+            _files.Fs, secrets, _alerts, preWrite, _files.Time, NoCrashPoints.Instance,
             NullLogger<InboundEngine>.Instance, routing, new MemoryInboundLaneBacking());
         return (engine, caller, queue);
     }
@@ -160,30 +150,5 @@ public sealed class InboundEngineTests : IDisposable
     {
         await using var reader = await queue.OpenReaderAsync(None);
         return await QuarantineItemRepository.ListUnresolvedAsync(reader, None);
-    }
-
-    private sealed class Alerts : INotifier
-    {
-        public List<RpAlert> Raised { get; } = [];
-
-        public Task NotifyAsync(RpAlert alert, CancellationToken cancellationToken)
-        {
-            lock (Raised) Raised.Add(alert);
-            return Task.CompletedTask;
-        }
-    }
-
-    private sealed class Secrets(SecretString key) : ISecretStore
-    {
-        public Task<SecretString?> GetAsync(string companyId, CancellationToken cancellationToken) => Task.FromResult<SecretString?>(key);
-
-        public Task SetAsync(string companyId, SecretString secret, CancellationToken cancellationToken) => throw new NotSupportedException();
-
-        public Task DeleteAsync(string companyId, CancellationToken cancellationToken) => throw new NotSupportedException();
-    }
-
-    private sealed class Volume(long free) : IVolumeInfo
-    {
-        public VolumeSpace GetSpace(string path) => new(free, free * 2);
     }
 }

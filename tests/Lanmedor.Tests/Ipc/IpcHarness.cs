@@ -27,8 +27,8 @@ internal sealed class IpcHarness : IAsyncDisposable
 
         Audit = new AuthorizationAudit(Settings.Files, PhysicalAppendOnlyFile.Instance, Path.Join(Settings.DataRoot, "audit"), TimeProvider.System);
         var access = new IpcAccessControl(new AccessPolicyAuthorization(Policy, SingleUserHostSessionModel.Instance), Audit);
-        Handler = new SettingsIpcHandler(Settings.Service, Settings.Log, Settings.Files, Settings.Time);
-        Server = new IpcServer(NeutralPipeSecurityFactory.Instance, identity ?? NeutralCallerIdentityProvider.Instance, Handler,
+        var handler = new SettingsIpcHandler(Settings.Service, Settings.Log, Settings.Files, Settings.Time);
+        Server = new IpcServer(NeutralPipeSecurityFactory.Instance, identity ?? NeutralCallerIdentityProvider.Instance, handler,
             Engine, Engine, Engine, Engine, Engine, Engine, access, PipeName, administration: administration?.Invoke(this));
         Server.Start();
     }
@@ -40,8 +40,6 @@ internal sealed class IpcHarness : IAsyncDisposable
     public AccessPolicyStore Policy { get; }
 
     public AuthorizationAudit Audit { get; }
-
-    public SettingsIpcHandler Handler { get; }
 
     public EngineDouble Engine { get; } = new();
 

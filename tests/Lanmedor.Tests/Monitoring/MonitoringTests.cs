@@ -224,7 +224,7 @@ public sealed class MonitoringTests : IAsyncLifetime
         var secrets = new SettingsFixture.MemorySecrets { Keys = { [CompanyId] = caller.Key } };
         var acl = new FixedAcl();
         SelfCheckRunner Runner(RpApiClient client) => new(_f.Fs, _f.Layout, new TreeGuard(_f.Layout, _f.Fs), _f.Disks, client, secrets,
-            [_f.Company], _f.Time, TimeSpan.FromMinutes(2), rootDrives: new FixedDrive(RootDriveKind.Local), folderAcl: acl);
+            [_f.Company], _f.Time, TimeSpan.FromMinutes(2), rootDrives: new SettingsValidatorTests.Drives(), folderAcl: acl);
 
         var passed = await Runner(server.Client).RunAsync(None);
         var runner = Runner(server.Client);
@@ -344,16 +344,11 @@ public sealed class MonitoringTests : IAsyncLifetime
     }
 
     [Theory]
-    [InlineData(@"Z:\erp", RootDriveKind.Remote, true)]
-    [InlineData(@"C:\erp", RootDriveKind.Local, false)]
-    [InlineData(@"\\server\erp", RootDriveKind.Remote, false)]
-    public void Only_a_root_on_a_remote_drive_letter_is_a_mapped_drive(string root, RootDriveKind kind, bool mapped) =>
-        Assert.Equal(mapped, SelfCheckRunner.IsMappedDriveRoot(root, new FixedDrive(kind)));
-
-    private sealed class FixedDrive(RootDriveKind kind) : IRootDriveProbe
-    {
-        public RootDriveKind Classify(char driveLetter) => kind;
-    }
+    [InlineData(@"Z:\erp", true)]
+    [InlineData(@"C:\erp", false)]
+    [InlineData(@"\\server\erp", false)]
+    public void Only_a_root_on_a_remote_drive_letter_is_a_mapped_drive(string root, bool mapped) =>
+        Assert.Equal(mapped, SelfCheckRunner.IsMappedDriveRoot(root, new SettingsValidatorTests.Drives()));
 
     private sealed class FixedAcl : IFolderAclReader
     {

@@ -7,6 +7,7 @@ using Lanmedor.Queue;
 using Lanmedor.Queue.Model;
 using Lanmedor.Queue.Repositories;
 using Lanmedor.Tests.FileContract;
+using Lanmedor.Tests.Monitoring;
 using Lanmedor.Tests.RpServer;
 using Lanmedor.Tests.Settings;
 using Microsoft.Data.Sqlite;
@@ -35,7 +36,7 @@ internal sealed class OutboundEngineFixture : IAsyncDisposable
 
     public SettingsFixture.MemorySecrets Secrets { get; } = new();
 
-    public AlertRecorder Alerts { get; } = new();
+    public RecordingNotifier Alerts { get; } = new();
 
     public OutboundLaneRegistry Lanes { get; } = new(new MemoryLaneStateBacking());
 
@@ -104,18 +105,5 @@ internal sealed class OutboundEngineFixture : IAsyncDisposable
         SqliteConnection.ClearAllPools();
         _files.Dispose();
         await Task.CompletedTask;
-    }
-
-    /// <summary>Records the raised alerts.</summary>
-    internal sealed class AlertRecorder : INotifier
-    {
-        public List<RpAlert> Raised { get; } = [];
-
-        public Task NotifyAsync(RpAlert alert, CancellationToken cancellationToken)
-        {
-            lock (Raised)
-                Raised.Add(alert);
-            return Task.CompletedTask;
-        }
     }
 }

@@ -108,7 +108,7 @@ public sealed class ServiceProgramTests : IDisposable
     public async Task Access_administration_over_the_pipe_reads_and_changes_policy_accounts_folder_rights_and_autostart_through_the_stand_ins()
     {
         Directory.CreateDirectory(Root);
-        var engine = Start();
+        Start();
         await using var client = await ConnectAsync();
         var current = (await client.GetSettingsAsync(None)).Settings;
         Assert.Null((await ConfirmAsync(client, await client.ProposeChangeAsync(new ProposeChangeRequest(current with
@@ -144,7 +144,7 @@ public sealed class ServiceProgramTests : IDisposable
              "groups":[{"sid":"S-1-5-32-544","name":"BUILTIN\\Administrators","members":["S-1-5-18","S-1-5-21-7-8-9-{{Nobody}}"]}]}
             """);
         File.SetUnixFileMode(_temp, (UnixFileMode)0b111_101_101);
-        var engine = Start();
+        Start();
         await (await ConnectAsync()).DisposeAsync();
 
         var helper = Start(["--reuid=" + Nobody, "--regid=" + Nobody, "--clear-groups", "dotnet"], AdminBootstrapProtocol.Verb, "add-self");

@@ -107,7 +107,7 @@ public sealed class SettingsValidatorTests
         => Assert.Equal(valid, SettingsValidator.TryParseWindowTime(text, out _));
 
     /// <summary>C: is local, Z: a network drive, every other letter unknown.</summary>
-    private sealed class Drives : IRootDriveProbe
+    internal sealed class Drives : IRootDriveProbe
     {
         public RootDriveKind Classify(char driveLetter) => driveLetter switch
         {

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.IO.Pipes;
 using Lanmedor.Core;
+using Lanmedor.Engine;
 using Lanmedor.Ipc;
 using Lanmedor.Settings;
 using Lanmedor.Tests.Ipc;
@@ -11,6 +12,7 @@ using Lanmedor.Tray.Core.Presenters;
 using Lanmedor.Tray.Core.Services;
 using Lanmedor.Tray.Core.Shell;
 using Lanmedor.Tray.Core.ViewModels.Dialogs;
+using WindowsFacilities;
 
 namespace Lanmedor.Tests.Tray;
 
@@ -32,8 +34,7 @@ internal sealed class TrayHarness : IFaultReporter, IShellHost, IToastService, I
 
     public TrayHarness()
     {
-        Ipc = new IpcHarness(new IpcHarness.FixedIdentity(new(AnnaSid, @"PC\anna", [AdminGroup], 1)), Policy,
-            ipc => new Administration(new AccessChangeService(ipc.Settings.Service, ipc.Policy, new Accounts(), ipc.Settings.Files, false)));
+        Ipc = new IpcHarness(new IpcHarness.FixedIdentity(new(AnnaSid, @"PC\anna", [AdminGroup], 1)), Policy, Administration);
         Func<CancellationToken, Task<IpcClient>> connect = ct => IpcClient.ConnectAsync(Ipc.PipeName, TimeSpan.FromSeconds(5), ct);
         State = new ServiceStateSource(
             new IpcServiceStateChannel(connect, Ipc.Settings.Files, Path.Join(Ipc.Settings.DataRoot, "health.json")), this, TimeProvider.System);
@@ -105,60 +106,18 @@ internal sealed class TrayHarness : IFaultReporter, IShellHost, IToastService, I
         await Ipc.DisposeAsync();
     }
 
-    /// <summary>The engine's access administration, reduced to what the access wizards ask of it here.</summary>
-    private sealed class Administration(AccessChangeService access) : IAccessAdministration
+    /// <summary>The engine's access administration over the stand-ins, on Anna's machine: her account and the administrators group.</summary>
+    private static EngineAccessAdministration Administration(IpcHarness ipc)
     {
-        public Task<GetAdminContactsResult> GetAdminContactsAsync(CancellationToken cancellationToken) => throw new NotSupportedException();
-
-        public async Task<GetAccessPolicyResult> GetAccessPolicyAsync(CancellationToken cancellationToken)
-            => new(await access.GetPolicyAsync(cancellationToken), false, false);
-
-        public Task<ListLocalAccountsResult> ListLocalAccountsAsync(CancellationToken cancellationToken)
-            => Task.FromResult(new ListLocalAccountsResult(access.Accounts.List(), false, null));
-
-        public async Task<ProposeChangeResult> ProposeAccessChangeAsync(ProposeAccessChangeRequest request, ChangeActor proposer, CancellationToken cancellationToken)
-        {
-            var result = await access.ProposeAsync(request.Document, request.BaseFingerprint, request.GroupOps ?? [], request.SlovakNames, proposer, cancellationToken);
-            return new(result.Proposal, result.RefusalCode, result.Errors);
-        }
-
-        public Task<ProposeAdminBootstrapResult> ProposeAdminBootstrapAsync(ProposeAdminBootstrapRequest request, string callerSid, ChangeActor proposer, CancellationToken cancellationToken) => throw new NotSupportedException();
-
-        public Task<CheckFolderRightsResult> CheckFolderRightsAsync(CheckFolderRightsRequest request, CancellationToken cancellationToken) => throw new NotSupportedException();
-
-        public Task<ProposeChangeResult> ProposeFolderRightsFixAsync(ProposeFolderRightsFixRequest request, ChangeActor proposer, CancellationToken cancellationToken) => throw new NotSupportedException();
-
-        public Task<ProposeChangeResult> ProposeLeaseTakeoverAsync(ProposeLeaseTakeoverRequest request, ChangeActor proposer, CancellationToken cancellationToken) => throw new NotSupportedException();
-
-        public Task<ProposeChangeResult> ProposeMachineAutostartAsync(ProposeMachineAutostartRequest request, ChangeActor proposer, CancellationToken cancellationToken) => throw new NotSupportedException();
-
-        public Task<ProposeChangeResult> ProposeApplyPendingRootAsync(ChangeActor proposer, CancellationToken cancellationToken) => throw new NotSupportedException();
-    }
-
-    /// <summary>Anna's machine: her account and the administrators group.</summary>
-    private sealed class Accounts : ILocalAccounts
-    {
-        public IReadOnlyList<LocalAccount> List() =>
-            [new(AnnaSid, @"PC\anna", null, LocalAccountKind.User), new(AdminGroup, @"PC\RP Admins", null, LocalAccountKind.Group, 1)];
-
-        public string? ResolveName(string sid) => List().FirstOrDefault(a => a.Sid == sid)?.Name;
-
-        public bool IsGroup(string sid) => sid == AdminGroup;
-
-        public bool IsRpManagedGroup(string groupSid) => false;
-
-        public IReadOnlyList<string>? MembersOf(string groupSid) => groupSid == AdminGroup ? [AnnaSid] : null;
-
-        public string? FindRpManagedGroup(RpManagedGroupPurpose purpose) => null;
-
-        public string CreateRpManagedGroup(RpManagedGroupPurpose purpose, bool slovakName) => throw new NotSupportedException();
-
-        public void AddMember(string groupSid, string memberSid) => throw new NotSupportedException();
-
-        public void RemoveMember(string groupSid, string memberSid) => throw new NotSupportedException();
-
-        public bool IsDomainJoined => false;
-
-        public string? ComputerAccountName => null;
+        var config = Directory.CreateDirectory(Path.Join(ipc.Settings.DataRoot, "config")).FullName;
+        File.WriteAllText(Path.Join(config, "local-accounts.json"), $$"""
+            {"machineSid":"S-1-5-21-1-2-3","users":[{"sid":"{{AnnaSid}}","name":"PC\\anna","uid":1001}],
+             "groups":[{"sid":"{{AdminGroup}}","name":"PC\\RP Admins","members":["{{AnnaSid}}"]}]}
+            """);
+        var accounts = new LocalAccountsFile(Path.Join(config, "local-accounts.json"));
+        var acls = new FolderAclFile(Path.Join(config, "folder-acls.json"), accounts);
+        return new EngineAccessAdministration(
+            new AccessChangeService(ipc.Settings.Service, ipc.Policy, accounts, ipc.Settings.Files, false), ipc.Settings.Service,
+            ipc.Settings.Files, acls, acls, null, new MachineAutostartFile(Path.Join(config, "autostart"), "tray"), () => null, false, []);
     }
 }

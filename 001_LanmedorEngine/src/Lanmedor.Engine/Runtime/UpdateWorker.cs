@@ -73,10 +73,12 @@ internal sealed partial class UpdateWorker
         }
     }
 
-    /// <summary>One install poll: inside the window, the open trays are recorded and the installer is launched.</summary>
+    /// <summary>One install poll: inside the window and past a postpone, the open trays are recorded and the installer is launched.</summary>
     public async Task InstallAsync(CancellationToken cancellationToken)
     {
-        if (!IsPending || !UpdateWindow.IsWithin(_options.WindowStartLocal, _options.WindowEndLocal, _context.Time.GetUtcNow(), _context.Zone))
+        DateTimeOffset now = _context.Time.GetUtcNow();
+        if (!IsPending || !UpdateWindow.IsWithin(_options.WindowStartLocal, _options.WindowEndLocal, now, _context.Zone)
+            || UpdatePostponePolicy.IsCurrentlyPostponed(Volatile.Read(ref _state), _options.PostponeDuration, now))
             return;
 
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);

@@ -260,8 +260,6 @@ internal sealed partial class EngineIpcHandlers : IRpStateProvider, ICompanyKeyT
         await lanes
             .UpdateAsync(companyId, state => state.ResetBreaker(), cancellationToken)
             .ConfigureAwait(false);
-        // The inbound cycle waits on a paused lane until it is resumed.
-        _runtime.Workers?.Inbound.ResumeCompany(companyId);
         LogBreakerReset(companyId);
         return null;
     }

@@ -6,32 +6,7 @@ namespace Lanmedor.Settings;
 /// One difference between two setting snapshots, with its summary line and, where it
 /// concerns a single company, that company's id.
 /// </summary>
-internal sealed record SettingChange
-{
-    public SettingChange(string category, string field, string? old, string? @new, SummaryLine summary, string? company = null)
-    {
-        Category = category;
-        Field = field;
-        Old = old;
-        New = @new;
-        Line = summary;
-        CompanyId = company;
-    }
-
-    public string Category { get; }
-
-    public string Field { get; }
-
-    /// <summary>The value before, <see langword="null"/> for an added value or a marker row.</summary>
-    public string? Old { get; }
-
-    /// <summary>The value after, <see langword="null"/> for a removed value.</summary>
-    public string? New { get; }
-
-    public SummaryLine Line { get; }
-
-    public string? CompanyId { get; }
-}
+internal sealed record SettingChange(string Category, string Field, string? Old, string? New, SummaryLine Line, string? CompanyId = null);
 
 internal static partial class SettingsDiff
 {

@@ -1,4 +1,3 @@
-using System.Security.AccessControl;
 using System.Security.Cryptography;
 using System.Text;
 using Microsoft.Extensions.Logging;
@@ -12,14 +11,13 @@ namespace Lanmedor.Service.Windows.Security;
 /// file per company in the data root's secrets folder, named by <see cref="SecretFileNames.For"/>.
 /// </summary>
 /// <remarks>
-/// The folder is created on the first key written, with LocalSystem and the Administrators as the
-/// only principals on its protected DACL. A file is replaced whole: written under a temporary
-/// name, flushed, then moved over the old one. A file that no longer unprotects reads as no key,
-/// and is logged, so the operator enters the key again.
+/// The folder is created at every start by <see cref="WindowsAclApplier.Apply"/>, with LocalSystem
+/// and the Administrators as the only principals on its protected DACL. A file is replaced whole:
+/// written under a temporary name, flushed, then moved over the old one. A file that no longer
+/// unprotects reads as no key, and is logged, so the operator enters the key again.
 /// </remarks>
 public sealed partial class DpapiSecretStore : ISecretStore
 {
-    private const long MaxFileBytes = 64 * 1024;
     private const string TemporarySuffix = ".tmp";
 
     private readonly string _directory;
@@ -46,12 +44,6 @@ public sealed partial class DpapiSecretStore : ISecretStore
         byte[] protectedBytes;
         await using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, useAsync: true))
         {
-            if (stream.Length > MaxFileBytes)
-            {
-                LogUnreadable(SecretFileNames.For(companyId));
-                return null;
-            }
-
             protectedBytes = new byte[stream.Length];
             await stream.ReadExactlyAsync(protectedBytes, cancellationToken).ConfigureAwait(false);
         }
@@ -82,7 +74,6 @@ public sealed partial class DpapiSecretStore : ISecretStore
     {
         ArgumentNullException.ThrowIfNull(secret);
         var path = PathOf(companyId);
-        EnsureDirectory();
 
         var clear = Encoding.UTF8.GetBytes(secret.Reveal());
         byte[] protectedBytes;
@@ -113,30 +104,6 @@ public sealed partial class DpapiSecretStore : ISecretStore
     }
 
     private string PathOf(string companyId) => Path.Join(_directory, SecretFileNames.For(companyId));
-
-    private void EnsureDirectory()
-    {
-        var directory = new DirectoryInfo(_directory);
-        if (directory.Exists)
-        {
-            return;
-        }
-
-        var security = new DirectorySecurity();
-        security.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
-        security.SetOwner(WindowsAclApplier.Administrators);
-        foreach (var principal in new[] { WindowsAclApplier.LocalSystem, WindowsAclApplier.Administrators })
-        {
-            security.AddAccessRule(new FileSystemAccessRule(
-                principal,
-                FileSystemRights.FullControl,
-                InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
-                PropagationFlags.None,
-                AccessControlType.Allow));
-        }
-
-        directory.Create(security);
-    }
 
     [LoggerMessage(
         EventId = 14401,

@@ -4,8 +4,8 @@ namespace Lanmedor.Service.Windows.Security;
 
 /// <summary>
 /// The secret store's DPAPI entropy: random bytes kept in one file under the data root's
-/// configuration folder, which only LocalSystem and the Administrators can read. Created on
-/// first use; read once and kept.
+/// configuration folder, which only LocalSystem and the Administrators can read. Loaded, or
+/// created, when the class is built at start, and kept.
 /// </summary>
 /// <remarks>
 /// A file of any other length is refused with <see cref="InvalidCode"/>, a permanent start
@@ -20,33 +20,21 @@ public sealed class EntropyFile
     /// <summary>The entropy's length in bytes.</summary>
     public const int Length = 32;
 
-    private readonly object _gate = new();
-    private byte[]? _value;
+    private readonly byte[] _value;
 
+    /// <exception cref="InvalidOperationException">The file is not an entropy file (<see cref="InvalidCode"/>).</exception>
     public EntropyFile(string path)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(path);
-        if (!System.IO.Path.IsPathFullyQualified(path))
-        {
-            throw new ArgumentException("The entropy file path must be fully qualified.", nameof(path));
-        }
-
         Path = path;
+        _value = LoadOrCreate();
     }
 
-    /// <summary>The file's full path.</summary>
-    public string Path { get; }
+    /// <summary>The file's path.</summary>
+    private string Path { get; }
 
-    /// <summary>The entropy, created on first use.</summary>
-    /// <exception cref="InvalidOperationException">The file is not an entropy file (<see cref="InvalidCode"/>).</exception>
-    public byte[] Read()
-    {
-        lock (_gate)
-        {
-            _value ??= LoadOrCreate();
-            return (byte[])_value.Clone();
-        }
-    }
+    /// <summary>The entropy.</summary>
+    public byte[] Read() => (byte[])_value.Clone();
 
     private byte[] LoadOrCreate()
     {
@@ -60,8 +48,8 @@ public sealed class EntropyFile
     }
 
     /// <summary>
-    /// Written whole under a temporary name and then moved in place without overwriting, so a
-    /// crash never leaves a short file and a concurrent creator's value is the one kept.
+    /// Written whole under a temporary name and then moved in place, so a crash never leaves a
+    /// short file.
     /// </summary>
     private void Create()
     {
@@ -73,13 +61,6 @@ public sealed class EntropyFile
             stream.Flush(flushToDisk: true);
         }
 
-        try
-        {
-            File.Move(temporary, Path, overwrite: false);
-        }
-        catch (IOException) when (File.Exists(Path))
-        {
-            File.Delete(temporary);
-        }
+        File.Move(temporary, Path);
     }
 }

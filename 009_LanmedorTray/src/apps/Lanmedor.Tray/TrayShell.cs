@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Windows;
 using Lanmedor.Core;
+using Lanmedor.FileContract;
 using Lanmedor.Ipc;
 using Lanmedor.Tray.Core;
 using Lanmedor.Tray.Core.Access;
@@ -29,7 +30,7 @@ internal sealed class TrayShell
     /// <summary>The service's health snapshot.</summary>
     private static readonly string HealthPath = Path.Join(
         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData, Environment.SpecialFolderOption.DoNotVerify),
-        "WELVIVEL", "ResidentAgent", "health.json");
+        "WELVIVEL", "ResidentAgent", FileContractLayout.HealthFileName);
 
     /// <summary>The relaunch budget marker, in the tray's own per-user store.</summary>
     private static readonly string RelaunchMarkerPath = Path.Join(
@@ -55,28 +56,27 @@ internal sealed class TrayShell
     /// absent), the shell with its pages, dialogs and the Windows adapters, the notify icon and the
     /// relaunch gate, and joins their events.
     /// </summary>
-    public TrayShell(IPersonalSettingsStore personal, CultureInfo culture)
+    public TrayShell(IPersonalSettingsStore personal)
     {
         ArgumentNullException.ThrowIfNull(personal);
-        ArgumentNullException.ThrowIfNull(culture);
         var files = new PhysicalFileSystem();
         var installation = WindowsPipeServerVerifier.ForInstalledTray();
         _state = new ServiceStateSource(new IpcServiceStateChannel(Program.ConnectAsync, files, HealthPath), this, TimeProvider.System);
 
-        var toasts = new DeferredToasts();
-        var navigator = new ShellNavigator(culture, this);
+        _notify = new NotifyIconHost(_state, _culture);
+        var navigator = new ShellNavigator(_culture, this);
         var dialogs = new DialogService();
         var context = new ShellContext(
             _state,
             new IpcServiceSessionFactory(Program.ConnectAsync, installation),
             dialogs,
             navigator,
-            toasts,
+            _notify,
             this,
             personal,
             ShellUrlLauncher.Instance,
             BuildInfo.From(typeof(TrayShell).Assembly),
-            culture,
+            _culture,
             TimeProvider.System)
         {
             FirstRun = new RegistryFirstRunStore(),
@@ -90,8 +90,6 @@ internal sealed class TrayShell
             },
         };
         _shell = new ShellViewModel(context, navigator, dialogs, this);
-        _notify = new NotifyIconHost(_state, culture);
-        toasts.Target = _notify;
         _relaunch = new TrayRelaunchGate(files, RelaunchMarkerPath, TimeProvider.System);
 
         _notify.Clicked += OpenFlyout;
@@ -192,7 +190,7 @@ internal sealed class TrayShell
         var tone = notification.Severity switch
         {
             Lanmedor.Core.AlertSeverity.Warning => StatusTone.Warning,
-            Lanmedor.Core.AlertSeverity.Critical => StatusTone.Error,
+            Lanmedor.Core.AlertSeverity.Error or Lanmedor.Core.AlertSeverity.Critical => StatusTone.Error,
             _ => StatusTone.Neutral,
         };
         _notify.Show(AppName, toast.Text, tone);
@@ -269,21 +267,5 @@ internal sealed class TrayShell
         await _lifetime.CancelAsync().ConfigureAwait(true);
         await _state.DisposeAsync().ConfigureAwait(true);
         _lifetime.Dispose();
-    }
-
-    /// <summary>A toast sink whose notify icon is attached later; it shows nothing until a target is set.</summary>
-    private sealed class DeferredToasts : IToastService
-    {
-        public NotifyIconHost? Target { get; set; }
-
-        public void Show(string title, string text, StatusTone tone)
-        {
-            Target?.Show(title, text, tone);
-        }
-
-        public void ShowSetupPrompt(string title, string text)
-        {
-            Target?.ShowSetupPrompt(title, text);
-        }
     }
 }

@@ -133,29 +133,20 @@ internal sealed partial class MainWindow : Window
     }
 
     /// <summary>The save strip's Save: the page proposes its draft.</summary>
-    private void OnSave(object sender, RoutedEventArgs e) => _ = RunOnPageAsync(static (page, ct) => page.SaveAsync(ct));
+    private void OnSave(object sender, RoutedEventArgs e)
+    {
+        if (_shell.Navigator.Current is { } page)
+        {
+            _ = new AsyncRelayCommand(page.SaveAsync, _shell.Context.Faults).ExecuteAsync();
+        }
+    }
 
     /// <summary>The save strip's Discard: the page reloads what the service holds.</summary>
-    private void OnDiscard(object sender, RoutedEventArgs e) => _ = RunOnPageAsync(static (page, ct) => page.DiscardAsync(ct));
-
-    private async Task RunOnPageAsync(Func<PageViewModel, CancellationToken, Task> action)
+    private void OnDiscard(object sender, RoutedEventArgs e)
     {
-        if (_shell.Navigator.Current is not { } page)
+        if (_shell.Navigator.Current is { } page)
         {
-            return;
-        }
-
-        var faults = _shell.Context.Faults;
-        try
-        {
-            await action(page, faults.Lifetime).ConfigureAwait(true);
-        }
-        catch (OperationCanceledException) when (faults.Lifetime.IsCancellationRequested)
-        {
-        }
-        catch (Exception fault)
-        {
-            faults.Report(fault);
+            _ = new AsyncRelayCommand(page.DiscardAsync, _shell.Context.Faults).ExecuteAsync();
         }
     }
 

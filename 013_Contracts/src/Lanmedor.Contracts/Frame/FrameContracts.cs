@@ -13,7 +13,7 @@ public static class HttpChannelContract
 public static class IpcContract
 {
     /// <summary>The engine's named pipe.</summary>
-    public const string PipeName = "WELVIVEL.ResidentAgent.v1";
+    public const string PipeName = Lanmedor.Ipc.IpcProtocol.PipeName;
 }
 
 /// <summary>The closed codes a refused start names.</summary>

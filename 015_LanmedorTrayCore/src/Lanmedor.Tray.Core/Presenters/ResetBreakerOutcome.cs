@@ -23,12 +23,11 @@ public enum ResetBreakerOutcome
 /// <summary>The end of one breaker reset, with the service's reason code when it gave one.</summary>
 public sealed record ResetBreakerReply(ResetBreakerOutcome Outcome, string? ReasonCode);
 
-/// <summary>The words for a breaker reset's end.</summary>
+/// <summary>The words for a breaker reset that did not reset the breaker.</summary>
 public static class ResetBreakerOutcomeUi
 {
     public static string Message(ResetBreakerOutcome outcome, string? reasonCode, CultureInfo culture) => outcome switch
     {
-        ResetBreakerOutcome.Reset => UiStrings.PagesB.Get("Overview_Resumed", culture),
         ResetBreakerOutcome.Cancelled => UiStrings.PagesB.Get("Change_Cancelled", culture),
         ResetBreakerOutcome.Unreachable when reasonCode is null => UiStrings.Tray.Get("ServiceUnreachable", culture),
         _ => UiStrings.PagesB.Format("Overview_ResumeRefused", culture, StateFormat.Reason(reasonCode ?? "unknown", culture)),
@@ -38,11 +37,14 @@ public static class ResetBreakerOutcomeUi
 /// <summary>How a refused runtime action is shown.</summary>
 public static class RuntimeRefusalRule
 {
-    /// <summary>The tone of a resume that did not reset the breaker; null when nothing went wrong (reset or cancelled).</summary>
+    /// <summary>
+    /// The tone of a resume that did not reset the breaker (its words are <see cref="ResetBreakerOutcomeUi.Message"/>'s);
+    /// null when nothing went wrong (reset or cancelled).
+    /// </summary>
     public static StatusText? Resume(ResetBreakerOutcome outcome, string? reasonCode) => outcome switch
     {
-        ResetBreakerOutcome.Refused => new StatusText(reasonCode ?? "unknown", StatusTone.Warning),
-        ResetBreakerOutcome.Unreachable => new StatusText(reasonCode ?? "ipc_unreachable", StatusTone.Error),
+        ResetBreakerOutcome.Refused => new StatusText(string.Empty, StatusTone.Warning),
+        ResetBreakerOutcome.Unreachable => new StatusText(string.Empty, StatusTone.Error),
         _ => null,
     };
 }

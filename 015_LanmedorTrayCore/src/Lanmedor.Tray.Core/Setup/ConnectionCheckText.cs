@@ -7,9 +7,13 @@ namespace Lanmedor.Tray.Core.Setup;
 /// <summary>Whether a connection check lets setup finish.</summary>
 public static class ConnectionCheckGate
 {
-    /// <summary>True when the check ran and no item failed; warnings and skipped items do not block.</summary>
+    /// <summary>
+    /// True when the check ran and every item is fine or only warns. A skipped item blocks (the service was not ready,
+    /// or there is no company), except an unmeasured clock and routing that the company's modules do not use.
+    /// </summary>
     public static bool Passed(RunConnectionCheckResult? result) =>
-        result is { Items.Count: > 0 } && result.Items.All(static i => i.Status != ConnectionCheckStatus.Failed);
+        result is { Items.Count: > 0 } && result.Items.All(static i => i.Status is ConnectionCheckStatus.Ok or ConnectionCheckStatus.Warning
+            || (i.Status == ConnectionCheckStatus.Skipped && i.Code is ConnectionCheckCodes.ClockSkew or ConnectionCheckCodes.RoutingSet));
 }
 
 /// <summary>The words of one connection-check line, from <see cref="UiStrings.Setup"/> (<c>Check_{code}</c>).</summary>

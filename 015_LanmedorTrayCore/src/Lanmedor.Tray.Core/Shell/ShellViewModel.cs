@@ -1,4 +1,5 @@
 using System.Windows.Input;
+using Lanmedor.Tray.Core.Mvvm;
 using Lanmedor.Tray.Core.Setup;
 using Lanmedor.Tray.Core.ViewModels.Pages;
 using Lanmedor.Tray.Core.ViewModels.Setup;
@@ -21,11 +22,6 @@ public sealed class ShellViewModel
         ArgumentNullException.ThrowIfNull(navigator);
         ArgumentNullException.ThrowIfNull(dialogs);
         ArgumentNullException.ThrowIfNull(host);
-        if (!ReferenceEquals(context.Navigation, navigator) || !ReferenceEquals(context.Dialogs, dialogs))
-        {
-            throw new ArgumentException("The context must navigate and show dialogs through this shell.", nameof(context));
-        }
-
         Context = context;
         Navigator = navigator;
         Dialogs = dialogs;
@@ -52,14 +48,14 @@ public sealed class ShellViewModel
     public ICommand AddCompanyCommand { get; }
 
     /// <summary>The window was shown for the first time: a first run with setup incomplete opens the setup wizard.</summary>
-    public void MainWindowShown() => _ = RunAsync(async ct =>
+    public void MainWindowShown() => _ = new AsyncRelayCommand(async ct =>
     {
         var flags = await Context.FirstRun.LoadAsync(ct).ConfigureAwait(true);
         if (!flags.SetupCompleted && Context.State.Overall.SetupIncomplete && Context.Writes.CanManage)
         {
             await Context.Setup.OpenAsync(SetupWizardStart.Resume, ct).ConfigureAwait(true);
         }
-    });
+    }, Context.Faults).ExecuteAsync();
 
     private async Task AddCompanyAsync(CancellationToken cancellationToken)
     {
@@ -80,7 +76,7 @@ public sealed class ShellViewModel
     }
 
     /// <summary>Once per installation, while setup is incomplete, a toast points at the setup (the latch is <see cref="FirstRunFlags.SetupPromptShown"/>).</summary>
-    private Task PromptSetupAsync() => RunAsync(async ct =>
+    private Task PromptSetupAsync() => new AsyncRelayCommand(async ct =>
     {
         if (!Context.State.Overall.SetupIncomplete || !Context.Writes.CanManage)
         {
@@ -96,20 +92,5 @@ public sealed class ShellViewModel
         await Context.FirstRun.SaveAsync(flags with { SetupPromptShown = true }, ct).ConfigureAwait(true);
         Context.Toasts.ShowSetupPrompt(
             UiStrings.Setup.Get("Prompt_Title", Context.Culture), UiStrings.Setup.Get("Prompt_Text", Context.Culture));
-    });
-
-    private async Task RunAsync(Func<CancellationToken, Task> action)
-    {
-        try
-        {
-            await action(Context.Faults.Lifetime).ConfigureAwait(true);
-        }
-        catch (OperationCanceledException) when (Context.Faults.Lifetime.IsCancellationRequested)
-        {
-        }
-        catch (Exception fault)
-        {
-            Context.Faults.Report(fault);
-        }
-    }
+    }, Context.Faults).ExecuteAsync();
 }

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using System.Text.Json.Serialization.Metadata;
 using Lanmedor.Settings;
 
 namespace Lanmedor.Ipc;
@@ -126,51 +125,53 @@ public sealed partial class IpcConnectionHandler
         Func<string, bool> viewsCompany = id => capabilities.Grants(RpCapability.ViewCompany, id);
         return request.Message switch
         {
-            IpcMessages.GetState => Pack(await _state.GetStateAsync(cancellationToken).ConfigureAwait(false), json.GetStateResult),
-            IpcMessages.GetSettings => Pack(_settingsHandler.GetSettings(viewsCompany), json.GetSettingsResult),
-            IpcMessages.GetChangeLogPage => Pack(await _settingsHandler.GetChangeLogPageAsync(
+            IpcMessages.GetState => IpcJson.Pack(await _state.GetStateAsync(cancellationToken).ConfigureAwait(false) is var state && !capabilities.SeesAllCompanies
+                ? state with { Companies = [.. state.Companies.Where(c => viewsCompany(c.CompanyId))] }
+                : state, json.GetStateResult),
+            IpcMessages.GetSettings => IpcJson.Pack(_settingsHandler.GetSettings(viewsCompany), json.GetSettingsResult),
+            IpcMessages.GetChangeLogPage => IpcJson.Pack(await _settingsHandler.GetChangeLogPageAsync(
                 Unpack(request, json.GetChangeLogPageRequest),
                 capabilities.SeesAllCompanies ? null : entry => ChangeLogScope.IsVisible(entry, viewsCompany),
                 cancellationToken).ConfigureAwait(false), json.GetChangeLogPageResult),
-            IpcMessages.GetCallerCapabilities => Pack(CapabilitiesResult(capabilities), json.GetCallerCapabilitiesResult),
-            IpcMessages.GetAdminContacts => Pack(await _administration.GetAdminContactsAsync(cancellationToken).ConfigureAwait(false), json.GetAdminContactsResult),
-            IpcMessages.RunConnectionCheck => Pack(FilterConnectionCheck(await _diagnostics.RunConnectionCheckAsync(
+            IpcMessages.GetCallerCapabilities => IpcJson.Pack(CapabilitiesResult(capabilities), json.GetCallerCapabilitiesResult),
+            IpcMessages.GetAdminContacts => IpcJson.Pack(await _administration.GetAdminContactsAsync(cancellationToken).ConfigureAwait(false), json.GetAdminContactsResult),
+            IpcMessages.RunConnectionCheck => IpcJson.Pack(FilterConnectionCheck(await _diagnostics.RunConnectionCheckAsync(
                 Unpack(request, json.RunConnectionCheckRequest), cancellationToken).ConfigureAwait(false), viewsCompany), json.RunConnectionCheckResult),
-            IpcMessages.ProposeChange => Pack(await _settingsHandler.ProposeChangeAsync(
+            IpcMessages.ProposeChange => IpcJson.Pack(await _settingsHandler.ProposeChangeAsync(
                 Unpack(request, json.ProposeChangeRequest), await CallerAsync(cancellationToken).ConfigureAwait(false), cancellationToken).ConfigureAwait(false), json.ProposeChangeResult),
-            IpcMessages.ConfirmChange => Pack(await _settingsHandler.ConfirmChangeAsync(
+            IpcMessages.ConfirmChange => IpcJson.Pack(await _settingsHandler.ConfirmChangeAsync(
                 Unpack(request, json.ConfirmChangeRequest), await CallerAsync(cancellationToken).ConfigureAwait(false), cancellationToken).ConfigureAwait(false), json.ConfirmChangeResult),
-            IpcMessages.CancelChange => Pack(await _settingsHandler.CancelChangeAsync(
+            IpcMessages.CancelChange => IpcJson.Pack(await _settingsHandler.CancelChangeAsync(
                 Unpack(request, json.CancelChangeRequest), await CallerAsync(cancellationToken).ConfigureAwait(false), cancellationToken).ConfigureAwait(false), json.CancelChangeResult),
-            IpcMessages.SetCompanyKey => Pack(await _settingsHandler.SetCompanyKeyAsync(
+            IpcMessages.SetCompanyKey => IpcJson.Pack(await _settingsHandler.SetCompanyKeyAsync(
                 Unpack(request, json.SetCompanyKeyRequest), await CallerAsync(cancellationToken).ConfigureAwait(false), cancellationToken).ConfigureAwait(false), json.SetCompanyKeyResult),
-            IpcMessages.ProposeCompanyChange => Pack(await _settingsHandler.ProposeCompanyChangeAsync(
+            IpcMessages.ProposeCompanyChange => IpcJson.Pack(await _settingsHandler.ProposeCompanyChangeAsync(
                 Unpack(request, json.ProposeCompanyChangeRequest), await CallerAsync(cancellationToken).ConfigureAwait(false), cancellationToken).ConfigureAwait(false), json.ProposeChangeResult),
-            IpcMessages.DiscoverBranches => Pack(await _diagnostics.DiscoverBranchesAsync(
+            IpcMessages.DiscoverBranches => IpcJson.Pack(await _diagnostics.DiscoverBranchesAsync(
                 Unpack(request, json.DiscoverBranchesRequest), cancellationToken).ConfigureAwait(false), json.DiscoverBranchesResult),
-            IpcMessages.TestCompanyKey => Pack(await _keyTester.TestAsync(
+            IpcMessages.TestCompanyKey => IpcJson.Pack(await _keyTester.TestAsync(
                 Unpack(request, json.TestCompanyKeyRequest), cancellationToken).ConfigureAwait(false), json.TestCompanyKeyResult),
-            IpcMessages.ResetBreaker => Pack(await _breaker.ResetAsync(
+            IpcMessages.ResetBreaker => IpcJson.Pack(await _breaker.ResetAsync(
                 Unpack(request, json.ResetBreakerRequest).CompanyId ?? throw new JsonException("ResetBreaker names no company."),
                 await CallerAsync(cancellationToken).ConfigureAwait(false), cancellationToken).ConfigureAwait(false), json.ResetBreakerResult),
-            IpcMessages.PostponeUpdate => Pack(await _update.PostponeAsync(cancellationToken).ConfigureAwait(false), json.PostponeUpdateResult),
-            IpcMessages.ProposeApplyPendingRoot => Pack(await _administration.ProposeApplyPendingRootAsync(
+            IpcMessages.PostponeUpdate => IpcJson.Pack(await _update.PostponeAsync(cancellationToken).ConfigureAwait(false), json.PostponeUpdateResult),
+            IpcMessages.ProposeApplyPendingRoot => IpcJson.Pack(await _administration.ProposeApplyPendingRootAsync(
                 await CallerAsync(cancellationToken).ConfigureAwait(false), cancellationToken).ConfigureAwait(false), json.ProposeChangeResult),
-            IpcMessages.CheckFolderRights => Pack(await _administration.CheckFolderRightsAsync(
+            IpcMessages.CheckFolderRights => IpcJson.Pack(await _administration.CheckFolderRightsAsync(
                 Unpack(request, json.CheckFolderRightsRequest), cancellationToken).ConfigureAwait(false), json.CheckFolderRightsResult),
-            IpcMessages.GetAccessPolicy => Pack(await _administration.GetAccessPolicyAsync(cancellationToken).ConfigureAwait(false), json.GetAccessPolicyResult),
-            IpcMessages.ListLocalAccounts => Pack(await _administration.ListLocalAccountsAsync(cancellationToken).ConfigureAwait(false), json.ListLocalAccountsResult),
-            IpcMessages.ProposeAccessChange => Pack(await _administration.ProposeAccessChangeAsync(
+            IpcMessages.GetAccessPolicy => IpcJson.Pack(await _administration.GetAccessPolicyAsync(cancellationToken).ConfigureAwait(false), json.GetAccessPolicyResult),
+            IpcMessages.ListLocalAccounts => IpcJson.Pack(await _administration.ListLocalAccountsAsync(cancellationToken).ConfigureAwait(false), json.ListLocalAccountsResult),
+            IpcMessages.ProposeAccessChange => IpcJson.Pack(await _administration.ProposeAccessChangeAsync(
                 Unpack(request, json.ProposeAccessChangeRequest), await CallerAsync(cancellationToken).ConfigureAwait(false), cancellationToken).ConfigureAwait(false), json.ProposeChangeResult),
-            IpcMessages.ProposeFolderRightsFix => Pack(await _administration.ProposeFolderRightsFixAsync(
+            IpcMessages.ProposeFolderRightsFix => IpcJson.Pack(await _administration.ProposeFolderRightsFixAsync(
                 Unpack(request, json.ProposeFolderRightsFixRequest), await CallerAsync(cancellationToken).ConfigureAwait(false), cancellationToken).ConfigureAwait(false), json.ProposeChangeResult),
-            IpcMessages.ProposeLeaseTakeover => Pack(await _administration.ProposeLeaseTakeoverAsync(
+            IpcMessages.ProposeLeaseTakeover => IpcJson.Pack(await _administration.ProposeLeaseTakeoverAsync(
                 Unpack(request, json.ProposeLeaseTakeoverRequest), await CallerAsync(cancellationToken).ConfigureAwait(false), cancellationToken).ConfigureAwait(false), json.ProposeChangeResult),
-            IpcMessages.ProposeMachineAutostart => Pack(await _administration.ProposeMachineAutostartAsync(
+            IpcMessages.ProposeMachineAutostart => IpcJson.Pack(await _administration.ProposeMachineAutostartAsync(
                 Unpack(request, json.ProposeMachineAutostartRequest), await CallerAsync(cancellationToken).ConfigureAwait(false), cancellationToken).ConfigureAwait(false), json.ProposeChangeResult),
-            IpcMessages.ProposeAdminBootstrap => Pack(await _administration.ProposeAdminBootstrapAsync(
+            IpcMessages.ProposeAdminBootstrap => IpcJson.Pack(await _administration.ProposeAdminBootstrapAsync(
                 Unpack(request, json.ProposeAdminBootstrapRequest), _principal!.UserSid, await CallerAsync(cancellationToken).ConfigureAwait(false), cancellationToken).ConfigureAwait(false), json.ProposeAdminBootstrapResult),
-            IpcMessages.GetAuthorizationAuditPage => Pack(await AuditPageAsync(
+            IpcMessages.GetAuthorizationAuditPage => IpcJson.Pack(await AuditPageAsync(
                 Unpack(request, json.GetAuthorizationAuditPageRequest), cancellationToken).ConfigureAwait(false), json.GetAuthorizationAuditPageResult),
             _ => throw new InvalidOperationException(IpcErrorCodes.UnknownMessage),
         };
@@ -198,6 +199,4 @@ public sealed partial class IpcConnectionHandler
         AdminGroupConfigured = capabilities.AdminGroupConfigured,
         PolicyUnusable = !capabilities.PolicyUsable,
     };
-
-    private static JsonElement Pack<T>(T value, JsonTypeInfo<T> typeInfo) => IpcJson.Pack(value, typeInfo);
 }

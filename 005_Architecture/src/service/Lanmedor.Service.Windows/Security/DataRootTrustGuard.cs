@@ -7,9 +7,9 @@ namespace Lanmedor.Service.Windows.Security;
 /// </summary>
 public static class DataRootTrustGuard
 {
-    public const string LocalSystemSid = "S-1-5-18";
-    public const string AdministratorsSid = "S-1-5-32-544";
-    public const string TrustedInstallerSid = "S-1-5-80-956008885-3418522649-1831038044-1853292631-2271478464";
+    private const string LocalSystemSid = "S-1-5-18";
+    private const string AdministratorsSid = "S-1-5-32-544";
+    private const string TrustedInstallerSid = "S-1-5-80-956008885-3418522649-1831038044-1853292631-2271478464";
 
     /// <summary>Whether <paramref name="sid"/> is one of the trusted principals; null is not.</summary>
     public static bool IsTrustedOwner(string? sid) =>

@@ -8,10 +8,11 @@ namespace Lanmedor.Tray.Views;
 
 /// <summary>
 /// A fixed label of a view in the tray's language, from one of the shipped resource sets:
-/// <c>{v:Text PagesB, Dialog_Save}</c>.
+/// <c>{v:Text PagesB, Dialog_Save}</c>. Without a key it converts a bound key of its set:
+/// <c>{Binding ActionKey, Converter={v:Text Set=PagesB}}</c>.
 /// </summary>
-[MarkupExtensionReturnType(typeof(string))]
-public sealed class TextExtension : MarkupExtension
+[MarkupExtensionReturnType(typeof(object))]
+public sealed class TextExtension : MarkupExtension, IValueConverter
 {
     public TextExtension()
     {
@@ -29,7 +30,15 @@ public sealed class TextExtension : MarkupExtension
     public string Key { get; set; } = string.Empty;
 
     public override object ProvideValue(IServiceProvider serviceProvider) =>
-        UiStrings.All.First(s => s.Name == Set).Get(Key, UiStrings.UiCulture);
+        Key.Length == 0 ? this : Get(Key);
+
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture) =>
+        value is string { Length: > 0 } key ? Get(key) : string.Empty;
+
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) =>
+        throw new NotSupportedException();
+
+    private string Get(string key) => UiStrings.All.First(s => s.Name == Set).Get(key, UiStrings.UiCulture);
 }
 
 /// <summary>

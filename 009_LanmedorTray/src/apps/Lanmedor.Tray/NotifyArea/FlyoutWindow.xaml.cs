@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Media;
+using Lanmedor.Tray.Core.Mvvm;
 using Lanmedor.Tray.Core.Presenters;
 using Lanmedor.Tray.Core.Setup;
 using Lanmedor.Tray.Core.Shell;
@@ -64,28 +65,19 @@ internal sealed partial class FlyoutWindow : Window
 
     private void OnOpenMain(object sender, RoutedEventArgs e) => OpenWindowRequested?.Invoke(this, EventArgs.Empty);
 
-    private void OnContinueSetup(object sender, RoutedEventArgs e) =>
-        _ = RunAsync(ct => _shell.Context.Setup.OpenAsync(SetupWizardStart.Resume, ct));
-
-    private void OnPortal(object sender, RoutedEventArgs e) => _ = RunAsync(async ct =>
-    {
-        await using var session = _shell.Context.Sessions.Open();
-        await PortalLauncher.OpenAsync(session, _shell.Context.Urls, ct).ConfigureAwait(true);
-    });
-
-    private async Task RunAsync(Func<CancellationToken, Task> action)
+    private void OnContinueSetup(object sender, RoutedEventArgs e)
     {
         Hide();
-        try
+        _ = new AsyncRelayCommand(ct => _shell.Context.Setup.OpenAsync(SetupWizardStart.Resume, ct), _shell.Context.Faults).ExecuteAsync();
+    }
+
+    private void OnPortal(object sender, RoutedEventArgs e)
+    {
+        Hide();
+        _ = new AsyncRelayCommand(async ct =>
         {
-            await action(_shell.Context.Faults.Lifetime).ConfigureAwait(true);
-        }
-        catch (OperationCanceledException) when (_shell.Context.Faults.Lifetime.IsCancellationRequested)
-        {
-        }
-        catch (Exception fault)
-        {
-            _shell.Context.Faults.Report(fault);
-        }
+            await using var session = _shell.Context.Sessions.Open();
+            await PortalLauncher.OpenAsync(session, _shell.Context.Urls, ct).ConfigureAwait(true);
+        }, _shell.Context.Faults).ExecuteAsync();
     }
 }

@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using Lanmedor.Tray.Core;
 using Lanmedor.Tray.Core.Presenters;
 using Lanmedor.Tray.Core.Services;
+using Lanmedor.Tray.Core.Shell;
 
 namespace Lanmedor.Tray.NotifyArea;
 
@@ -15,7 +16,7 @@ namespace Lanmedor.Tray.NotifyArea;
 /// asks for the flyout, the menu opens the window, starts adding a company or exits, and toasts
 /// show as balloon tips.
 /// </summary>
-internal sealed partial class NotifyIconHost : IDisposable
+internal sealed partial class NotifyIconHost : IToastService, IDisposable
 {
     private const int IconSize = 16;
 

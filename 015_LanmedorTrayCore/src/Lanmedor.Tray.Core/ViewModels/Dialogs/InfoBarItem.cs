@@ -1,3 +1,4 @@
+using System.Windows.Input;
 using Lanmedor.Tray.Core.Mvvm;
 using Lanmedor.Tray.Core.Services;
 
@@ -8,4 +9,16 @@ public sealed record InfoBarItem(StatusTone Tone, string Title, string? Text = n
 {
     /// <summary><see langword="null"/> and empty read alike, so the view need not restate the test.</summary>
     public bool HasText { get => !string.IsNullOrEmpty(Text); }
+
+    /// <summary>Whether the row offers its action (a button labelled by <see cref="ActionKey"/>).</summary>
+    public bool HasAction { get => !string.IsNullOrEmpty(ActionKey); }
+
+    /// <summary>Runs <see cref="Action"/>; a fault reaches the window's unhandled-fault path.</summary>
+    public ICommand ActionCommand => new RelayCommand(async () =>
+    {
+        if (Action is { } run)
+        {
+            await run(CancellationToken.None).ConfigureAwait(true);
+        }
+    });
 }

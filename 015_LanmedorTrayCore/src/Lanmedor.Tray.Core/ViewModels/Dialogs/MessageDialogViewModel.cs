@@ -1,6 +1,5 @@
 using System.Globalization;
 using Lanmedor.Tray.Core.Mvvm;
-using Lanmedor.Tray.Core.Services;
 using Lanmedor.Tray.Core.Shell;
 
 namespace Lanmedor.Tray.Core.ViewModels.Dialogs;
@@ -8,14 +7,13 @@ namespace Lanmedor.Tray.Core.ViewModels.Dialogs;
 /// <summary>A plain message with one button that closes it.</summary>
 public sealed class MessageDialogViewModel : DialogViewModel
 {
-    public MessageDialogViewModel(string title, string? text, CultureInfo culture, StatusTone tone = StatusTone.Neutral)
+    public MessageDialogViewModel(string title, string? text, CultureInfo culture)
     {
         ArgumentException.ThrowIfNullOrEmpty(title);
         ArgumentNullException.ThrowIfNull(culture);
 
         Title = title;
         Text = text;
-        Tone = tone;
         CloseLabel = UiStrings.PagesB.Get("Dialog_Close", culture);
         CloseCommand = new RelayCommand(() => Close(true));
     }
@@ -25,8 +23,6 @@ public sealed class MessageDialogViewModel : DialogViewModel
     public string? Text { get; }
 
     public bool HasText => !string.IsNullOrEmpty(Text);
-
-    public StatusTone Tone { get; }
 
     public string CloseLabel { get; }
 

@@ -102,16 +102,7 @@ public sealed class PhysicalFileSystem : IRpFileSystem
     public void MoveConfined(
         string source, string destination, bool overwrite, IReadOnlyList<string> allowedRoots)
     {
-        // The portable form: the destination's full path must lie under one of the roots; the
-        // handle-anchored rename that also defeats a link swapped in mid-move is Windows-only.
-        var full = Path.GetFullPath(destination);
-        if (!allowedRoots.Any(root => full.StartsWith(
-                Path.TrimEndingDirectorySeparator(Path.GetFullPath(root)) + Path.DirectorySeparatorChar,
-                StringComparison.Ordinal)))
-        {
-            throw new PathOutsideRootsRefusedException();
-        }
-
+        // ReparseGuardedFileSystem, the only caller, has already confined the destination to the roots.
         File.Move(source, destination, overwrite);
     }
 

@@ -254,7 +254,7 @@ public sealed class OverviewPageViewModel : PageViewModel
             {
                 var reason = StateFormat.Reason(n.Code, culture);
                 var message = n.CompanyId is { } companyId ? UiStrings.PagesB.Format("Overview_CompanyNotice", culture, companyId, reason) : reason;
-                var tone = n.Severity switch { AlertSeverity.Error => StatusTone.Error, AlertSeverity.Warning => StatusTone.Warning, _ => StatusTone.Neutral };
+                var tone = n.Severity switch { AlertSeverity.Error or AlertSeverity.Critical => StatusTone.Error, AlertSeverity.Warning => StatusTone.Warning, _ => StatusTone.Neutral };
                 return new OverviewNotice(tone, message, null, null, null, new RelayCommand(() => DismissNotice(n))) { CompanyId = n.CompanyId, Code = n.Code };
             });
     }
