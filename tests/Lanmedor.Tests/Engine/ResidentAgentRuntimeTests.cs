@@ -96,6 +96,19 @@ public sealed class ResidentAgentRuntimeTests : IDisposable
         Assert.Equal(FileContractFixture.Invoice("INV-7"), File.ReadAllText(Files("INBOUND")[0]));
         Assert.Contains(CompanyId, File.ReadAllText(Path.Join(DataRoot, FileContractLayout.HealthFileName)));
         Assert.Equal([CompanyId], (await client.GetStateAsync(None)).Companies.Select(c => c.CompanyId));
+
+        // A change that rebuilds the workers keeps the engine's last successful connection and transfer.
+        var sent = runtime.Workers!;
+        await Until(() => sent.LastHealth?.LastSuccessfulTransferAtUtc is not null, time);
+        var rescan = await client.ProposeChangeAsync(new ProposeChangeRequest(
+            (await client.GetSettingsAsync(None)).Settings with { ScanIntervalSeconds = 10 }, []), None);
+        await client.ConfirmChangeAsync(new ConfirmChangeRequest(rescan.Proposal!.ChangeId, rescan.Proposal.SummaryHash), None);
+        await Until(() => runtime.Workers is { LastHealth: not null } rebuilt && rebuilt != sent, time);
+        var state = await client.GetStateAsync(None);
+        Assert.NotNull(state.LastSuccessfulConnectionAtUtc);
+        Assert.NotNull(state.LastSuccessfulTransferAtUtc);
+        using var health = System.Text.Json.JsonDocument.Parse(File.ReadAllText(Path.Join(DataRoot, FileContractLayout.HealthFileName)));
+        Assert.Equal(System.Text.Json.JsonValueKind.String, health.RootElement.GetProperty("lastSuccessfulTransferAtUtc").ValueKind);
         await host.StopAsync();
         Assert.Empty(_exit.Recorded);
     }

@@ -94,6 +94,12 @@ internal sealed class EngineContext
 
     public required SemaphoreSlim HealthWriteGate { get; init; }
 
+    /// <summary>The last successful server call, kept for the engine's life so a worker-set rebuild does not forget it.</summary>
+    public DateTimeOffset? LastSuccessfulConnectionAtUtc { get; set; }
+
+    /// <summary>The last accepted submission, kept as <see cref="LastSuccessfulConnectionAtUtc"/> is.</summary>
+    public DateTimeOffset? LastSuccessfulTransferAtUtc { get; set; }
+
     /// <summary>
     /// Triggers engine stop with the given number: the §12.9 database refusal
     /// (73944), the §14.3 lock refusals (75301/75302), and the §14.3.1 lease
