@@ -23,7 +23,7 @@ public sealed class ServerKeys
     {
         _settings = settings;
         Directory.CreateDirectory(settings.State);
-        Tls = LoadOrCreate(Path.Combine(settings.State, "tls.pfx"), CreateTlsCertificate);
+        Tls = LoadOrCreate(Path.Combine(settings.State, "tls-localhost.pfx"), CreateTlsCertificate);
         ReleaseKey = LoadOrCreate(Path.Combine(settings.State, "release-key.pfx"), CreateReleaseKey);
         File.WriteAllText(settings.CertificatePath, Tls.ExportCertificatePem() + "\n");
         if (settings.Trust)
@@ -130,7 +130,11 @@ public sealed class ServerKeys
     private static X509Certificate2 CreateTlsCertificate()
     {
         using var key = RSA.Create(2048);
-        var request = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        // A subject of its own: the chain check finds a trusted issuer by subject name, and the user's root store may
+        // hold the certificates of other state folders (and of earlier runs, kept as tls.pfx, all named CN=localhost).
+        // The host name is checked against the SAN.
+        var request = new CertificateRequest($"CN=localhost, OU=Lanmedor RP stand-in {Guid.NewGuid():N}", key,
+            HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         var names = new SubjectAlternativeNameBuilder();
         names.AddDnsName("localhost");
         names.AddIpAddress(IPAddress.Loopback);
