@@ -130,18 +130,22 @@ public sealed class TrayJobTests
     }
 
     [Fact]
-    public async Task The_settings_page_saves_the_scan_interval_and_the_change_log_page_shows_it()
+    public async Task The_settings_page_saves_the_scan_interval_and_the_disk_thresholds_in_percent_and_the_change_log_page_shows_them()
     {
         await using var tray = new TrayHarness();
         await tray.Navigator.NavigateAsync(PageId.Settings, Ct);
         var settings = tray.Page<SettingsPageViewModel>(PageId.Settings);
 
-        settings.ScanInterval = "12";
+        Assert.Equal("10", settings.WarningPercent);
+        (settings.ScanInterval, settings.WarningPercent, settings.CriticalPercent) = ("12", "15", "6");
         await settings.SaveAsync(Ct);
         await tray.Navigator.NavigateAsync(PageId.ChangeLog, Ct);
 
-        Assert.Equal(12, tray.Ipc.Settings.Service.Current.ScanIntervalSeconds);
-        Assert.Equal(@"PC\anna", Assert.Single(tray.Page<ChangeLogPageViewModel>(PageId.ChangeLog).Entries).Who);
+        var current = tray.Ipc.Settings.Service.Current;
+        Assert.Equal((12, 0.15, 0.06), (current.ScanIntervalSeconds, current.Disk.WarningPercent, current.Disk.CriticalPercent));
+        var entries = tray.Page<ChangeLogPageViewModel>(PageId.ChangeLog).Entries;
+        Assert.All(entries, entry => Assert.Equal(@"PC\anna", entry.Who));
+        Assert.Contains(entries, entry => entry.What.Contains("15 %", StringComparison.Ordinal));
     }
 
     [Fact]

@@ -172,7 +172,7 @@ public static class ChangeLogPresenter
         if (field.EndsWith("Percent", StringComparison.Ordinal)
             && double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double percent))
         {
-            return LaneText.Format("Common_Percent", culture, percent.ToString("0.##", culture));
+            return LaneText.Format("Common_Percent", culture, (percent * 100).ToString("0.##", culture));
         }
 
         return value switch

@@ -293,9 +293,9 @@ public sealed class SettingsPageViewModel : ServiceSettingsPageViewModel
     /// <inheritdoc />
     protected override void LoadDraft(RpSettingsV1 baseline)
     {
-        Load(nameof(WarningPercent), Number(baseline.Disk.WarningPercent));
+        Load(nameof(WarningPercent), Number(baseline.Disk.WarningPercent * 100));
         Load(nameof(WarningGb), Number(baseline.Disk.WarningBytes / (double)GiB));
-        Load(nameof(CriticalPercent), Number(baseline.Disk.CriticalPercent));
+        Load(nameof(CriticalPercent), Number(baseline.Disk.CriticalPercent * 100));
         Load(nameof(CriticalGb), Number(baseline.Disk.CriticalBytes / (double)GiB));
         Load(nameof(ScanInterval), baseline.ScanIntervalSeconds.ToString(Context.Culture));
         Load(nameof(RetryCap), baseline.RetryCap.ToString(Context.Culture));
@@ -339,11 +339,11 @@ public sealed class SettingsPageViewModel : ServiceSettingsPageViewModel
         var disk = new DiskSettingsV1
         {
             WarningPercent = Edited(nameof(WarningPercent))
-                && TryDouble(nameof(WarningPercent), out var wp) ? wp : baseline.Disk.WarningPercent,
+                && TryDouble(nameof(WarningPercent), out var wp) ? wp / 100 : baseline.Disk.WarningPercent,
             WarningBytes = Edited(nameof(WarningGb))
                 && TryDouble(nameof(WarningGb), out var wg) ? Bytes(wg) : baseline.Disk.WarningBytes,
             CriticalPercent = Edited(nameof(CriticalPercent))
-                && TryDouble(nameof(CriticalPercent), out var cp) ? cp : baseline.Disk.CriticalPercent,
+                && TryDouble(nameof(CriticalPercent), out var cp) ? cp / 100 : baseline.Disk.CriticalPercent,
             CriticalBytes = Edited(nameof(CriticalGb))
                 && TryDouble(nameof(CriticalGb), out var cg) ? Bytes(cg) : baseline.Disk.CriticalBytes,
         };
