@@ -12,7 +12,7 @@ namespace Lanmedor.FileContract;
 /// by the same event, the existing file is returned instead of writing a new one.
 /// </summary>
 public sealed class StatusFileWriter {
-    private const string StatusExtension = FileNaming.StatusExtension;
+    private const string StatusExtension = ".status.json";
 
     private readonly FileContractLayout _layout;
     private readonly IRpFileSystem _fs;

@@ -6,9 +6,9 @@ namespace Lanmedor.Queue.Model;
 public sealed record NewQuarantineItem(
     string LeasingCompanyId,
     string DocumentId,
-    string? TransmissionId,
-    string? SenderParticipantId,
-    string? ReceiverParticipantId,
-    string? ContentSha256,
+    string TransmissionId,
+    string SenderParticipantId,
+    string ReceiverParticipantId,
+    string ContentSha256,
     string ReasonCode
 );

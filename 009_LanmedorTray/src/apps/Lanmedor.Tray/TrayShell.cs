@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Windows;
 using Lanmedor.Core;
-using Lanmedor.FileContract;
 using Lanmedor.Ipc;
 using Lanmedor.Tray.Core;
 using Lanmedor.Tray.Core.Access;
@@ -30,7 +29,7 @@ internal sealed class TrayShell
     /// <summary>The service's health snapshot.</summary>
     private static readonly string HealthPath = Path.Join(
         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData, Environment.SpecialFolderOption.DoNotVerify),
-        "WELVIVEL", "ResidentAgent", FileContractLayout.HealthFileName);
+        "WELVIVEL", "ResidentAgent", "health.json");
 
     /// <summary>The relaunch budget marker, in the tray's own per-user store.</summary>
     private static readonly string RelaunchMarkerPath = Path.Join(
@@ -63,7 +62,7 @@ internal sealed class TrayShell
         var installation = WindowsPipeServerVerifier.ForInstalledTray();
         _state = new ServiceStateSource(new IpcServiceStateChannel(Program.ConnectAsync, files, HealthPath), this, TimeProvider.System);
 
-        _notify = new NotifyIconHost(_state, _culture);
+        var toasts = new DeferredToasts();
         var navigator = new ShellNavigator(_culture, this);
         var dialogs = new DialogService();
         var context = new ShellContext(
@@ -71,7 +70,7 @@ internal sealed class TrayShell
             new IpcServiceSessionFactory(Program.ConnectAsync, installation),
             dialogs,
             navigator,
-            _notify,
+            toasts,
             this,
             personal,
             ShellUrlLauncher.Instance,
@@ -90,6 +89,8 @@ internal sealed class TrayShell
             },
         };
         _shell = new ShellViewModel(context, navigator, dialogs, this);
+        _notify = new NotifyIconHost(_state, _culture);
+        toasts.Target = _notify;
         _relaunch = new TrayRelaunchGate(files, RelaunchMarkerPath, TimeProvider.System);
 
         _notify.Clicked += OpenFlyout;
@@ -267,5 +268,21 @@ internal sealed class TrayShell
         await _lifetime.CancelAsync().ConfigureAwait(true);
         await _state.DisposeAsync().ConfigureAwait(true);
         _lifetime.Dispose();
+    }
+
+    /// <summary>A toast sink whose notify icon is attached later; it shows nothing until a target is set.</summary>
+    private sealed class DeferredToasts : IToastService
+    {
+        public NotifyIconHost? Target { get; set; }
+
+        public void Show(string title, string text, StatusTone tone)
+        {
+            Target?.Show(title, text, tone);
+        }
+
+        public void ShowSetupPrompt(string title, string text)
+        {
+            Target?.ShowSetupPrompt(title, text);
+        }
     }
 }

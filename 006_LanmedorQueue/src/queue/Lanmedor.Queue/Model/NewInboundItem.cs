@@ -9,13 +9,13 @@ namespace Lanmedor.Queue.Model;
 public sealed record NewInboundItem(
   string CompanyId,
   string DocumentId,
-  string? TransmissionId,
-  string? SenderParticipantId,
-  string? ReceiverParticipantId,
-  string? ContentSha256,
+  string TransmissionId,
+  string SenderParticipantId,
+  string ReceiverParticipantId,
+  string ContentSha256,
   ModuleId Module,
   string Dic,
   DateOnly? IssueDate,
   YearSource YearSource,
-  string? InvoiceNumber,
+  string InvoiceNumber,
   string XmlFileName);
