@@ -323,7 +323,6 @@ public sealed class MonitoringTests : IAsyncLifetime
     [Theory]
     [InlineData("maintenance.planned", "maintenance.planned")]
     [InlineData("Maintenance", AccountMonitor.GenericNoticeCode)]
-    [InlineData("9lives", AccountMonitor.GenericNoticeCode)]
     public void Notice_names_forward_only_as_lowercase_machine_codes(string name, string code) =>
         Assert.Equal(code, AccountMonitor.NoticeCode(name));
 

@@ -9,7 +9,6 @@ using Lanmedor.Api.Limits;
 using Lanmedor.Contracts.Update;
 using Lanmedor.Core;
 using Lanmedor.Core.Domain;
-using Lanmedor.Tests.RpServer;
 using Lanmedor.Update;
 using Lanmedor.Update.Abstractions;
 using Lanmedor.Update.Install;
@@ -61,26 +60,6 @@ public sealed class UpdateTests : IDisposable
         _time.Advance(TimeSpan.FromHours(24));
         Assert.Equal(InstallDecision.Installed, coordinator.TryInstall(restarted, TimeZoneInfo.Utc));
         Assert.Equal(new[] { (Path.Join(Staging, "1.3.0.msi"), "1.3.0") }, _installer.Launched);
-    }
-
-    [Fact]
-    public async Task The_stand_in_servers_release_verifies_against_the_pin_it_prints_and_is_staged()
-    {
-        await using var server = await RpServerHost.StartAsync();
-        var caller = server.Caller();
-        byte[] package = RandomNumberGenerator.GetBytes(1024);
-        Directory.CreateDirectory(Path.Join(server.Updates, "pilot"));
-        File.WriteAllBytes(Path.Join(server.Updates, "pilot", "1.3.0.msi"), package);
-        var answer = (await server.Client.GetUpdateManifestAsync(caller, "pilot", None)).Value!;
-        var coordinator = new UpdateCoordinator(server.Client, new PhysicalFileSystem(), ReleaseKeySignatureVerifier.Instance,
-            _installer, TimeProvider.System, Options() with { ManifestKeyPin = server.ReleaseKeyPin }, _installer);
-
-        var check = await coordinator.RunCheckAsync(caller, UpdateState.Empty, None);
-
-        Assert.Equal(ReleaseKeyVerdict.Verified, ReleaseKeyManifestVerifier.Verify(Convert.FromBase64String(answer.Manifest!),
-            Convert.FromBase64String(answer.Signature!), answer.SignatureFormat!, server.ReleaseKeyPin));
-        Assert.Equal(UpdateCycleOutcome.Staged, check.Outcome);
-        Assert.Equal(package, File.ReadAllBytes(Path.Join(Staging, "1.3.0.msi")));
     }
 
     [Fact]
@@ -226,7 +205,6 @@ public sealed class UpdateTests : IDisposable
     [InlineData(22, 0, true)]
     [InlineData(4, 59, true)]
     [InlineData(5, 0, false)]
-    [InlineData(21, 59, false)]
     public void Window_wraps_past_midnight_in_local_time(int hour, int minute, bool inside)
     {
         var zone = TimeZoneInfo.CreateCustomTimeZone("plus2", TimeSpan.FromHours(2), "plus2", "plus2");

@@ -1,9 +1,8 @@
 namespace Lanmedor.Core.Deadline;
 
 /// <summary>Whether a document without a document id must be warned about now.</summary>
-/// <param name="DeadlineUtc">When its delivery deadline runs out.</param>
 /// <param name="WarnNow">Whether less than <see cref="DeadlineCalculator.WarnBefore"/> is left.</param>
-public readonly record struct DeadlineCheck(DateTimeOffset DeadlineUtc, bool WarnNow);
+public readonly record struct DeadlineCheck(bool WarnNow);
 
 /// <summary>The C2 delivery deadline: a document must reach the recipient's access point by the
 /// end of the <see cref="DeliveryDays"/>th day after its issue date, in the installation's own
@@ -21,6 +20,6 @@ public sealed class DeadlineCalculator(TimeProvider clock, TimeZoneInfo zone)
         var day = issueDate ?? DateOnly.FromDateTime(TimeZoneInfo.ConvertTime(createdAtUtc, zone).DateTime);
         var endLocal = day.AddDays(DeliveryDays + 1).ToDateTime(TimeOnly.MinValue, DateTimeKind.Unspecified);
         var deadline = new DateTimeOffset(endLocal, zone.GetUtcOffset(endLocal)).ToUniversalTime();
-        return new DeadlineCheck(deadline, clock.GetUtcNow() >= deadline - WarnBefore);
+        return new DeadlineCheck(clock.GetUtcNow() >= deadline - WarnBefore);
     }
 }

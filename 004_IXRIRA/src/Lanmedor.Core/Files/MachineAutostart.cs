@@ -3,9 +3,6 @@ namespace Lanmedor.Core;
 /// <summary>The per-machine autostart of the tray for every user who signs in.</summary>
 public interface IMachineAutostart
 {
-    /// <summary>The command line the autostart entry runs.</summary>
-    string Value { get; }
-
     /// <summary>Whether the entry is present; null when it cannot be read.</summary>
     bool? IsEnabled { get; }
 

@@ -18,8 +18,7 @@ public static class AxisStateRepository
 
         await using var command = reader.CreateCommand();
         command.CommandText = """
-            SELECT outbound_item_id, axis, state, confirmed_by_recipient, sequence, updated_at_utc
-            FROM axis_state WHERE outbound_item_id = $id AND axis = $axis;
+            SELECT state, confirmed_by_recipient, sequence FROM axis_state WHERE outbound_item_id = $id AND axis = $axis;
             """;
         command.Parameters.AddWithValue("$id", outboundItemId);
         command.Parameters.AddWithValue("$axis", axis.ToString());
@@ -29,13 +28,7 @@ public static class AxisStateRepository
             return null;
         }
 
-        return new AxisStateRow(
-            result.GetInt64(0),
-            Enum.Parse<Axis>(result.GetString(1)),
-            Enum.Parse<AxisState>(result.GetString(2)),
-            result.GetInt32(3) != 0,
-            result.GetInt32(4),
-            SqlTime.Parse(result.GetString(5)));
+        return new AxisStateRow(Enum.Parse<AxisState>(result.GetString(0)), result.GetInt32(1) != 0, result.GetInt32(2));
     }
 
     /// <summary>
