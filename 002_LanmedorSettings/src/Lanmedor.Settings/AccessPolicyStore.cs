@@ -105,9 +105,10 @@ public sealed partial class AccessPolicyStore : IDisposable
         var now = _time.GetUtcNow();
         if (Volatile.Read(in _stale) == 0)
         {
+            var checkedAtTicks = Volatile.Read(in _checkedAtTicks);
             var cached = Volatile.Read(in _current);
             if (cached is not null
-                && now.UtcTicks - Volatile.Read(in _checkedAtTicks) < RecheckInterval.Ticks)
+                && now.UtcTicks - checkedAtTicks < RecheckInterval.Ticks)
             {
                 return cached;
             }
@@ -118,6 +119,7 @@ public sealed partial class AccessPolicyStore : IDisposable
         try
         {
             previous = _current;
+            Volatile.Write(ref _checkedAtTicks, 0);
             var invalidated = Interlocked.Exchange(ref _stale, 0) == 1;
             var fingerprint = Fingerprint();
             if (previous is not null && !invalidated && fingerprint == _fingerprint)

@@ -2,6 +2,7 @@ using Lanmedor.Contracts.Settings;
 using Lanmedor.Core;
 using Lanmedor.Settings;
 using Microsoft.Extensions.Time.Testing;
+using System.Reflection;
 using static Lanmedor.Tests.Settings.SettingsFixture;
 
 namespace Lanmedor.Tests.Settings;
@@ -39,6 +40,26 @@ public sealed class AccessPolicyTests
         Assert.Equal(warning, snapshot.WarningCode);
         Assert.Equal(warning is null ? Admins : null, snapshot.Document?.AdminGroupSid);
         Assert.Equal(warning is null, await new AccessPolicyOutboundOwnerCheck(store, new Owners(Anna)).MayClaimAsync(CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task A_read_that_comes_while_an_access_change_is_reloaded_gets_the_new_policy()
+    {
+        using var fx = new SettingsFixture();
+        var files = DispatchProxy.Create<IRpFileSystem, HeldReads>();
+        var held = (HeldReads)(object)files;
+        held.Inner = fx.Files;
+        using var store = new AccessPolicyStore(files, Path.Join(fx.DataRoot, "config"), fx.Time);
+        Assert.Same(AccessPolicySnapshot.Absent, await store.GetAsync(CancellationToken.None));
+        await File.WriteAllTextAsync(store.FilePath, Policy);
+        store.Invalidate();
+
+        var reload = store.GetAsync(CancellationToken.None).AsTask();
+        var read = store.GetAsync(CancellationToken.None).AsTask();
+        held.Release.SetResult();
+
+        Assert.Equal(Admins, (await reload).Document?.AdminGroupSid);
+        Assert.Equal(Admins, (await read).Document?.AdminGroupSid);
     }
 
     [Theory]
@@ -82,6 +103,19 @@ public sealed class AccessPolicyTests
         Assert.Equal((true, Admins, AccessWriteMode.Admins), (policy.Usable, policy.Document!.AdminGroupSid, policy.Document.WriteAccess));
         Assert.Equal([Anna], policy.AdminGroup!.Members!.Select(m => m.Sid));
         Assert.Contains(fx.LogRows(), r => (r.Category, r.Field, r.New) == ("access", "groups.create", "RP Administrators"));
+    }
+
+    /// <summary>The disk, with every whole-file read held until the test releases it.</summary>
+    private class HeldReads : DispatchProxy
+    {
+        public IRpFileSystem Inner { get; set; } = null!;
+
+        public TaskCompletionSource Release { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args)
+            => targetMethod!.Name == nameof(IRpFileSystem.ReadAllBytesAsync)
+                ? Release.Task.ContinueWith(_ => (Task<byte[]>)targetMethod.Invoke(Inner, args)!).Unwrap()
+                : targetMethod.Invoke(Inner, args);
     }
 
     /// <summary>Every file is owned by one SID.</summary>
