@@ -670,11 +670,14 @@ public sealed class SettingsChangeService : IDisposable
     {
         ValidateActor(actor);
         await _apply.WaitAsync(cancellationToken).ConfigureAwait(false);
+        RpSettingsV1 previous;
+        RpSettingsV1 next;
         try
         {
             var current = Current;
             if (current.PendingRoot is null) return false;
-            var next = current with
+            previous = current;
+            next = current with
             {
                 Root = current.PendingRoot,
                 PendingRoot = null,
@@ -687,12 +690,16 @@ public sealed class SettingsChangeService : IDisposable
                 cancellationToken).ConfigureAwait(false);
             await _store.SaveAsync(next, cancellationToken).ConfigureAwait(false);
             Volatile.Write(ref _current, next);
-            return true;
         }
         finally
         {
             _apply.Release();
         }
+
+        // No key or company changed, so the event names none.
+        Applied?.Invoke(this, new SettingsAppliedEventArgs(
+            previous, next, [], []));
+        return true;
     }
 
     /// <inheritdoc />
