@@ -153,7 +153,7 @@ internal sealed class EngineAccessAdministration : IAccessAdministration
         // Which erp_users identity the repair grants: either the picked existing group or the one group
         // created by exactly one create op.
         IReadOnlyList<AccessGroupOp> ops = request.GroupOps ?? [];
-        int createCount = ops.Count(o => o.Kind == AccessGroupOpKind.CreateErpUsersGroup);
+        int createCount = ops.Count(o => o?.Kind == AccessGroupOpKind.CreateErpUsersGroup);
         if ((request.ErpUsersGroupSid is null) == (createCount == 0) || createCount > 1)
             return Refused("access_change_invalid");
         string erpName;

@@ -239,10 +239,10 @@ public sealed class AccessChangeService
         ArgumentNullException.ThrowIfNull(ops);
         // Creating the administrators group belongs to a document save, never to this path; a member
         // op may only name the RP-managed ERP users group.
-        if (Array.Exists(ops.ToArray(), o => o.Kind is AccessGroupOpKind.CreateAdminGroup))
+        if (Array.Exists(ops.ToArray(), o => o?.Kind is AccessGroupOpKind.CreateAdminGroup))
             return ([], "access_change_invalid");
         var erpUsers = _accounts.FindRpManagedGroup(RpManagedGroupPurpose.ErpUsers);
-        if (Array.Exists(ops.ToArray(), o => o.Kind is AccessGroupOpKind.AddMember or AccessGroupOpKind.RemoveMember
+        if (Array.Exists(ops.ToArray(), o => o?.Kind is AccessGroupOpKind.AddMember or AccessGroupOpKind.RemoveMember
             && o.GroupSid is not null && !string.Equals(o.GroupSid, erpUsers, StringComparison.Ordinal)))
             return ([], "access_change_invalid");
         var lines = new List<PlannedLine>();
@@ -331,8 +331,8 @@ public sealed class AccessChangeService
         proposed = proposed with { SchemaVersion = "1.0" };
         // At most one administrators-group creation per save, never an ERP users group creation, and
         // only while the document names no administrators group.
-        var createsAdmins = ops.Count(o => o.Kind is AccessGroupOpKind.CreateAdminGroup);
-        if (createsAdmins > 1 || ops.Any(o => o.Kind is AccessGroupOpKind.CreateErpUsersGroup)
+        var createsAdmins = ops.Count(o => o?.Kind is AccessGroupOpKind.CreateAdminGroup);
+        if (createsAdmins > 1 || ops.Any(o => o?.Kind is AccessGroupOpKind.CreateErpUsersGroup)
             || (createsAdmins == 1 && proposed.AdminGroupSid is not null))
             return AccessPlan.Refuse("access_change_invalid");
 
