@@ -33,7 +33,7 @@ public static class AccessChangeCodes
     public static IReadOnlyList<string> All { get; } =
     [
         Conflict, Invalid, AccountUnresolvable, LastAdmin, GroupNotRpManaged, LocalGroupFailed, BootstrapNotElevated, BootstrapAdminGroupForeign,
-        LeaseOwnerAlive, LeaseNotForeign, FolderFixRemote, FolderFixReadbackMismatch, PendingRootNone, AutostartWriteFailed,
+        LeaseOwnerAlive, LeaseNotForeign, FolderFixRemote, FolderFixReadbackMismatch, FolderFixProtected, PendingRootNone, AutostartWriteFailed,
         LeaseWriteFailed
     ];
 }
