@@ -33,7 +33,15 @@ public static class ParticipantDefault
         }
 
         return servedIds.FirstOrDefault(id => ValueEquals(id, dic))
-               ?? servedIds.FirstOrDefault(id => id is not null && id.StartsWith(SkDicScheme, StringComparison.Ordinal));
+               ?? SingleOrNull(servedIds, id => id is not null && id.StartsWith(SkDicScheme, StringComparison.Ordinal));
+    }
+
+    /// <summary>The one distinct identifier in <paramref name="ids"/> that satisfies
+    /// <paramref name="match"/>; null when none or several do.</summary>
+    private static string? SingleOrNull(IReadOnlyList<string> ids, Func<string, bool> match)
+    {
+        var found = ids.Where(match).Distinct(StringComparer.Ordinal).Take(2).ToList();
+        return found.Count == 1 ? found[0] : null;
     }
 
     /// <summary>Whether the part of <paramref name="id"/> after its first colon equals
