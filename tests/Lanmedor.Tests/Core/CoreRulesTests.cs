@@ -12,11 +12,11 @@ public sealed class CoreRulesTests
     [Theory]
     [InlineData(401, "duplicate_document", ErrorClass.Accepted, true)]
     [InlineData(500, "invalid_body", ErrorClass.Permanent, true)]
-    [InlineData(403, null, ErrorClass.Configuration, true)]
+    [InlineData(403, null, ErrorClass.Configuration, false)]
     [InlineData(429, "made_up_code", ErrorClass.Transient, false)]
-    [InlineData(502, null, ErrorClass.Transient, true)]
-    [InlineData(404, null, ErrorClass.Permanent, true)]
-    [InlineData(204, null, ErrorClass.Accepted, true)]
+    [InlineData(502, null, ErrorClass.Transient, false)]
+    [InlineData(404, null, ErrorClass.Permanent, false)]
+    [InlineData(204, null, ErrorClass.Accepted, false)]
     public void Classifier_lets_a_known_code_win_over_the_status(int status, string? code, ErrorClass expected, bool known)
     {
         var result = ErrorClassifier.ClassifyResponse(status, code);

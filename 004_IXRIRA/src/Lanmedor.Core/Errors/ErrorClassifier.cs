@@ -113,7 +113,7 @@ public static class ErrorClassifier
             429              => ErrorClass.Transient,
             _                => ErrorClass.Permanent,
         };
-        return new Classification(statusClass, errorCode, string.IsNullOrEmpty(errorCode));
+        return new Classification(statusClass, errorCode, false);
     }
 
     /// <summary>
