@@ -290,6 +290,21 @@ public sealed class MonitoringTests : IAsyncLifetime
         Assert.Equal((0, 1), (afterPause.RestartedWorkers.Count, restarted));
     }
 
+    [Fact]
+    public async Task A_pause_cleared_before_the_lanes_load_replays_it_stays_cleared()
+    {
+        var earlier = new CompanyLaneStore(_f.Queue, NullLogger<CompanyLaneStore>.Instance);
+        await earlier.LoadAsync(None);
+        await earlier.UpdateAsync(CompanyId, s => s.PauseForConfiguration("forbidden", _f.Time.GetUtcNow()), None);
+
+        var lanes = new CompanyLaneStore(_f.Queue, NullLogger<CompanyLaneStore>.Instance);
+        lanes.Update(CompanyId, s => s.PauseForConfiguration("forbidden", _f.Time.GetUtcNow()));
+        lanes.Update(CompanyId, s => s.ClearConfigurationPause());
+        await lanes.LoadAsync(None);
+
+        Assert.False(lanes.Get(CompanyId).IsAnyPaused);
+    }
+
     [Theory]
     [InlineData(403, "insufficient_scope", false, true)]
     [InlineData(401, "invalid_integration_credential", true, false)]

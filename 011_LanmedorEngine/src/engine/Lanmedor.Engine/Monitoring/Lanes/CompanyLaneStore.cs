@@ -88,7 +88,8 @@ public sealed partial class CompanyLaneStore : IAsyncDisposable
             {
                 // Each persisted pause is merged into the live state without
                 // being written back.
-                Exchange(saved.CompanyId, s => saved.Pauses.Values.Aggregate(s, CompanyLaneStateRepository.WithPause), persist: false);
+                // A company already changed live keeps its live state.
+                Exchange(saved.CompanyId, s => IsDirtyBeforeLoad(saved.CompanyId) ? s : saved.Pauses.Values.Aggregate(s, CompanyLaneStateRepository.WithPause), persist: false);
             }
         }
 
@@ -258,6 +259,14 @@ public sealed partial class CompanyLaneStore : IAsyncDisposable
 
             _dirtyBeforeLoad.Add(companyId);
             return true;
+        }
+    }
+
+    private bool IsDirtyBeforeLoad(string companyId)
+    {
+        using (_pendingGate.EnterScope())
+        {
+            return _dirtyBeforeLoad.Contains(companyId);
         }
     }
 
