@@ -101,7 +101,16 @@ public sealed class ClaimService
     public async Task<ClaimResult> CompleteAsync(ClaimedItem item, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(item);
-        var xmlName = await ExpectedXmlNameAsync(item, cancellationToken).ConfigureAwait(false);
+        string xmlName;
+        try
+        {
+            xmlName = await ExpectedXmlNameAsync(item, cancellationToken).ConfigureAwait(false);
+        }
+        catch (Exception ex) when (FileFaultClassifier.TryClassify(ex, out var fault))
+        {
+            return new ClaimResult(ClaimOutcome.XmlPending, item, fault);
+        }
+
         return MoveXml(item, xmlName);
     }
 
@@ -135,7 +144,18 @@ public sealed class ClaimService
             }
 
             var item = new ClaimedItem(claimId, branch, folder, manifestName, null);
-            var expected = await ExpectedXmlNameAsync(item, cancellationToken).ConfigureAwait(false);
+            string expected;
+            try
+            {
+                expected = await ExpectedXmlNameAsync(item, cancellationToken).ConfigureAwait(false);
+            }
+            catch (Exception ex) when (FileFaultClassifier.TryClassify(ex, out var readFault))
+            {
+                problems.Add(new FileDiagnostic(readFault.Code(), branch));
+                items.Add(item);
+                continue;
+            }
+
             if (names.Contains(expected, StringComparer.Ordinal))
             {
                 items.Add(item with { XmlFileName = expected });

@@ -230,6 +230,25 @@ public sealed class FileContractTests : IDisposable
         Assert.Empty(Directory.GetFiles(ArchivePlanFile.DirectoryOf(_f.Layout)));
     }
 
+    [Fact]
+    public async Task Recovery_goes_on_past_a_claim_whose_manifest_cannot_be_read()
+    {
+        foreach (var name in new[] { "inv1", "inv2" })
+        {
+            _f.Drop(name + ".xml", FileContractFixture.Invoice());
+            _f.Drop(name + ".manifest.json", FileContractFixture.Manifest(name + ".xml"));
+        }
+
+        var claimed = (await _f.PickUpAsync()).Claimed;
+        Assert.Equal(2, claimed.Count);
+        using var locked = File.Open(claimed[0].ManifestPath!, FileMode.Open, FileAccess.Read, FileShare.None);
+
+        var recovery = await new ClaimService(_f.Layout, _f.Fs, NoCrashPoints.Instance).RecoverAsync(None);
+
+        Assert.Equal(2, recovery.Items.Count);
+        Assert.Single(recovery.Problems);
+    }
+
     [Theory]
     [InlineData("inv.xml.tmp", "inv.xml")]
     [InlineData("inv.manifest.json.1a2b.tmp", "inv.manifest.json")]
