@@ -306,7 +306,7 @@ public sealed class CompanyWizard
         var settings = currentSettings with
         {
             Companies = currentSettings.Companies.Where(c => !string.Equals(c.CompanyId, CompanyId, StringComparison.Ordinal)).Append(company).ToArray(),
-            Routing = currentSettings.Routing.Concat(_routing.Select(r => new RoutingRuleV1
+            Routing = currentSettings.Routing.Where(r => !string.Equals(r.CompanyId, CompanyId, StringComparison.Ordinal)).Concat(_routing.Select(r => new RoutingRuleV1
             {
                 ParticipantId = r.ParticipantId,
                 CompanyId = CompanyId,
