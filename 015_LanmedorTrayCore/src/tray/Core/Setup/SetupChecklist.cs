@@ -38,8 +38,7 @@ public static class SetupChecklist
 		// broken result. Requiring the LAGGED proof makes the "setup done" notice and its silent
 		// re-evaluation close that hole; forgetting all keys drops both facts at once.
 		var hasPassedConnectionCheck = hasRoot && hasCompanies
-			&& (ConnectionCheckGate.Passed(lastCheck)
-				|| status.Kind is TrayStatusKind.SelfCheckPending or TrayStatusKind.Ok);
+			&& ConnectionCheckGate.Passed(lastCheck);
 
 		// Positive facts only, so the already-ratified recovery branches remain structural
 		// Current items (lexically ordered): no root = Root, no companies = Companies, and
