@@ -70,7 +70,7 @@ public sealed class CoreRulesTests
     public void Axis_tracker_numbers_only_real_changes()
     {
         var first = AxisTracker.Advance(null, new AxisObservation(Axis.Delivery, AxisState.Unknown));
-        var confirmed = AxisTracker.Advance(first, new AxisObservation(Axis.Delivery, AxisState.Delivered, Pending: true));
+        var confirmed = AxisTracker.Advance(first, new AxisObservation(Axis.Delivery, AxisState.Delivered, ConfirmedByRecipient: true));
 
         Assert.Equal(new AxisProgress(AxisState.Unknown, false, 1), first);
         Assert.Null(AxisTracker.Advance(first, new AxisObservation(Axis.Delivery, AxisState.Unknown)));

@@ -23,13 +23,13 @@ public sealed record EnvelopeSnapshot
     public string? RetryHint { get; init; }
 }
 
-/// <summary>One observed state of one axis. <paramref name="Pending"/> marks a delivery the
+/// <summary>One observed state of one axis. <paramref name="ConfirmedByRecipient"/> marks a delivery the
 /// recipient's own channel has also confirmed.</summary>
 public sealed record AxisObservation(
     Axis Axis,
     AxisState State,
     string? ReasonCode = null,
-    bool Pending = false,
+    bool ConfirmedByRecipient = false,
     DateTimeOffset? OccurredAtUtc = null);
 
 /// <summary>Where one axis of one document stands: its state and how many times it moved.</summary>

@@ -11,7 +11,7 @@ public static class AxisTracker
     public static AxisProgress? Advance(AxisProgress? current, AxisObservation observation)
     {
         ArgumentNullException.ThrowIfNull(observation);
-        var confirmed = observation.Pending || (current is { ConfirmedByRecipient: true }
+        var confirmed = observation.ConfirmedByRecipient || (current is { ConfirmedByRecipient: true }
             && current.State == observation.State);
         if (current is not null && current.State == observation.State
             && current.ConfirmedByRecipient == confirmed)

@@ -46,7 +46,7 @@ public static partial class StateMapper
                 Axis.Validation,
                 AxisState.Rejected,
                 ClosedCode(failed.Detail),
-                Pending: false,
+                ConfirmedByRecipient: false,
                 failed.AtUtc));
         }
 
@@ -59,7 +59,7 @@ public static partial class StateMapper
         // TDD. not_required is a complete NotRequired set; every other status observes itself.
         if (envelope.Tdd is { } tdd)
         {
-            observations.Add(new AxisObservation(Axis.Tdd, MapTdd(tdd), null, Pending: false, null));
+            observations.Add(new AxisObservation(Axis.Tdd, MapTdd(tdd), null, ConfirmedByRecipient: false, null));
         }
 
         return observations;
@@ -175,7 +175,7 @@ public static partial class StateMapper
                 Axis.Delivery,
                 AxisState.DeliveryError,
                 ClosedCode(mlsFailed.Detail),
-                Pending: false,
+                ConfirmedByRecipient: false,
                 mlsFailed.AtUtc);
         }
 
@@ -187,12 +187,12 @@ public static partial class StateMapper
         return peppol.Status switch
         {
             PhaseStatus.InProgress => new AxisObservation(
-                Axis.Delivery, AxisState.Unknown, null, Pending: false, peppol.AtUtc),
+                Axis.Delivery, AxisState.Unknown, null, ConfirmedByRecipient: false, peppol.AtUtc),
             PhaseStatus.Success => new AxisObservation(
                 Axis.Delivery,
                 AxisState.Delivered,
                 null,
-                Pending: envelope.Mls is { Status: PhaseStatus.Success },
+                ConfirmedByRecipient: envelope.Mls is { Status: PhaseStatus.Success },
                 (envelope.Mls is { Status: PhaseStatus.Success } mlsSuccess ? mlsSuccess.AtUtc : null)
                 ?? peppol.AtUtc),
             // The detail stays the closed simple code; the closed retry hint stands in when the phase
@@ -201,7 +201,7 @@ public static partial class StateMapper
                 Axis.Delivery,
                 AxisState.DeliveryError,
                 ClosedCode(peppol.Detail) ?? ClosedCode(envelope.RetryHint),
-                Pending: false,
+                ConfirmedByRecipient: false,
                 peppol.AtUtc),
             _ => null,
         };
