@@ -12,7 +12,7 @@ using Lanmedor.Queue.Repositories;
 namespace Lanmedor.Engine.Outbound;
 
 /// <summary>
-/// OPR-6.6 (issue 187): the structured log on the outbound side — per-item
+/// OPR-6.6: the structured log on the outbound side — per-item
 /// outcomes, archival moves, lane pauses and resumptions, alerts, and file
 /// faults.
 /// </summary>
@@ -117,7 +117,7 @@ public sealed partial class OutboundEngine
     [LoggerMessage(
         EventId = 10017,
         Level = LogLevel.Warning,
-        Message = "Outbound claims held: the access policy is unusable, so the owner check cannot be determined (Plan 632 OD-18)")]
+        Message = "Outbound claims held: the access policy is unusable, so the owner check cannot be determined")]
     private partial void LogClaimsHeld();
 
     [LoggerMessage(

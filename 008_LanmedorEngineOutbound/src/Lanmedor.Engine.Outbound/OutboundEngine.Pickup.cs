@@ -27,7 +27,7 @@ public sealed partial class OutboundEngine
         {
             if (_ownerCheck is not null && !await _ownerCheck.MayClaimAsync(cancellationToken).ConfigureAwait(false))
             {
-                // Plan 632 OD-18: hold the claim step while the access policy is unusable.
+                // Hold the claim step while the access policy is unusable.
                 if (!_claimsHeld)
                 {
                     _claimsHeld = true;
@@ -43,7 +43,7 @@ public sealed partial class OutboundEngine
                 LogClaimsResumed();
             }
 
-            // Issue 300: complete the claims whose bytes were parked for the queue
+            // Complete the claims whose bytes were parked for the queue
             // insert; a completed claim joins the unresolved set for this round.
             foreach (ClaimedItem pending in _xmlPending.Values.ToList())
             {
@@ -65,7 +65,7 @@ public sealed partial class OutboundEngine
                 _unresolved[item.ClaimId] = item;
             }
 
-            // Issue 300: completes without a claim dir are parked for the queue insert.
+            // Completes without a claim dir are parked for the queue insert.
             foreach (ClaimedItem item in round.XmlPending)
             {
                 _xmlPending[item.ClaimId] = item;
@@ -97,13 +97,13 @@ public sealed partial class OutboundEngine
             _reportedFaults.Clear();
             _reportedFaults.UnionWith(faults);
 
-            // Issue 440: a firing confinement guard trips the company's breaker.
+            // A firing confinement guard trips the company's breaker.
             foreach (FileDiagnostic fault in round.Faults.Where(f => f.Code == "unc_confinement_violation"))
             {
                 await PauseForUncViolationAsync(fault.Branch, cancellationToken).ConfigureAwait(false);
             }
 
-            // Issue 482: a confinement condition that went quiet clears its
+            // A confinement condition that went quiet clears its
             // still-open alert.
             foreach (FileDiagnostic cleared in round.Cleared ?? [])
             {
@@ -153,7 +153,7 @@ public sealed partial class OutboundEngine
             return true;
         }
 
-        // Plan 606 ADR-0010 consume-into-plan: a claim with a legacy sidecar is
+        // ADR-0010 consume-into-plan: a claim with a legacy sidecar is
         // finished in place when the queue already knows it.
         if (ArchivePlanFile.HasLegacy(_fs, item.ClaimDirectory) && await LegacyPlanClaimAsync(item, cancellationToken).ConfigureAwait(false))
         {
@@ -163,7 +163,7 @@ public sealed partial class OutboundEngine
         PreSendOutcome outcome = await _checker.CheckAsync(item, cancellationToken).ConfigureAwait(false);
         if (outcome.OwnerCheckHeld)
         {
-            // Plan 632 OD-18 per-item fallback: the access policy could not be
+            // Per-item fallback: the access policy could not be
             // determined mid-step; park the claim untouched for a later round.
             return false;
         }
@@ -173,7 +173,7 @@ public sealed partial class OutboundEngine
             await RefuseAsync(outcome, cancellationToken).ConfigureAwait(false);
             if (outcome.ReasonCode == "outbound_owner_mismatch")
             {
-                // Issue 313: the refused file is archived untouched; the mismatch is raised as an error.
+                // The refused file is archived untouched; the mismatch is raised as an error.
                 await AlertAsync("outbound_owner_mismatch", outcome.Company?.CompanyId, AlertSeverity.Error,
                     cancellationToken).ConfigureAwait(false);
             }
@@ -223,10 +223,10 @@ public sealed partial class OutboundEngine
     }
 
     /// <summary>
-    /// Resolves a claim that still has only the pre-Plan-606 legacy sidecar.
+    /// Resolves a claim that still has only the legacy sidecar.
     /// When the queue already holds the item as accepted, archived or failed,
     /// its move is finished. Returns false when the claim truly is new: its
-    /// sidecar is discarded and it goes through the pre-send check (issue 606).
+    /// sidecar is discarded and it goes through the pre-send check.
     /// </summary>
     private async Task<bool> LegacyPlanClaimAsync(ClaimedItem item, CancellationToken cancellationToken)
     {
@@ -347,7 +347,7 @@ public sealed partial class OutboundEngine
     }
 
     /// <summary>
-    /// Issue 440: an archive plan the guards refused, raised once for the run.
+    /// An archive plan the guards refused, raised once for the run.
     /// No move runs, so the claim dir is left in .rp-work for the operator;
     /// the round retries on its own (ADR-0011 OD-4).
     /// </summary>

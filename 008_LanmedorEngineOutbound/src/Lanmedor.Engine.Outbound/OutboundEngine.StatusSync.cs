@@ -43,7 +43,7 @@ public sealed partial class OutboundEngine
     public event EventHandler<string>? SubmissionAccepted;
 
     /// <summary>
-    /// Issue 450 / F-222: marks a company as due for immediate changes sync (called
+    /// Marks a company as due for immediate changes sync (called
     /// from another thread; consumed on the engine thread).
     /// </summary>
     public void RequestChangesSync(string companyId)
@@ -184,7 +184,7 @@ public sealed partial class OutboundEngine
     /// The changes sync: cursor-driven pages (paginate until hasMore=false, up
     /// to the per-round page cap), matched to tracked rows by document
     /// identifier, applied through the advance rule. A 503 is the 'Not served'
-    /// state (Plan 596): neither success nor a lane problem. Returns false
+    /// state: neither success nor a lane problem. Returns false
     /// only when the lane was paused for configuration.
     /// </summary>
     private async Task<bool> SyncChangesAsync(
@@ -205,7 +205,7 @@ public sealed partial class OutboundEngine
             return true;
         }
 
-        // Plan 596: the next poll is armed before the call, so a cycle that
+        // The next poll is armed before the call, so a cycle that
         // fails waits its interval too.
         _changesDueAt[company.CompanyId] = now + _options.ChangesInterval;
         string? cursor = null;
@@ -412,7 +412,7 @@ public sealed partial class OutboundEngine
 
                 if (breakerCodes.Count > 0)
                 {
-                    // Every breaker trip in one poll transaction (issue 187) —
+                    // Every breaker trip in one poll transaction —
                     // one dominant operator cause, one alert.
                     DateTimeOffset now = Now();
                     laneChanged = Lanes.Update(companyId, s => breakerCodes.Aggregate(s, (state, code) => state.TripBreaker(code, now)));

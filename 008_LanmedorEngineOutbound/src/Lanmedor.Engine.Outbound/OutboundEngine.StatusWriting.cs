@@ -73,7 +73,7 @@ public sealed partial class OutboundEngine
             return false;
         }
 
-        // The row carries the invoiceUuid as known when it was stamped (issue 601):
+        // The row carries the invoiceUuid as known when it was stamped:
         // the draft is rebound from the queue but the UUID stays the stamped one
         // (its event id already hashed).
         var bound = document with { InvoiceUuid = Guid.TryParse(draft.InvoiceUuid, out Guid draftUuid) ? draftUuid : null };

@@ -358,7 +358,7 @@ public sealed partial class OutboundEngine
     }
 
     /// <summary>
-    /// Folder-final sequence for issue 296: resumes from the archive plan when
+    /// Folder-final sequence: resumes from the archive plan when
     /// one exists; otherwise archives what the claim dir still holds (its
     /// manifest and its XML), and does nothing once it holds neither.
     /// </summary>
@@ -372,7 +372,7 @@ public sealed partial class OutboundEngine
         string directory = ClaimDirectoryOf(row.ClaimId);
         try
         {
-            // Plan 606 ADR-0010 consume-into-plan: a row halted mid-move is
+            // ADR-0010 consume-into-plan: a row halted mid-move is
             // finished by the plan it wrote, not by one derived fresh.
             if (await ArchivePlanFile.ReadAsync(_fs, _layout, row.ClaimId, branch, directory, row.XmlFileName, folder,
                     cancellationToken).ConfigureAwait(false) is { } planned)
@@ -384,7 +384,7 @@ public sealed partial class OutboundEngine
 
         catch (ArchivePlanRefusedException)
         {
-            // A refusal on this resume path (issue 606): the source file was never touched and the
+            // A refusal on this resume path: the source file was never touched and the
             // claim parks for the operator.
             await PlanRefusedAsync(row.ClaimId, row.CompanyId, cancellationToken).ConfigureAwait(false);
             throw;
@@ -432,7 +432,7 @@ public sealed partial class OutboundEngine
 
     /// <summary>
     /// A configuration answer pauses the company's outbound lane on the route
-    /// that answered it (issue 611), so one visible state stops further
+    /// that answered it, so one visible state stops further
     /// attempts across rounds.
     /// </summary>
     private async Task PauseLaneAsync(string companyId, string code, string route, CancellationToken cancellationToken)
@@ -453,7 +453,7 @@ public sealed partial class OutboundEngine
             .ConfigureAwait(false);
     }
 
-    /// <summary>A route answered something besides a configuration rejection (issue 611).</summary>
+    /// <summary>A route answered something besides a configuration rejection.</summary>
     private async Task RouteSucceededAsync(string companyId, string route, CancellationToken cancellationToken)
     {
         if (Lanes.Update(companyId, state => state.OnLaneRouteSucceeded(LaneKind.Outbound, route)))
@@ -466,7 +466,7 @@ public sealed partial class OutboundEngine
 
     /// <summary>
     /// Whether a probe of this company's lane is due under the injected clock
-    /// (issue 613): only for a lane paused for configuration alone, on one of
+    /// only for a lane paused for configuration alone, on one of
     /// the given routes or on no recorded route.
     /// </summary>
     private bool ProbeDue(string companyId, params string[] routes)
@@ -485,7 +485,7 @@ public sealed partial class OutboundEngine
         return _probes.IsDue(companyId, Now(), pause.SinceUtc);
     }
 
-    /// <summary>A key change releases the company's pause for an immediate recheck (issue 611).</summary>
+    /// <summary>A key change releases the company's pause for an immediate recheck.</summary>
     public async Task OnKeyReplacedAsync(string companyId, CancellationToken cancellationToken)
     {
         _probes.Reset(companyId);

@@ -37,7 +37,7 @@ public sealed partial class OutboundEngine : IDisposable
     private readonly OutboundPickup _pickup;
     private readonly ClaimService _claims;
     private readonly PreSendChecker _checker;
-    // The Plan-632 OD-16 access-mode adapter; null when the access policy is
+    // The access-mode adapter; null when the access policy is
     // out of scope for this engine context (tests, tools).
     private readonly IOutboundOwnerCheck? _ownerCheck;
     private readonly OutboundArchiver _archiver;
@@ -45,7 +45,7 @@ public sealed partial class OutboundEngine : IDisposable
     private readonly DeadlineCalculator _deadline;
     private readonly ConfigurationProbeSchedule _probes;
     /// <summary>
-    /// Round-local latch (Plan 632 OD-18): the hold condition started this
+    /// Round-local latch: the hold condition started this
     /// round and its warning has not been delivered yet.
     /// </summary>
     private bool _claimsHeld;
@@ -63,22 +63,22 @@ public sealed partial class OutboundEngine : IDisposable
     // retries rather than waiting for a restart.
     private readonly Dictionary<string, ClaimedItem> _unresolved = new(StringComparer.Ordinal);
 
-    // Issue 300: complete bytes parked for the queue insert (claim id).
+    // Complete bytes parked for the queue insert (claim id).
     private readonly Dictionary<string, ClaimedItem> _xmlPending = new(StringComparer.Ordinal);
 
     // The faults of the last round that carried any, compared by two rounds'
-    // sets (issue 201).
+    // sets.
     private readonly HashSet<(string?, string?, string)> _reportedFaults = [];
 
-    // Issue 440: claims whose archive plan was refused, kept in memory for the
+    // Claims whose archive plan was refused, kept in memory for the
     // run so the alert is raised once, not once per round.
     private readonly ConcurrentDictionary<string, byte> _refusedPlans = new(StringComparer.Ordinal);
 
-    // The parsed issue date per queue id (issue 202): read from the claim XML
+    // The parsed issue date per queue id: read from the claim XML
     // the first time the item's deadlines are watched.
     private readonly Dictionary<long, DateOnly?> _issueDates = [];
 
-    // Plan 596: per-company changes poll cadence and 503 backoff.
+    // Per-company changes poll cadence and 503 backoff.
     private readonly Dictionary<string, DateTimeOffset> _changesDueAt = new(StringComparer.Ordinal);
     private readonly Dictionary<string, DateTimeOffset> _changesNotServedUntil = new(StringComparer.Ordinal);
 
@@ -88,7 +88,7 @@ public sealed partial class OutboundEngine : IDisposable
     private readonly HashSet<string> _sweepDue = new(StringComparer.Ordinal);
     private readonly Dictionary<long, DateTimeOffset> _lastEnvelopePoll = [];
 
-    // Issue 450 / F-222: set from another thread; consumed on the engine
+    // Set from another thread; consumed on the engine
     // thread, so two requests for the same company trigger one immediate
     // changes cycle.
     private readonly ConcurrentDictionary<string, bool> _changesRequested =

@@ -9,7 +9,7 @@ namespace Lanmedor.Ipc;
 /// names this PROCESS's own principal from managed identity only — no Win32, no P/Invoke — and
 /// makes no cross-process identity claim.
 ///
-/// HONEST NAME (kept load-bearing — pr-review wave-3 @392271614): named for what it IS, never
+/// HONEST NAME (kept load-bearing): named for what it IS, never
 /// "previous": there is no previous shipping behaviour to preserve (ADR 0011 round 9). The neutral
 /// pseudo-principal is a machine-local HINT, never an authorization claim.
 /// </summary>

@@ -8,7 +8,7 @@ namespace Lanmedor.Ipc;
 /// injectable so the secondary tier can pin the plain behaviour deterministically on every runner;
 /// the primary tier runs <see cref="ProductionPipeSecurityFactory"/>.
 ///
-/// HONEST NAME (pr-review wave-3 @392271614, kept load-bearing): the seam is named for exactly
+/// HONEST NAME (kept load-bearing): the seam is named for exactly
 /// what it is — NEUTRAL, never "previous": there is no previous shipping behaviour to preserve
 /// (ADR 0011 round 9).
 /// </summary>

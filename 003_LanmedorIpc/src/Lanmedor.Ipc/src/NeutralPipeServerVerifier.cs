@@ -9,7 +9,7 @@ namespace Lanmedor.Ipc;
 /// the secondary tier pins the neutral baseline deterministically on every runner. It answers
 /// Untrusted, fail-closed, never Trust.
 ///
-/// HONEST NAME (pr-review wave-3 @392271614, kept load-bearing): there is no previous
+/// HONEST NAME (kept load-bearing): there is no previous
 /// shipping behaviour to preserve (ADR 0011 round 9), so the neutral form is the contract's
 /// neutral behaviour, fail-closed by design (Untrusted, no grant), not a compatibility shim.
 /// </summary>

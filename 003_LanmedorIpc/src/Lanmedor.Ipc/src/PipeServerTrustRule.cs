@@ -24,8 +24,7 @@ namespace Lanmedor.Ipc;
 /// level is what elevation actually bought and is the named component — but an elevated MEDIUM
 /// token carries SYSTEM\Medium|Administrators|Administrators and Medium, so the principal holding
 /// it cannot be named from the IL pin either; the ground the claim rests on is LocalSystem's
-/// pipe identity proven by the credential above (issue 281 body; pr-review pipeserver and
-/// #281-replay-client findings).
+/// pipe identity proven by the credential above.
 ///
 /// Every reader of that identity shares this ONE evaluation, so a pipe is never refused one way by
 /// one consumer and trusted by another. A non-match is not a trust the caller can bypass, it is the
@@ -34,7 +33,7 @@ namespace Lanmedor.Ipc;
 ///
 /// Deliberate scope line: this rule pins the service BINARY only (path, running process) — not the
 /// publisher's certificate. Binding a specific code-signing subject is release ops work,
-/// recorded on issue #292 comment 5049242 and intentionally deferred.
+/// intentionally deferred.
 /// </summary>
 public static class PipeServerTrustRule
 {
@@ -58,8 +57,7 @@ public static class PipeServerTrustRule
             facts.ServerProcessId == facts.ServiceProcessId &&
             IsLocalSystemAccount(facts.ServiceAccount) &&
             IsInstalledServiceExe(Unquote(facts.ServiceBinaryPath), installRoot, serviceExeName)
-            // The peer-PROCESS identity signal (ADR 0010 + nonce-binding §3,642; issue #281 body;
-            // pr-review review-response on PR #357). A readable peer SID must be LocalSystem —
+            // The peer-PROCESS identity signal (ADR 0010 + nonce-binding §3,642). A readable peer SID must be LocalSystem —
             // the only thing a client-influenceable process can NOT own. Without this a user's
             // own user-mode program can own a service registration pointing at the resident
             // signed binary, satisfy every other conjunct, and receive the offer digest and the
@@ -119,7 +117,7 @@ public static class PipeServerTrustRule
         }
 
         // Containment is computed against the canonical `\` and anchored on a DRIVE ROOT, not merely
-        // non-empty (pr-review #292 round 2): `/` is folded into `\`, then the root must carry an
+        // non-empty: `/` is folded into `\`, then the root must carry an
         // absolute `X:\` prefix — the real drive shape the SCM yields.
         string normalisedRoot = installRoot.Replace('/', '\\').TrimEnd('\\') + '\\';
         string normalisedPath = path.Replace('/', '\\');
@@ -141,7 +139,7 @@ public static class PipeServerTrustRule
     /// <c>X:\</c> prefix. A device/UNC path (<c>\\</c> or <c>//</c>) never carries it, so a
     /// root that fails this check can contain nothing the conjuncts above would trust. The
     /// <c>\</c> vs. <c>/</c> separator has already been canonicalised by the caller, and a POSIX-shaped
-    /// <c>/root/svc.exe</c> has no drive prefix and is refused here (issue #292 round-2 class fix).
+    /// <c>/root/svc.exe</c> has no drive prefix and is refused here.
     /// </summary>
     private static bool IsAbsoluteWindowsPath(string path) =>
         path.Length >= 3 &&

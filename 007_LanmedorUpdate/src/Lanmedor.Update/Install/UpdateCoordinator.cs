@@ -218,7 +218,7 @@ public sealed class UpdateCoordinator
             return InstallDecision.OutsideWindow;
         }
 
-        // Freshness + identity (security finding #1): the bits we are about to launch must
+        // Freshness + identity: the bits we are about to launch must
         // be EXACTLY the bits we verified at stage time. Hash and publisher are re-checked
         // over the still-open held snapshot — no other process can replace file content
         // under a held read-share / deny-delete handle.

@@ -32,8 +32,7 @@ public enum UpdateCycleOutcome
 
     /// <summary>
     /// The product's <c>BundleVersion</c> source reported that this build has no
-    /// independent installer-version source — a bounded skip, never a failure
-    /// (security finding #4 legacy path).
+    /// independent installer-version source — a bounded skip, never a failure.
     /// </summary>
     VersionCheckUnavailable,
 }

@@ -39,7 +39,7 @@ public interface IServiceStateChannel
 {
     Task<IServiceStateConnection?> ConnectAsync(CancellationToken cancellationToken);
 
-    /// Read-only recovery for an incompatible open (Phase 5 round 2 / D54): the still-pipe-level
+    /// Read-only recovery for an incompatible open: the still-pipe-level
     /// <c>get_state</c> path that surfaces <c>health_last_error</c> when protocol negotiation is what
     /// failed (F30's actionable incompatibility message always reached around steady-state).
     Task<string?> ReadHealthReasonAsync(CancellationToken cancellationToken);

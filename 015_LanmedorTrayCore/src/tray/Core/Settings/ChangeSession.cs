@@ -52,7 +52,7 @@ public sealed class ChangeSession(ISettingsChangeClient client)
 	/// The refusal triple from the last <c>propose_change</c>: a stable
 	/// <see cref="RefusalCode"/> (display mapping, §13), the single-token
 	/// <see cref="Errors"/> expected-vs-actual view, and the tray-composed
-	/// <c>detail</c> the mapping appends for the seven ratified codes. Issue-012.
+	/// <c>detail</c> the mapping appends for the seven ratified codes.
 	/// </summary>
 	public IReadOnlyList<SettingsError> Errors { get; private set; } = [];
 	public string? RefusalCode { get; private set; }
@@ -65,7 +65,7 @@ public sealed class ChangeSession(ISettingsChangeClient client)
 	}
 
 	/// <summary>
-	/// The structured companies-macro proposal (issue-010): the service normalizes and
+	/// The structured companies-macro proposal: the service normalizes and
 	/// validates the whole intended company set — auth/branch pairing, per-scan-root
 	/// foreign-owner refusal, at-most-one inbox match — and the tray renders only the
 	/// service's own summary. The wizard client unwraps the envelope to the same

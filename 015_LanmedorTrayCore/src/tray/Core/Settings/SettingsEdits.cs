@@ -3,7 +3,7 @@ using Lanmedor.Contracts.Settings;
 namespace Lanmedor.Tray.Core.Settings;
 
 /// <summary>
-/// Issue-011 field-edit construction over the safe-surface classes (§1). Pure functions
+/// Field-edit construction over the safe-surface classes (§1). Pure functions
 /// over the next-boot document — no IPC, no file writes: the change door (propose_change)
 /// and confirm_change own atomicity, refusals, and backoff.
 ///
@@ -69,7 +69,7 @@ public static class SettingsEdits
 	}
 
 	/// <summary>
-	/// The advanced pair (issue-011 decision b) plus the documented process-restart knobs
+	/// The advanced pair plus the documented process-restart knobs
 	/// (§12: §4.1 constants named in the card), written as given.
 	/// </summary>
 	public static RpSettingsV1 WithAdvanced(

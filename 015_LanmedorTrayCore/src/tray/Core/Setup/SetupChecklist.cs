@@ -4,7 +4,7 @@ using Lanmedor.Tray.Core.Presenters;
 namespace Lanmedor.Tray.Core.Setup;
 
 /// <summary>
-/// The custom checklist setup page (issue-012 Decision 2, owner-ratified 2026-07-09): the
+/// The custom checklist setup page (owner-ratified 2026-07-09): the
 /// setup page the original roadmap assumed. Everything is re-derived from the externally
 /// visible states named in that decision's <i>Derived from</i> paragraph (§ "the ten
 /// UxEvaluator-produced state facts") — this type holds no cache and no latch, so the same

@@ -14,12 +14,12 @@ namespace Lanmedor.Tray.Core.Setup;
 /// <list type="bullet">
 ///   <item><see cref="Record"/> — caches the connection-check result the moment the outcome
 ///     enum is auto-confirmed, on the IPC thread <b>before</b> the adopt gate. The checklist's
-///     connection item is derived from this cache (issue-012 Decision 2, outcome a/c), and
+///     connection item is derived from this cache, and
 ///     the Decision's Constraints §1 forbids pushing the derivation into the service.</item>
 ///   <item><see cref="OpenAsync"/> — routes an open request to the tray-owned setup window,
 ///     or is a no-op when the process-owned tray component cannot exist (no such thing on
 ///     macOS). The parent shell's open-at-startup and the specific key-stage identification
-///     are a different interface contract (Decision: follow-up fact for issue-013) and are
+///     are a different interface contract and are
 ///     deliberately not built here.</item>
 /// </list>
 /// </summary>
