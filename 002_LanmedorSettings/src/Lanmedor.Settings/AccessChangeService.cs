@@ -303,7 +303,7 @@ public sealed class AccessChangeService
         try
         {
             if (!_fileSystem.FileExists(_store.LastGoodPath) || _fileSystem.IsReparsePoint(_store.LastGoodPath)) return null;
-            var bytes = await _fileSystem.ReadAllBytesAsync(_store.LastGoodPath, 65536, cancellationToken).ConfigureAwait(false);
+            var bytes = await _fileSystem.ReadAllBytesAsync(_store.LastGoodPath, AccessPolicyStore.MaxFileBytes, cancellationToken).ConfigureAwait(false);
             var snapshot = AccessPolicyStore.Parse(bytes);
             return snapshot is { IsInvalid: false, Document: var document } && document is not null
                 ? (bytes, document)

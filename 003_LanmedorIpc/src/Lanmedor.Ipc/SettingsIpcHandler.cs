@@ -213,7 +213,7 @@ public sealed class SettingsIpcHandler
         DateTimeOffset? nextBefore = null;
         foreach (var file in months)
         {
-            var bytes = await _fileSystem.ReadAllBytesAsync(file, 32L * 1024 * 1024, cancellationToken).ConfigureAwait(false);
+            var bytes = await _fileSystem.ReadAllBytesAsync(file, ChangeLog.MaxFileBytes, cancellationToken).ConfigureAwait(false);
             var lines = System.Text.Encoding.UTF8.GetString(bytes).Split('\n', StringSplitOptions.RemoveEmptyEntries);
             for (var i = lines.Length - 1; i >= 0; i--)
             {

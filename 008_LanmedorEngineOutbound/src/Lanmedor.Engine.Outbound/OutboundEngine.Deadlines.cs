@@ -55,7 +55,7 @@ public sealed partial class OutboundEngine
         if (!_issueDates.TryGetValue(row.Id, out DateOnly? issueDate))
         {
             byte[] xml = await _fs
-                .ReadAllBytesAsync(FileNaming.JoinUnderRoot(ClaimDirectoryOf(row.ClaimId), row.XmlFileName), 20L * 1024 * 1024,
+                .ReadAllBytesAsync(FileNaming.JoinUnderRoot(ClaimDirectoryOf(row.ClaimId), row.XmlFileName), SafeXml.MaxBytes,
                     cancellationToken)
                 .ConfigureAwait(false);
             issueDate = InvoiceFields.ReadIssueDate(xml);

@@ -12,6 +12,7 @@ using Lanmedor.FileContract;
 using Lanmedor.Queue;
 using Lanmedor.Queue.Model;
 using Lanmedor.Queue.Repositories;
+using Rp.Xml;
 
 namespace Lanmedor.Engine.Outbound;
 
@@ -114,7 +115,7 @@ public sealed partial class OutboundEngine
         await RouteSucceededAsync(row.CompanyId, "key", cancellationToken).ConfigureAwait(false);
         string xmlPath = FileNaming.JoinUnderRoot(ClaimDirectoryOf(row.ClaimId), row.XmlFileName);
         byte[] xml = await _fs
-            .ReadAllBytesAsync(xmlPath, 20L * 1024 * 1024, cancellationToken).ConfigureAwait(false);
+            .ReadAllBytesAsync(xmlPath, SafeXml.MaxBytes, cancellationToken).ConfigureAwait(false);
 
         // The bytes must still match the key they were queued under.
         if (!string.Equals(IdempotencyKey.Compute(row.CompanyId, xml), row.IdempotencyKey, StringComparison.Ordinal))

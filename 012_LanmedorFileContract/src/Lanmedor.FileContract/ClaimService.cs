@@ -230,7 +230,7 @@ public sealed class ClaimService
         try
         {
             var bytes = await _fs
-                .ReadAllBytesAsync(manifestPath, 65536, cancellationToken)
+                .ReadAllBytesAsync(manifestPath, OutboundManifestReader.MaxManifestBytes, cancellationToken)
                 .ConfigureAwait(false);
             manifest = OutboundManifestReader.Read(bytes);
         }

@@ -546,7 +546,7 @@ public sealed class OutboundScanner
     {
         try
         {
-            var content = await _fs.ReadAllBytesAsync(path, 64 * 1024, cancellationToken).ConfigureAwait(false);
+            var content = await _fs.ReadAllBytesAsync(path, OutboundManifestReader.MaxManifestBytes, cancellationToken).ConfigureAwait(false);
             return OutboundManifestReader.Read(content);
         }
         catch (FileTooLargeException)

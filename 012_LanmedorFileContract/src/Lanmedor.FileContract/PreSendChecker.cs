@@ -60,7 +60,7 @@ public sealed class PreSendChecker {
         ManifestReadResult read;
         byte[] manifestBytes;
         try {
-            manifestBytes = await _fs.ReadAllBytesAsync(manifestPath, 64 * 1024, cancellationToken).ConfigureAwait(false);
+            manifestBytes = await _fs.ReadAllBytesAsync(manifestPath, OutboundManifestReader.MaxManifestBytes, cancellationToken).ConfigureAwait(false);
             read = OutboundManifestReader.Read(manifestBytes);
         } catch (FileTooLargeException) { read = new(ManifestReadOutcome.Invalid, null, "maxBytes", null); }
         if (read.Outcome is ManifestReadOutcome.SchemaUnsupported) return Refuse(outcome, 2);
@@ -103,7 +103,7 @@ public sealed class PreSendChecker {
         if (xmlLength == 0) return (Array.Empty<byte>(), 6);
         if (xmlLength > 20 * 1024 * 1024) return (Array.Empty<byte>(), 7);
         byte[] xml;
-        try { xml = await _fs.ReadAllBytesAsync(xmlPath, 20 * 1024 * 1024, cancellationToken).ConfigureAwait(false); }
+        try { xml = await _fs.ReadAllBytesAsync(xmlPath, SafeXml.MaxBytes, cancellationToken).ConfigureAwait(false); }
         catch (FileTooLargeException) { return (Array.Empty<byte>(), 7); }
         if (xml.Length == 0) return (Array.Empty<byte>(), 6);
         if (!string.Equals(IdempotencyKey.Compute(companyId, xml), key, StringComparison.Ordinal)) throw new IOException("The claimed XML changed while it was being checked.");
