@@ -24,11 +24,10 @@ public sealed class NeutralCallerIdentityProvider : ICallerIdentityProvider
     public CallerPrincipal GetCallerPrincipal(NamedPipeServerStream connection)
     {
         ArgumentNullException.ThrowIfNull(connection);
-        CallerPrincipal principal = new(
+        return new CallerPrincipal(
             PseudoSidPrefix + Environment.UserName,
             Environment.UserName,
             [],
             sessionId: null);
-        return principal;
     }
 }

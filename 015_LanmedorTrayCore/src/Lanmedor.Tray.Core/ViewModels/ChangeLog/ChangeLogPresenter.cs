@@ -78,14 +78,13 @@ public static class ChangeLogPresenter
                 return Text("Log_BreakerReset", Company(entry.Field, ".identityBreaker") ?? entry.Field);
 
             case "routing" when Bracketed(entry.Field, "routing[", "]") is { } key:
-                string what = (entry.Old, entry.New) switch
+                return (entry.Old, entry.New) switch
                 {
                     (null, { } added) => Text("Log_RoutingAdded", key, Target(added, culture)),
                     ({ }, null) => Text("Log_RoutingRemoved", key),
                     _ => Text(
                         "Log_RoutingChanged", key, Target(entry.Old, culture), Target(entry.New, culture)),
                 };
-                return what;
 
             case "company":
                 return CompanyLine(entry, culture) ?? Generic(entry, culture);
